@@ -14,7 +14,6 @@ namespace AlroTec
   /// <summary>
   /// Targets are patched by hand through Apply and ApplyLate.
   /// </summary>
-  [HarmonyPatch]
   public static class AllGameSearchGlobalFix
   {
     public static bool Enabled = true;

@@ -62,7 +62,7 @@ namespace AlroTec
         if (m == null) return 0;
         _harmony.Patch(m,
           new HarmonyMethod(typeof(AntiModio).GetMethod("BlockPrefix", BindingFlags.Public | BindingFlags.Static)),
-          null, null, null, null);
+          null, null, null);
         if (Log != null) Log.LogInfo("[AntiModio] 已封住：" + label);
         return 1;
       }

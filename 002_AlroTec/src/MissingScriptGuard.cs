@@ -72,7 +72,7 @@ namespace AlroTec
                 for (int i = 0; i < SceneManager.sceneCount; i++) scenes.Add(SceneManager.GetSceneAt(i));
                 Scene dontDestroy;
                 var probe = new GameObject("__MSG_probe");
-                try { dontDestroy = probe.scene; }
+                try { UnityEngine.Object.DontDestroyOnLoad(probe); dontDestroy = probe.scene; }
                 finally { UnityEngine.Object.Destroy(probe); }
                 scenes.Add(dontDestroy);
                 int disabled = 0, skippedUnits = 0;

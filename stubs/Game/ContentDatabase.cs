@@ -1,0 +1,15 @@
+// Stand-in of the game's content database: props, weapons and unit blueprints by database id.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Landfall.TABS
+{
+    public class ContentDatabase
+    {
+        private static ContentDatabase s_Instance;
+        public static ContentDatabase Instance() { return s_Instance ?? (s_Instance = new ContentDatabase()); }
+        private readonly Dictionary<DatabaseID, GameObject> m_Props = new Dictionary<DatabaseID, GameObject>();
+        public void AddProp(DatabaseID id, GameObject prop) { m_Props[id] = prop; }
+        public GameObject GetProp(DatabaseID id) { return m_Props.TryGetValue(id, out GameObject p) ? p : null; }
+    }
+}

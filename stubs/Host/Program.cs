@@ -1,0 +1,213 @@
+// The example host: does the game's and the loader's part so the plugins start as they would in
+// the game. It lays out a game folder, loads the plugins through the loader stand-in, loads the
+// game's scenes and runs the frame loop, then prints what the options ask for.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GameStandIn;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    public sealed class Options
+    {
+        public string Root;
+        public int Frames = 60;
+        public readonly List<string> Abilities = new List<string>();
+        public string Editor;
+        public readonly List<KeyValuePair<int, string>> Presses = new List<KeyValuePair<int, string>>();
+        public readonly List<KeyValuePair<int, string>> Clicks = new List<KeyValuePair<int, string>>();
+        public readonly List<KeyValuePair<int, string>> Scenes = new List<KeyValuePair<int, string>>();
+        public readonly List<string> Broken = new List<string>();
+        public bool Screen, Units;
+
+        public static Options Parse(string[] args)
+        {
+            var o = new Options();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string a = args[i];
+                string Next() { if (i + 1 >= args.Length) throw new ArgumentException(a + " needs a value"); return args[++i]; }
+                switch (a)
+                {
+                    case "--root": o.Root = Next(); break;
+                    case "--frames": o.Frames = int.Parse(Next(), CultureInfo.InvariantCulture); break;
+                    case "--ability": o.Abilities.Add(Next()); break;
+                    case "--editor": o.Editor = Next(); break;
+                    case "--press": o.Presses.Add(AtFrame(Next())); break;
+                    case "--click": o.Clicks.Add(AtFrame(Next())); break;
+                    case "--scene": o.Scenes.Add(AtFrame(Next())); break;
+                    case "--missing-script": o.Broken.Add(Next()); break;
+                    case "--screen": o.Screen = true; break;
+                    case "--units": o.Units = true; break;
+                    default: throw new ArgumentException("unknown option " + a);
+                }
+            }
+            return o;
+        }
+
+        /// <summary>"TEXT@FRAME" → (frame, text).</summary>
+        private static KeyValuePair<int, string> AtFrame(string value)
+        {
+            int at = value.LastIndexOf('@');
+            if (at < 0) throw new ArgumentException("expected TEXT@FRAME: " + value);
+            return new KeyValuePair<int, string>(int.Parse(value.Substring(at + 1), CultureInfo.InvariantCulture), value.Substring(0, at));
+        }
+    }
+
+    public static class Program
+    {
+        /// <summary>The game's data folder, where the node editor keeps its abilities.</summary>
+        public const string DataFolder = "TotallyAccurateBattleSimulator_Data";
+
+        public static int Main(string[] args)
+        {
+            Options o;
+            try { o = Options.Parse(args); }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e.Message);
+                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
+                return 2;
+            }
+            Run(o);
+            return 0;
+        }
+
+        public static void Run(Options o)
+        {
+            string root = o.Root ?? Path.Combine(Path.GetTempPath(), "alrotec-host-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            root = Path.GetFullPath(root);
+            Layout(root);
+            BepInEx.Logging.Logger.Open(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+            var log = new BepInEx.Logging.ManualLogSource("Host");
+            log.LogInfo("Game folder: " + root);
+
+            Shaders();
+            GameScenes.Register();
+            GameContent.Create();
+            GameScenes.BrokenObjects.AddRange(o.Broken);
+            foreach (string file in o.Abilities) InstallAbility(file, log);
+
+            Chainloader.Start();
+            SceneManager.LoadScene(GameScenes.MainMenu);
+
+            var scenes = new List<KeyValuePair<int, string>>(o.Scenes);
+            if (o.Abilities.Count > 0 && !scenes.Any(s => s.Value == GameScenes.Battle)) scenes.Add(new KeyValuePair<int, string>(5, GameScenes.Battle));
+            if (o.Editor != null) scenes.Add(new KeyValuePair<int, string>(5, "editor:" + o.Editor));
+            var keys = new Keys();
+            for (int frame = 1; frame <= o.Frames; frame++)
+            {
+                foreach (var s in scenes.Where(s => s.Key == frame))
+                {
+                    if (s.Value.StartsWith("editor:")) OpenEditor(s.Value.Substring(7), log);
+                    else SceneManager.LoadScene(s.Value);
+                }
+                keys.Update(frame, o.Presses);
+                foreach (var c in o.Clicks.Where(c => c.Key == frame)) ScreenText.QueueClick(c.Value);
+                Engine.Frame();
+            }
+            if (o.Units) foreach (string line in DescribeUnits()) Console.WriteLine(line);
+            if (o.Screen)
+            {
+                Console.WriteLine("screen:");
+                foreach (string line in ScreenText.Capture()) Console.WriteLine("  " + line);
+            }
+            log.LogInfo("Host finished after " + o.Frames + " frames.");
+            Engine.Quit();
+            BepInEx.Logging.Logger.Close();
+        }
+
+        /// <summary>BepInEx/plugins (the built plugins and their sample content), BepInEx/config and the data folder.</summary>
+        private static void Layout(string root)
+        {
+            Paths.SetRoot(root);
+            string source = Path.Combine(AppContext.BaseDirectory, "plugins");
+            if (Directory.Exists(source))
+            {
+                foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(Paths.PluginPath, Path.GetRelativePath(source, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    if (!File.Exists(target)) File.Copy(file, target);
+                }
+            }
+            Application.dataPath = Path.Combine(root, DataFolder);
+            Application.persistentDataPath = Path.Combine(root, "persistent");
+            Directory.CreateDirectory(Application.dataPath);
+            Directory.CreateDirectory(Application.persistentDataPath);
+        }
+
+        /// <summary>Each unit's state, one line a unit.</summary>
+        private static IEnumerable<string> DescribeUnits()
+        {
+            yield return "units:";
+            foreach (Landfall.TABS.Unit u in UnityEngine.Object.FindObjectsOfType<Landfall.TABS.Unit>())
+                yield return "  " + u.name + " pos=" + u.transform.position.ToString("F2");
+        }
+
+        /// <summary>The node editor's ability folder under the game's data folder.</summary>
+        public static string AbilityFolder { get { return Path.Combine(Application.dataPath, "Abilty Creator", "Abilites"); } }
+
+        /// <summary>Copies a saved ability into the node editor's ability folder, as a player would.</summary>
+        private static void InstallAbility(string file, BepInEx.Logging.ManualLogSource log)
+        {
+            Directory.CreateDirectory(AbilityFolder);
+            string target = Path.Combine(AbilityFolder, Path.GetFileName(file));
+            File.Copy(file, target, true);
+            log.LogInfo("Installed ability " + target);
+        }
+
+        /// <summary>Opens a saved ability in the node editor (through the node editor's own scene manager).</summary>
+        private static void OpenEditor(string file, BepInEx.Logging.ManualLogSource log)
+        {
+            log.LogWarning("The node editor is not available in this build; cannot open " + file);
+        }
+
+        /// <summary>The shaders the game ships and the plugins look up by name.</summary>
+        private static void Shaders()
+        {
+            foreach (string name in new[] {
+                "Standard", "Hidden/Internal-Colored", "Unlit/Color", "Unlit/Texture", "Unlit/Transparent", "Sprites/Default", "UI/Default",
+                "Legacy Shaders/Particles/Additive", "Legacy Shaders/Particles/Additive (Soft)", "Legacy Shaders/Particles/Alpha Blended",
+                "Legacy Shaders/Particles/Alpha Blended Premultiply", "Particles/Standard Unlit", "Hidden/PostProcessing/CopyStd",
+                "Hidden/PostProcessing/Uber", "Hidden/PostProcessing/Bloom", "Hidden/PostProcessing/Texture2DLerp" })
+                Shader.Available.Add(name);
+        }
+
+        /// <summary>Holds the keys of "--press Ctrl+Shift+F11@5" for one frame.</summary>
+        private sealed class Keys
+        {
+            private readonly List<KeyCode> m_Held = new List<KeyCode>();
+            public void Update(int frame, List<KeyValuePair<int, string>> presses)
+            {
+                foreach (KeyCode k in m_Held) Input.Release(k);
+                m_Held.Clear();
+                foreach (var p in presses.Where(p => p.Key == frame))
+                    foreach (string part in p.Value.Split('+'))
+                    {
+                        KeyCode k = Parse(part.Trim());
+                        Input.Press(k);
+                        m_Held.Add(k);
+                    }
+            }
+            private static KeyCode Parse(string name)
+            {
+                switch (name.ToLowerInvariant())
+                {
+                    case "ctrl": case "control": return KeyCode.LeftControl;
+                    case "shift": return KeyCode.LeftShift;
+                    case "alt": return KeyCode.LeftAlt;
+                    case "mouse0": case "click": return KeyCode.Mouse0;
+                }
+                if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
+                return (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+            }
+        }
+    }
+}
