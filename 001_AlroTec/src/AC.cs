@@ -15,7 +15,7 @@ namespace AlroTec
     /// <summary>
     /// Shared constants and reflection helpers for TORLELIN Extras nodes.
     /// </summary>
-    internal static class AC
+    internal static class X
     {
         public const string KeyRunAbility = "RUN_ABILITY";
 
@@ -211,7 +211,7 @@ namespace AlroTec
         /// <summary>
         /// Uses the invariant culture, so "1.5" parses while "1,5" or "_" fall back.
         /// </summary>
-        public static float Num(string[] fields, int index, float fallback)
+        public static float Num(string[] fields, int index, float fallback = 0f)
         {
             if (fields == null || index < 0 || index >= fields.Length) return fallback;
             string raw = fields[index];

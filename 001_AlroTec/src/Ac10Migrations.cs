@@ -139,3 +139,47 @@ namespace AlroTec
         private void Update() { if(Time.time>=End) UnityEngine.Object.Destroy(gameObject); }
     }
 }
+namespace AlroTec
+{
+    internal static partial class Ac10Migration
+    {
+        /// <summary>
+        /// Registers the 1.0 keys listed in Defaults, each with as many fields as its Defaults row.
+        /// Cheap and safe every frame: it returns while the database is missing or empty, and once
+        /// every key is present. Add never replaces an entry, so keys taken by others stay theirs.
+        /// </summary>
+        internal static void Register()
+        {
+            Dictionary<string,NodeBlueprint> db=Main.nodeDatabase;
+            if(db==null||db.Count==0||Complete(db))return;
+            NodeBlueprint.ConnectionType Do=NodeBlueprint.ConnectionType.Do;
+            // Fields 14-17 hold "Don't" or the option named by their title; 16 and 17 are read
+            // against "Face enemy" and "On ground".
+            if(Missing(db,"SPAWN_PARTICLE_ADV"))Add("SPAWN_PARTICLE_ADV","Spawn particle (advanced)","Effects",typeof(AdvancedParticleNode),new[]{Do,NodeBlueprint.ConnectionType.Object},
+                AlroTecPlugin.AbilityField("Particle",NodeBlueprint.Field.FieldType.Particle),N("Count"),N("Scale X"),N("Scale Y"),N("Scale Z"),N("Offset X"),N("Offset Y"),N("Offset Z"),
+                N("Rotation X"),N("Rotation Y"),N("Rotation Z"),N("Speed"),N("Lifetime (s)"),N("Trail time"),
+                D("Loop","Don't","Loop"),D("Follow","Don't","Follow"),D("Face enemy","Don't","Face enemy"),D("On ground","Don't","On ground"));
+            // A value node read on demand: no execution port, and Dynamic like MARKCOUNT.
+            if(Missing(db,"SELECT_UNITS_IN_RANGE")){Add("SELECT_UNITS_IN_RANGE","Select units in range","Unit Tools",typeof(SelectRangeNode),new[]{NodeBlueprint.ConnectionType.Unit},
+                N("Radius"),D("Team","Same team","Other team"),D("Centre unit","Exclude","Include"));db["SELECT_UNITS_IN_RANGE"].type=NodeBlueprint.Type.Dynamic;}
+            if(Missing(db,"TRANSFORM_UNIT"))Add("TRANSFORM_UNIT","Transform unit","Unit Tools",typeof(TransformUnitExtraNode),new[]{Do,NodeBlueprint.ConnectionType.Unit},
+                AlroTecPlugin.AbilityField("New unit",NodeBlueprint.Field.FieldType.Unit),N("Height offset"),D("Health","Inherit health","Don't"),D("Face enemy","Don't","Face enemy"));
+            if(Missing(db,"SPAWN_UNIT_SIMPLE"))Add("SPAWN_UNIT_SIMPLE","Spawn unit (simple)","Unit Tools",typeof(SpawnUnitExtraNode),new[]{Do,NodeBlueprint.ConnectionType.Object},
+                AlroTecPlugin.AbilityField("Unit",NodeBlueprint.Field.FieldType.Unit),N("Offset X"),N("Offset Y"),N("Offset Z"),D("Facing","Face once","Face twice"),D("Team","My Team","Other Team"));
+            // The range triggers poll the caster's main target themselves; their only port starts
+            // the chain, as on the damage triggers, and Trigger matches ITriggerNode as on WHENMARKED.
+            if(Missing(db,"WHEN_ENTER_RANGE")){Add("WHEN_ENTER_RANGE","When target in range","Triggers",typeof(LegacyRangeNode),new[]{NodeBlueprint.ConnectionType.BeginNodeAssignable},
+                N("Range"),N("Interval (s)"),D("On enter","Force on enter","Don't"),D("Condition","In range","Out of range"));db["WHEN_ENTER_RANGE"].type=NodeBlueprint.Type.Trigger;}
+            if(Missing(db,"AACEXTRA_RANGE_EVENT")){Add("AACEXTRA_RANGE_EVENT","Range event","Triggers",typeof(RangeEventNode),new[]{NodeBlueprint.ConnectionType.BeginNodeAssignable},
+                N("Range"),D("Event","Enter","Exit","Enter or exit"),N("Cooldown (s)"));db["AACEXTRA_RANGE_EVENT"].type=NodeBlueprint.Type.Trigger;}
+            if(Missing(db,"ADD_ABSOLUTE_FORCE"))Add("ADD_ABSOLUTE_FORCE","Add absolute force","Unit Tools",typeof(LegacyAbsoluteForceNode),new[]{Do,NodeBlueprint.ConnectionType.Rigidbody},
+                N("Forward force"),N("Up force"),N("Right force"),D("Aim forward at target","Don't","Aim at target"));
+            if(Missing(db,"SPAWN_PROJECTILE_ADV"))Add("SPAWN_PROJECTILE_ADV","Spawn projectile (advanced)","Projectiles",typeof(LegacyAdvancedProjectileNode),new[]{Do,NodeBlueprint.ConnectionType.Object},
+                AlroTecPlugin.AbilityField("Projectile",NodeBlueprint.Field.FieldType.Projectile),N("Damage (-1 = prefab)"),N("Count"),N("Spread"),N("Speed multiplier"),N("Gravity (-999 = prefab)"),
+                N("Sphere-cast radius"),N("Force"),D("Force mode","Mass unaffected","Mass affected"),D("Aim at target","Don't","Aim at target"),
+                D("Team filter","Both teams","Other team only","Same team only"),D("Visibility","Don't","Hide visual"));
+        }
+        static bool Missing(Dictionary<string,NodeBlueprint> db,string key){return !db.TryGetValue(key,out NodeBlueprint existing)||existing==null;}
+        static bool Complete(Dictionary<string,NodeBlueprint> db){foreach(string key in Defaults.Keys)if(Missing(db,key))return false;return true;}
+    }
+}

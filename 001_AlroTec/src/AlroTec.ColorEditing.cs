@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
 using IDK;
+using NodeScripts = IDK.NodeScripts;
 using Landfall.TABS;
 using UnityEngine;
 using UnityEngine.Events;

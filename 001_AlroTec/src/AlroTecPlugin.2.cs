@@ -20,7 +20,6 @@ using Node = IDK.Node;
 using Connection = IDK.Node.Connection;
 using Color = UnityEngine.Color;
 using Unity.Profiling;
-using TABSCrashGuard;
 using Newtonsoft.Json;
 using Object = UnityEngine.Object;
 using Random = System.Random;

@@ -50,9 +50,9 @@ namespace AlroTec
             if (spawned != null)
             {
                 // ConditionalWeakTable.Add throws on an existing key, so removing first lets a
-                // retag replace the label. A kind of None only clears it.
+                // retag replace the label. A kind of Unknown only clears it.
                 Origins.Remove(spawned);
-                if (source.Kind != DamageOrigin.None)
+                if (source.Kind != DamageOrigin.Unknown)
                     Origins.Add(spawned, new Label { Source = source });
             }
             return spawned;

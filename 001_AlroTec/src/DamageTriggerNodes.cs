@@ -9,7 +9,6 @@ using Landfall.TABS;
 using Landfall.TABS.GameState;
 using TFBGames;
 using UnityEngine;
-using X = IDK.NodeTool;
 
 namespace AlroTec {
     /// <summary>

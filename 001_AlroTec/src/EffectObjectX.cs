@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using IDK;
+using NodeScripts = IDK.NodeScripts;
 using Landfall.TABS;
 using UnityEngine;
 

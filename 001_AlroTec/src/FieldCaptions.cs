@@ -57,11 +57,11 @@ namespace AlroTec
                         TMP_Text raw = button == null ? null : button.GetComponentInChildren<TMP_Text>(true);
                         if (raw != null)
                         {
-                            NodeResourceCaption caption = raw.GetComponent<NodeResourceCaption>();
+                            NodeResourceCaption resourceCaption = raw.GetComponent<NodeResourceCaption>();
                             // Reusing the existing component keeps repeated binds from stacking
                             // overlays.
-                            if (caption == null) caption = raw.gameObject.AddComponent<NodeResourceCaption>();
-                            caption.Bind(raw, field.name);
+                            if (resourceCaption == null) resourceCaption = raw.gameObject.AddComponent<NodeResourceCaption>();
+                            resourceCaption.Bind(raw, field.name);
                         }
                     }
                     continue;

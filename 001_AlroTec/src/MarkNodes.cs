@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using IDK;
-using IDK.Node;
 using IDK.Node_Related_Scripts;
 using IDK.NodeScripts;
 using Landfall.TABS;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using IDK;
+using NodeScripts = IDK.NodeScripts;
 using Landfall.TABS;
 using UnityEngine;
 

@@ -191,7 +191,7 @@ namespace AlroTec
                 var flow = new MarkFlowContext { Source = sub.Node, Caster = sub.Caster, Runner = sub.Runner, Values = pool, StartedAt = Time.time };
                 if (sub.Debug) ParryX.Info("Event=" + evt.Id + " success=" + evt.Success + " perfect=" + evt.Perfect + " reason=" + evt.Reason
                     + " defender=" + (evt.Defender != null ? evt.Defender.name : "none") + " attacker=" + (evt.Attacker != null ? evt.Attacker.name : "none"));
-                yield return MarkEventFlow.Wrap(Utility.TriggerConnection(sub.Node, sub.Runner, 0f), flow);
+                yield return MarkEventFlow.Wrap(Utility.TriggerConnection(sub.Node, sub.Runner, 0), flow);
             }
             finally
             {

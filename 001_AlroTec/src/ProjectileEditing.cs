@@ -411,7 +411,7 @@ namespace AlroTec
                 if (!Ready(move)) move.InitializeVelocity();
                 ApplyVelocity(move);
             }
-            foreach (ProjectileStick stick in GetComponentsInChildren<ProjectileStick>(true)) StartNative(stick);
+            foreach (ProjectileStick childStick in GetComponentsInChildren<ProjectileStick>(true)) StartNative(childStick);
             if (CollisionEffects)
                 foreach (ProjectileHitEffect effect in GetComponentsInChildren<ProjectileHitEffect>(true)) StartNative(effect);
             StartNative(projectile);

@@ -15,7 +15,6 @@ using Unity.Entities;
 using Unity.Profiling;
 using Landfall;
 
-using TABSCrashGuard;
 
 namespace AlroTec
 {

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using IDK;
+using NodeScripts = IDK.NodeScripts;
 using Landfall.TABS;
 using UnityEngine;
 

@@ -20,6 +20,18 @@ internal sealed partial class StateChannel<T>
     bool _owned;
     readonly List<Lease> _leases = new List<Lease>();
 
+    /// <summary>
+    /// A channel over one shared value. Without a validity check the target is always valid, and
+    /// without a comparer values are compared with the type's default equality.
+    /// </summary>
+    internal StateChannel(Func<T> read, Action<T> write, Func<bool> valid = null, Func<T, T, bool> same = null)
+    {
+        _read = read;
+        _write = write;
+        _valid = valid ?? (() => true);
+        _same = same ?? EqualityComparer<T>.Default.Equals;
+    }
+
     Lease Top
     {
         get

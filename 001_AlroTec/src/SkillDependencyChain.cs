@@ -9,7 +9,6 @@ using IDK;
 using Landfall.TABS;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TABSCrashGuard;
 using UnityEngine;
 
 namespace AlroTec

@@ -81,7 +81,7 @@ namespace AlroTec
         {
             var list = new List<CodeInstruction>(instructions);
             var find = AccessTools.Method(typeof(GameObject), "Find", new[] { typeof(string) });
-            var finder = AccessTools.Method(typeof(AcResourcePicker), "FindPanel");
+            var finder = AccessTools.Method(typeof(AcResourcePicker), "FindPanel", new[] { typeof(NodeManager) });
             var field = AccessTools.Field(typeof(NodeManager), "itemsList");
             var hits = 0;
             for (var i = 1; i + 2 < list.Count; i++)

@@ -133,7 +133,7 @@ namespace AlroTec
                     pool.AddValue(u);
                 }
 
-                yield return Utility.TriggerConnection(savedNode, nodeRunner, NodeBlueprint.ConnectionType.after);
+                yield return Utility.TriggerConnection(savedNode, nodeRunner, 0);
             }
         }
 

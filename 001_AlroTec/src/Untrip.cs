@@ -88,7 +88,7 @@ namespace AlroTec
                 AlroTecPlugin.Log.LogInfo("(Untrip) 已处理 " + done + " 个单位（" + mode + "）。");
 
             // The after connection fires even when no unit was processed.
-            yield return Utility.TriggerConnection(savedNode, nodeRunner, NodeBlueprint.ConnectionType.after);
+            yield return Utility.TriggerConnection(savedNode, nodeRunner, 0);
         }
 
         private static Unit[] Pick(string who, Unit unit, List<Node.Connection> connections)

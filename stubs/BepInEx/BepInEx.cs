@@ -339,9 +339,11 @@ namespace BepInEx.Bootstrap
             var byGuid = new Dictionary<string, PluginInfo>();
             foreach (PluginInfo p in infos) if (!byGuid.ContainsKey(p.Metadata.GUID)) byGuid[p.Metadata.GUID] = p;
 
-            var ordered = new List<PluginInfo>();
-            var visiting = new HashSet<string>();
-            foreach (PluginInfo p in infos.OrderBy(p => p.Metadata.GUID, StringComparer.Ordinal)) Visit(p, byGuid, ordered, visiting);
+            // Dependencies first: by dependency depth, then by file, then by type name.
+            var depth = new Dictionary<PluginInfo, int>();
+            var ordered = infos.OrderBy(p => Depth(p, byGuid, depth, new HashSet<string>()))
+                .ThenBy(p => Path.GetFileName(p.Location), StringComparer.OrdinalIgnoreCase)
+                .ThenBy(p => p.Type.FullName, StringComparer.Ordinal).ToList();
 
             ManagerObject = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
@@ -376,12 +378,15 @@ namespace BepInEx.Bootstrap
             Log.LogInfo("Chainloader startup complete");
         }
 
-        private static void Visit(PluginInfo p, Dictionary<string, PluginInfo> byGuid, List<PluginInfo> ordered, HashSet<string> visiting)
+        private static int Depth(PluginInfo p, Dictionary<string, PluginInfo> byGuid, Dictionary<PluginInfo, int> memo, HashSet<string> path)
         {
-            if (ordered.Contains(p) || !visiting.Add(p.Metadata.GUID)) return;
-            foreach (BepInDependency d in p.Dependencies)
-                if (byGuid.TryGetValue(d.DependencyGUID, out PluginInfo dep)) Visit(dep, byGuid, ordered, visiting);
-            ordered.Add(p);
+            if (memo.TryGetValue(p, out int d)) return d;
+            if (!path.Add(p.Metadata.GUID)) return 0;
+            d = 0;
+            foreach (BepInDependency dep in p.Dependencies)
+                if (byGuid.TryGetValue(dep.DependencyGUID, out PluginInfo other)) d = Math.Max(d, Depth(other, byGuid, memo, path) + 1);
+            memo[p] = d;
+            return d;
         }
 
         /// <summary>An assembly already loaded under the same name is reused; otherwise the file is loaded.</summary>

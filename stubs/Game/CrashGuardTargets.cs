@@ -94,6 +94,91 @@ namespace Landfall.TABS.GameMode
         protected UIStateManager.InterfaceStateManager m_stateManager;
         protected WinConditions.ToggleGroupCallback m_toggles;
         public bool GameStarted;
+        public GameModeService GameModeService;
+        public GameState.GameStateManager GameStateManager;
+        public TimeService TimeService;
+        public CurtainController CurtainController;
+        public bool MatchOver;
+        public Coroutine DelayedEndGameRoutine;
+
+        protected virtual GameModeState ModeState { get { return GameModeState.Sandbox; } }
+
+        protected virtual void Awake()
+        {
+            CampaignPlayerDataHolder.CurrentGameModeState = ModeState;
+            GameModeService = ServiceLocator.GetService<GameModeService>();
+            GameStateManager = ServiceLocator.GetService<GameState.GameStateManager>();
+            TimeService = ServiceLocator.GetService<TimeService>();
+            CurtainController = GetComponent<CurtainController>();
+            if (GameModeService != null) GameModeService.CurrentGameMode = this;
+            if (ModeState != GameModeState.MainMenu) GameStateManager?.EnterPlacementState();
+        }
+
+        private void OnDestroy() { Destroy(); }
+
+        private void Update()
+        {
+            UpdateForEnterExitBattle();
+            if (!MatchOver && DelayedEndGameRoutine == null && GameModeService != null && InBattle && OneTeamLeft())
+                DelayedEndGameRoutine = GameModeService.StartCoroutine(DelayedCheckMatchOver());
+        }
+
+        /// <summary>The win condition: one team still has living units and the other has none.</summary>
+        private static bool OneTeamLeft()
+        {
+            TeamSystem teams = Unity.Entities.World.Active?.GetOrCreateManager<TeamSystem>();
+            return teams != null && (teams.GetTeamUnits(Team.Red).Count == 0) != (teams.GetTeamUnits(Team.Blue).Count == 0);
+        }
+
+        private bool InBattle { get { return GameStateManager != null && GameStateManager.GameState == GameState.GameState.BattleState; } }
+
+        public bool IsMenuOpen()
+        {
+            SettingsHandler settings = ServiceLocator.GetService<SettingsHandler>();
+            return settings != null && settings.IsOpen;
+        }
+
+        /// <summary>Tab leaves the battle (back to placement) or starts it again.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void UpdateForEnterExitBattle()
+        {
+            if (GameStateManager == null || IsMenuOpen() || UIScreenInputBlocker.BlockInput || !Input.GetKeyDown(KeyCode.Tab)) return;
+            if (InBattle)
+            {
+                GameStateManager.EnterPlacementState();
+                OnExitBattleState();
+            }
+            else StartGame();
+        }
+
+        /// <summary>Waits the result delay of the settings, then the match is over and the results show.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private IEnumerator DelayedCheckMatchOver()
+        {
+            SettingsInstance delay = ServiceLocator.GetService<GlobalSettingsHandler>()?.GetSettingsInstance("GAMEPLAY_DELAYGAMEOVER");
+            float seconds = delay != null ? float.Parse(delay.options[delay.currentValue], System.Globalization.CultureInfo.InvariantCulture) : 2f;
+            yield return new WaitForSecondsRealtime(seconds);
+            MatchOver = true;
+            Debug.Log("GameMode: match over, battle results shown");
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected virtual void OnEnterBattleState() { MatchOver = false; Debug.Log("GameMode: battle state entered"); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected virtual void OnExitBattleState()
+        {
+            MatchOver = false;
+            if (DelayedEndGameRoutine != null && GameModeService != null) GameModeService.StopCoroutine(DelayedEndGameRoutine);
+            DelayedEndGameRoutine = null;
+            Debug.Log("GameMode: battle state left");
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Destroy()
+        {
+            if (GameModeService != null && GameModeService.CurrentGameMode == this) GameModeService.CurrentGameMode = null;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void Start()
@@ -129,6 +214,8 @@ namespace Landfall.TABS.GameMode
         {
             m_toggles = UnityEngine.Object.FindObjectOfType<WinConditions.ToggleGroupCallback>();
             GameStarted = true;
+            GameStateManager?.EnterBattleState();
+            OnEnterBattleState();
             BattleStarting?.Invoke(this);
         }
 

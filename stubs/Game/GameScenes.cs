@@ -79,8 +79,19 @@ namespace GameStandIn
             return c;
         }
 
+        /// <summary>The game's services, made once and kept across scenes.</summary>
+        private static void EnsureServices()
+        {
+            if (ServiceLocator.GetService<GameModeService>() != null) return;
+            if (Unity.Entities.World.Active == null) Unity.Entities.World.Active = new Unity.Entities.World("Default World");
+            GameObject services = Make("Game Services", typeof(SoundPlayer), typeof(Landfall.TABS.GameState.GameStateManager), typeof(GameModeService),
+                typeof(TimeService), typeof(GlobalSettingsHandler));
+            UnityEngine.Object.DontDestroyOnLoad(services);
+        }
+
         private static void BuildMainMenu(Scene scene)
         {
+            EnsureServices();
             MakeCamera();
             Make("Menu Post Process", typeof(PostProcessVolume)).GetComponent<PostProcessVolume>().isGlobal = true;
             Make("MainMenuButtons", typeof(MainMenuButtons));
@@ -98,11 +109,15 @@ namespace GameStandIn
             MakeButton(canvas.transform, "My subscriptions", () => views.GetComponent<ModIO.UI.ModBrowser>().ShowSubscriptionsView());
             MakeButton(canvas.transform, "Sandbox", () => SceneManager.LoadScene(Battle));
             MakeButton(canvas.transform, "Unit creator", () => SceneManager.LoadScene(UnitEditor));
+            SettingsHandler settings = MakeCanvas("Settings Menu").gameObject.AddComponent<SettingsHandler>();
+            MakeButton(canvas.transform, "Settings", settings.OpenGameplaySettings);
+            Make("Main Menu Mode", typeof(MainMenuGameMode));
             AddBroken();
         }
 
         private static void BuildBattle(Scene scene)
         {
+            EnsureServices();
             MakeCamera();
             Make("Player Cameras", typeof(TFBGames.PlayerCamerasManager));
             GameObject map = Make("Map", typeof(MapSettingsComponent));
@@ -122,7 +137,7 @@ namespace GameStandIn
             Make("Scout", typeof(Seeker));
             Make("Water", typeof(PirateWaterManager));
             Make("DM UI", typeof(DMUIManager));
-            Make("Game Mode", typeof(BaseGameMode));
+            Make("Game Mode", typeof(CurtainController), typeof(SandboxGameMode));
             AddBroken();
             BattleStarted?.Invoke(scene);
         }
@@ -132,6 +147,7 @@ namespace GameStandIn
 
         private static void BuildUnitEditor(Scene scene)
         {
+            EnsureServices();
             MakeCamera();
             // Built inactive so that the serialized fields are set before Awake, as in a scene file.
             GameObject root = Make("Unit Editor");
@@ -155,13 +171,57 @@ namespace GameStandIn
                 bases.Add(new UnitEditorManager.UnitBaseWrapper { UnitBaseBlueprint = bp, BaseDisplayName = bp.Name });
             manager.UnitBases = bases.ToArray();
             MakeButton(canvas.transform, "Abilities", () => ui.contentGrid.PopulateCells(UnitEditorContentGrid.ContentType.Abilities));
+            var store = root.AddComponent<Landfall.TABS.Workshop.CustomUnitHandler>();
             foreach (var saved in SavedUnits)
             {
                 UnitBlueprint unit = saved.Value;
+                if (unit != null) store.savedUnits.Add(unit);
                 MakeButton(canvas.transform, "Load " + saved.Key, () => manager.LoadUnit(unit));
             }
+            BuildEditorPages(canvas.transform, manager, ui);
             root.SetActive(true);
             AddBroken();
+        }
+
+        /// <summary>The editor's name field, unit/save tabs, saving popup and overwrite popup.</summary>
+        private static void BuildEditorPages(Transform canvas, UnitEditorManager manager, UnitEditorUIManager ui)
+        {
+            var name = new GameObject("Unit Name", typeof(RectTransform));
+            name.transform.SetParent(canvas, false);
+            manager.nameField = name.AddComponent<TMPro.TMP_InputField>();
+            var pages = new GameObject("Unit Page", typeof(RectTransform));
+            pages.transform.SetParent(canvas, false);
+            ui.UnitPage = pages.AddComponent<GamepadUI.StateManager.Core.TabbedUIComponent>();
+            var unitTab = new GameObject("Unit Tab", typeof(RectTransform));
+            unitTab.transform.SetParent(pages.transform, false);
+            var saveTab = new GameObject("Save Screen", typeof(RectTransform));
+            saveTab.transform.SetParent(pages.transform, false);
+            ui.UnitEditorSaveScreen = saveTab.AddComponent<UnitEditorSaveScreen>();
+            ui.UnitPage.AddTab(unitTab.AddComponent<GamepadUI.StateManager.Core.UIComponent>(), MakeToggle(pages.transform, "Unit"));
+            ui.UnitPage.AddTab(ui.UnitEditorSaveScreen, MakeToggle(pages.transform, "Save"));
+            var saving = new GameObject("Saving", typeof(RectTransform));
+            saving.transform.SetParent(canvas, false);
+            saving.AddComponent<GamepadUI.StateManager.Core.UIComponentMainMenu>();
+            saving.SetActive(false);
+            var popup = new GameObject("Editor Popup", typeof(RectTransform));
+            popup.transform.SetParent(canvas, false);
+            manager.editorPopup = popup.AddComponent<UnitEditorPopup>();
+            var panel = new GameObject("Overwrite?", typeof(RectTransform));
+            panel.transform.SetParent(popup.transform, false);
+            MakeButton(panel.transform, "Overwrite", () => manager.editorPopup.Answer(true));
+            MakeButton(panel.transform, "Cancel", () => manager.editorPopup.Answer(false));
+            manager.editorPopup.panel = panel;
+            panel.SetActive(false);
+        }
+
+        private static Toggle MakeToggle(Transform parent, string label)
+        {
+            var go = new GameObject(label, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            var text = new GameObject("Text", typeof(RectTransform));
+            text.transform.SetParent(go.transform, false);
+            text.AddComponent<Text>().text = label;
+            return go.AddComponent<Toggle>();
         }
 
         /// <summary>Saved custom units the editor lists (a null value is a save whose blueprint did not resolve).</summary>
@@ -170,4 +230,17 @@ namespace GameStandIn
         /// <summary>The unit bases the editor offers (filled by the game content).</summary>
         public static readonly List<UnitBlueprint> UnitBases = new List<UnitBlueprint>();
     }
+}
+
+/// <summary>The game's scene changes (through its transition).</summary>
+public static class TABSSceneManager
+{
+    public static void LoadMainMenu() { LoadScene(GameStandIn.GameScenes.MainMenu); }
+
+    public static void LoadScene(string sceneName)
+    {
+        Transition(() => SceneManager.LoadScene(sceneName));
+    }
+
+    private static void Transition(Action load) { load(); }
 }

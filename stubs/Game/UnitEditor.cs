@@ -3,6 +3,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using GamepadUI.StateManager.Core;
+using Landfall.TABS.Workshop;
+using TMPro;
 using UnityEngine;
 
 /// <summary>Game-wide services by type (sound player, modal panel, game state, ...).</summary>
@@ -88,6 +91,9 @@ namespace Landfall.TABS.UnitEditor
         public UnitEditorContentGrid contentGrid;
         public UnitEditorManager unitEditorManager;
         public UnitEditorUnitBaseGrid baseGrid;
+        public TabbedUIComponent UnitPage;
+        public UnitEditorSaveScreen UnitEditorSaveScreen;
+        public string GetUnitName() { return unitEditorManager != null && unitEditorManager.nameField != null ? unitEditorManager.nameField.text : ""; }
         public void InitlizeUnitBaseButtons(UnitEditorManager.UnitBaseWrapper[] bases)
         {
             if (baseGrid != null) baseGrid.SpawnUnitBaseButtons(bases);
@@ -111,9 +117,40 @@ namespace Landfall.TABS.UnitEditor
         public UnitEditorUIManager UIManager;
         private UnitBlueprint loadedUnit;
         public UnitBlueprint LoadedUnit { get { return loadedUnit; } }
+        public UnitEditorPopup editorPopup;
+        public TMP_InputField nameField;
+        private GameObject[] spawnedBase = new GameObject[0];
+        private Texture2D currentIcon;
+        private ModalPanel modalPanel;
+        private UIComponentMainMenu emptySavingPopup;
+        private CustomUnitHandler m_customContentLoader;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Awake() { }
+        private void Awake()
+        {
+            modalPanel = GetComponent<ModalPanel>();
+            m_customContentLoader = GetComponent<CustomUnitHandler>();
+            emptySavingPopup = GetComponentInChildren<UIComponentMainMenu>(true);
+            if (editorPopup == null) editorPopup = GetComponentInChildren<UnitEditorPopup>(true);
+        }
+
+        /// <summary>Saves the loaded unit under the name in the name field; a unit saved before asks to be overwritten.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SaveUnit()
+        {
+            UnitBlueprint unit = loadedUnit;
+            if (unit == null || m_customContentLoader == null) return;
+            if (UIManager != null && UIManager.GetUnitName().Length > 0) unit.Name = UIManager.GetUnitName();
+            if (m_customContentLoader.IsSaved(unit)) editorPopup.AskOverwrite(unit, () => OnCompleteSaveOverwrite(unit, true), null);
+            else OnCompleteSaveOverwrite(unit, true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCompleteSaveOverwrite(UnitBlueprint unit, bool showSavedPopup)
+        {
+            m_customContentLoader.SaveUnit(unit);
+            if (showSavedPopup && modalPanel != null) modalPanel.PopUp("UNIT_SAVED", new[] { unit.Name });
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Start()
@@ -126,7 +163,49 @@ namespace Landfall.TABS.UnitEditor
         {
             loadedUnit = blueprint;
             int props = blueprint.m_props.Length;
+            foreach (GameObject old in spawnedBase) if (old != null) Destroy(old);
+            spawnedBase = blueprint.UnitBase != null ? new[] { Instantiate(blueprint.UnitBase, transform) } : new GameObject[0];
+            currentIcon = new Texture2D(64, 64);
+            if (nameField != null) nameField.text = blueprint.Name;
             Debug.Log("UnitEditor: loaded " + props + " props, unit " + (blueprint != null ? blueprint.Name : "null") + " base=" + (blueprint != null && blueprint.UnitBase != null ? blueprint.UnitBase.name : "none"));
         }
+    }
+}
+
+namespace Landfall.TABS.UnitEditor
+{
+    /// <summary>The editor's yes/no popup (overwrite a saved unit?).</summary>
+    public class UnitEditorPopup : MonoBehaviour
+    {
+        public GameObject panel;
+        private Action m_yes, m_no;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AskOverwrite(UnitBlueprint unit, Action onYes, Action onNo)
+        {
+            m_yes = onYes; m_no = onNo;
+            if (panel != null) panel.SetActive(true);
+            Debug.Log("UnitEditorPopup: overwrite " + (unit != null ? unit.Name : "null") + "?");
+        }
+
+        public void Answer(bool yes)
+        {
+            Action a = yes ? m_yes : m_no;
+            m_yes = m_no = null;
+            if (panel != null) panel.SetActive(false);
+            a?.Invoke();
+        }
+    }
+
+    /// <summary>The save tab: the unit can be saved once it has a name and an icon.</summary>
+    public class UnitEditorSaveScreen : UIComponent
+    {
+        private string m_name = "";
+        private bool m_hasIcon;
+        public bool CanSave { get; private set; }
+        public void OnEnterSaveScreen() { CanSave = false; }
+        public void OnUnitNameChanged(string unitName) { m_name = unitName ?? ""; }
+        public void OnSetIcon(bool hasIcon) { m_hasIcon = hasIcon; }
+        public void CheckSaveLegality() { CanSave = m_name.Trim().Length > 0 && m_hasIcon; }
     }
 }

@@ -93,9 +93,16 @@ namespace Host
             GameContent.Create();
             GameScenes.BrokenObjects.AddRange(o.Broken);
             foreach (string file in o.Abilities) InstallAbility(file, log);
+            if (o.Editor != null) InstallAbility(o.Editor, log);
 
             Chainloader.Start();
             SceneManager.LoadScene(GameScenes.MainMenu);
+            var given = new List<string>();
+            SceneManager.sceneLoaded += (scene, mode) =>
+            {
+                if (scene.name != GameScenes.Battle) return;
+                foreach (string file in o.Abilities) if (!given.Contains(file)) { given.Add(file); GiveAbility(file, log); }
+            };
 
             var scenes = new List<KeyValuePair<int, string>>(o.Scenes);
             if (o.Abilities.Count > 0 && !scenes.Any(s => s.Value == GameScenes.Battle)) scenes.Add(new KeyValuePair<int, string>(5, GameScenes.Battle));
@@ -147,8 +154,8 @@ namespace Host
         private static IEnumerable<string> DescribeUnits()
         {
             yield return "units:";
-            foreach (Landfall.TABS.Unit u in UnityEngine.Object.FindObjectsOfType<Landfall.TABS.Unit>())
-                yield return "  " + u.name + " pos=" + u.transform.position.ToString("F2");
+            foreach (Landfall.TABS.Unit u in GameContent.AllUnits())
+                if (u != null) yield return "  " + GameContent.Describe(u);
         }
 
         /// <summary>The node editor's ability folder under the game's data folder.</summary>
@@ -163,10 +170,31 @@ namespace Host
             log.LogInfo("Installed ability " + target);
         }
 
-        /// <summary>Opens a saved ability in the node editor (through the node editor's own scene manager).</summary>
+        /// <summary>Gives the installed ability to the first unit of team 0, as the game gives a unit its abilities.</summary>
+        private static void GiveAbility(string file, BepInEx.Logging.ManualLogSource log)
+        {
+            string name = (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["sceneName"];
+            Type main = Type.GetType("IDK.Main, TORLELIN");
+            var abilities = main?.GetField("abilites").GetValue(null) as System.Collections.Generic.Dictionary<string, GameObject>;
+            GameObject prefab;
+            if (abilities == null || name == null || !abilities.TryGetValue(name, out prefab)) { log.LogWarning("Ability '" + name + "' was not loaded by the node editor"); return; }
+            GameObject copy = GameContent.GiveAbility(prefab);
+            log.LogInfo("Gave ability '" + name + "' to " + (copy != null ? copy.transform.root.name : "nobody"));
+        }
+
+        /// <summary>Opens a saved ability in the node editor, as picking it in the ability selector does.</summary>
         private static void OpenEditor(string file, BepInEx.Logging.ManualLogSource log)
         {
-            log.LogWarning("The node editor is not available in this build; cannot open " + file);
+            int id = (int)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["id"];
+            Type main = Type.GetType("IDK.Main, TORLELIN"), manager = Type.GetType("IDK.StreamedSceneManager, TORLELIN");
+            var scenes = (System.Collections.IList)main.GetField("nodeScenes").GetValue(null);
+            int index = -1;
+            for (int i = 0; i < scenes.Count; i++)
+                if (scenes[i] != null && (int)scenes[i].GetType().GetField("id").GetValue(scenes[i]) == id) index = i;
+            if (index < 0) { log.LogWarning("Ability " + id + " is not in the node editor's library"); return; }
+            Component opener = new GameObject("Ability selector").AddComponent(manager);
+            manager.GetMethod("EnterNodeScene").Invoke(opener, new object[] { index });
+            log.LogInfo("Opening ability " + id + " in the node editor");
         }
 
         /// <summary>The shaders the game ships and the plugins look up by name.</summary>

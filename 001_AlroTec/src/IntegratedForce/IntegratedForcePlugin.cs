@@ -632,3 +632,33 @@ namespace AlroTec.IntegratedForce
         }
     }
 }
+
+namespace AlroTec.IntegratedForce
+{
+    public partial class IntegratedForceRuntime
+    {
+        // Exactly three fields, in the order OnHitTriggerNode reads them; the Hit filter extension
+        // appends index 3 to the enhanced copy. Object carries the GameObjects to watch.
+        static void RegisterHitTrigger(Dictionary<string, NodeBlueprint> db)
+        {
+            var fields = new List<NodeBlueprint.Field>
+            {
+                DropField("Listen to", ListenBoth, ListenProjectile, ListenPhysics),
+                DropField("Repeat", RepeatEvery, RepeatFirst),
+                DropField("Output", OutMarker, OutHitObject, OutSelf)
+            };
+            Add(db, KEY_HIT_TRIGGER, "On hit", "Triggers", new UnityEngine.Color(1f, 0.75f, 0.2f),
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.Object), fields, typeof(OnHitTriggerNode));
+        }
+
+        // A trigger node: it subscribes to the caster's swings itself, so Trigger replaces Normal
+        // after Add, as for the other ITriggerNode registrations.
+        static void RegisterSwingTrigger(Dictionary<string, NodeBlueprint> db)
+        {
+            var fields = new List<NodeBlueprint.Field> { DropField("Hand", HandBoth, HandLeft, HandRight) };
+            Add(db, KEY_SWING_TRIGGER, "On weapon swing", "Triggers", new UnityEngine.Color(1f, 0.6f, 0.3f),
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(OnSwingTriggerNode));
+            db[KEY_SWING_TRIGGER].type = NodeBlueprint.Type.Trigger;
+        }
+    }
+}

@@ -100,7 +100,6 @@ namespace UnityEngine
             try { c = (Component)Activator.CreateInstance(componentType, true); }
             catch (System.Reflection.TargetInvocationException e) { throw e.InnerException ?? e; }
             c.m_GameObject = this;
-            c.name = name;
             ComponentList.Add(c);
             return c;
         }

@@ -30,7 +30,11 @@ namespace UnityEngine
             lock (s_Live) s_Live.Add(this);
         }
 
-        public string name { get { return m_Name; } set { m_Name = value ?? ""; } }
+        public string name
+        {
+            get { return this is Component c && c.m_GameObject != null ? c.m_GameObject.name : m_Name; }
+            set { if (this is Component c && c.m_GameObject != null) c.m_GameObject.name = value; else m_Name = value ?? ""; }
+        }
         public HideFlags hideFlags { get { return m_HideFlags; } set { m_HideFlags = value; } }
         public int GetInstanceID() { return m_InstanceID; }
         public override int GetHashCode() { return m_InstanceID; }

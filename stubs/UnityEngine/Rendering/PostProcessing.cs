@@ -231,9 +231,9 @@ namespace UnityEngine.Rendering.PostProcessing
         public bool stopNaNPropagation = true;
         public bool finalBlitToCameraTarget;
         public Antialiasing antialiasingMode;
-        public PostProcessResources resources;
+        [SerializeField] private PostProcessResources m_Resources;
         public bool haveBundlesBeenInited { get { return true; } }
-        public void Init(PostProcessResources resources) { this.resources = resources; }
+        public void Init(PostProcessResources resources) { m_Resources = resources; }
         public void InitBundles() { }
         public void ResetHistory() { }
         public T GetSettings<T>() where T : PostProcessEffectSettings { return null; }
@@ -269,6 +269,40 @@ namespace UnityEngine.Rendering.PostProcessing
             v.priority = priority; v.isGlobal = true;
             foreach (var s in settings) v.profile.AddSettings(s);
             return v;
+        }
+    }
+
+    public sealed class PropertySheet
+    {
+        public Material material { get; }
+        public MaterialPropertyBlock properties { get; } = new MaterialPropertyBlock();
+        internal PropertySheet(Material material) { this.material = material; }
+        public void EnableKeyword(string keyword) { material.EnableKeyword(keyword); }
+        public void ClearKeywords() { material.shaderKeywords = new string[0]; }
+    }
+
+    public sealed class PropertySheetFactory
+    {
+        private readonly Dictionary<Shader, PropertySheet> m_Sheets = new Dictionary<Shader, PropertySheet>();
+        public PropertySheet Get(Shader shader)
+        {
+            if (!m_Sheets.TryGetValue(shader, out PropertySheet sheet))
+                m_Sheets[shader] = sheet = new PropertySheet(new Material(shader) { hideFlags = HideFlags.DontSave });
+            return sheet;
+        }
+        public void Release()
+        {
+            foreach (PropertySheet sheet in m_Sheets.Values) Object.DestroyImmediate(sheet.material);
+            m_Sheets.Clear();
+        }
+    }
+
+    public static class RuntimeUtilities
+    {
+        public static Texture2D whiteTexture { get { return Texture2D.whiteTexture; } }
+        public static void BlitFullscreenTriangle(CommandBuffer cmd, RenderTargetIdentifier source, RenderTargetIdentifier destination, PropertySheet propertySheet, int pass)
+        {
+            cmd.Blit(source, destination, propertySheet.material, pass);
         }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum LightType { Spot, Directional, Point, Area = 3, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None, Hard, Soft }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -23,6 +22,8 @@ namespace UnityEngine
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public enum CursorLockMode { None, Locked, Confined }
+    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
 
     public class Shader : Object
     {
@@ -158,6 +159,9 @@ namespace UnityEngine
         public int anisoLevel = 1;
         public float mipMapBias;
         public int mipmapCount { get { return 1; } }
+        public Rendering.TextureDimension dimension = Rendering.TextureDimension.Tex2D;
+        /// <summary>Counts the changes of the texture's contents (Apply, Blit and draws into it).</summary>
+        public uint updateCount { get; internal set; }
         public Vector2 texelSize { get { return new Vector2(1f / Math.Max(1, width), 1f / Math.Max(1, height)); } }
         public IntPtr GetNativeTexturePtr() { return IntPtr.Zero; }
     }
@@ -187,9 +191,9 @@ namespace UnityEngine
         public Color[] GetPixels() { return (Color[])m_Pixels.Clone(); }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, m_Pixels.Length); i++) m_Pixels[i] = colors[i]; }
         public Color32[] GetPixels32() { var r = new Color32[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply() { updateCount++; }
+        public void Apply(bool updateMipmaps) { updateCount++; }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { updateCount++; }
         public bool Resize(int w, int h) { return Reinitialize(w, h); }
         public bool Reinitialize(int w, int h) { width = Math.Max(1, w); height = Math.Max(1, h); m_Pixels = new Color[width * height]; return true; }
         public void ReadPixels(Rect source, int destX, int destY) { }
@@ -214,6 +218,7 @@ namespace UnityEngine
     public struct RenderTextureDescriptor
     {
         public int width, height, depthBufferBits, msaaSamples;
+        public bool useMipMap, autoGenerateMips, sRGB;
         public RenderTextureFormat colorFormat;
         public RenderTextureDescriptor(int width, int height) { this.width = width; this.height = height; depthBufferBits = 0; msaaSamples = 1; colorFormat = RenderTextureFormat.Default; }
     }
@@ -226,11 +231,12 @@ namespace UnityEngine
         public bool useMipMap, autoGenerateMips;
         public int antiAliasing = 1;
         public bool enableRandomWrite;
+        public bool sRGB;
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) : this(width, height, depth, format) { }
-        public RenderTexture(RenderTextureDescriptor d) : this(d.width, d.height, d.depthBufferBits, d.colorFormat) { }
-        public RenderTextureDescriptor descriptor { get { return new RenderTextureDescriptor(width, height) { colorFormat = format, depthBufferBits = depth }; } }
+        public RenderTexture(RenderTextureDescriptor d) : this(d.width, d.height, d.depthBufferBits, d.colorFormat) { useMipMap = d.useMipMap; autoGenerateMips = d.autoGenerateMips; sRGB = d.sRGB; antiAliasing = d.msaaSamples; }
+        public RenderTextureDescriptor descriptor { get { return new RenderTextureDescriptor(width, height) { colorFormat = format, depthBufferBits = depth, useMipMap = useMipMap, autoGenerateMips = autoGenerateMips, sRGB = sRGB, msaaSamples = antiAliasing }; } }
         public bool Create() { return true; }
         public void Release() { }
         public bool IsCreated() { return true; }
@@ -333,7 +339,7 @@ namespace UnityEngine
         private Material[] m_Materials = new Material[0];
         [NonSerialized] private bool m_Instanced;
         [NonSerialized] private readonly MaterialPropertyBlock m_Block = new MaterialPropertyBlock();
-        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
         public int sortingOrder;
         public int sortingLayerID;
@@ -345,6 +351,7 @@ namespace UnityEngine
         public MotionVectorGenerationMode motionVectorGenerationMode;
         public uint renderingLayerMask = 1;
         public int lightmapIndex = -1;
+        public bool forceRenderingOff;
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
         public bool isVisible { get { return m_Enabled && gameObject.activeInHierarchy; } }
         public virtual Bounds bounds { get { return new Bounds(transform.position, transform.lossyScale); } }
@@ -488,6 +495,7 @@ namespace UnityEngine
         public bool allowHDR = true, allowMSAA = true, useOcclusionCulling = true;
         public DepthTextureMode depthTextureMode;
         public Rect rect = new Rect(0, 0, 1, 1);
+        public CameraType cameraType = CameraType.Game;
         public float aspect { get { return (float)Screen.width / Math.Max(1, Screen.height); } set { } }
         public int pixelWidth { get { return Screen.width; } }
         public int pixelHeight { get { return Screen.height; } }
@@ -614,6 +622,7 @@ namespace UnityEngine
         public static void SetQualityLevel(int index) { }
         public static string[] names { get { return new[] { "Default" }; } }
         public static ShadowQuality shadows { get; set; }
+        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
     }
     public enum ShadowQuality { Disable, HardOnly, All }
 
@@ -629,13 +638,15 @@ namespace UnityEngine
         public static bool SupportsRenderTextureFormat(RenderTextureFormat f) { return true; }
         public static bool SupportsTextureFormat(TextureFormat f) { return true; }
         public static int maxTextureSize { get { return 16384; } }
+        public static bool graphicsUVStartsAtTop { get { return false; } }
     }
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
+        public static void Blit(Texture source, RenderTexture dest) { if (dest != null) dest.updateCount++; }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { Blit(source, dest); }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest); }
+        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
         public static void Blit(Texture source, Material mat) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
@@ -682,6 +693,7 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided = 8 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom = 4 }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using TMPro;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
@@ -52,11 +53,12 @@ namespace UnityEngine
             return sb.ToString();
         }
 
-        /// <summary>Called by the engine after OnGUI: keeps this frame's IMGUI lines and clicks uGUI controls.</summary>
+        /// <summary>Called by the engine after OnGUI: keeps this frame's IMGUI lines, starts a new Event and clicks uGUI controls.</summary>
         internal static void EndGUI()
         {
             s_LastFrame = new List<string>(s_Current);
             s_Current.Clear();
+            Event.current = null;
             for (int i = s_PendingClicks.Count - 1; i >= 0; i--)
             {
                 if (ClickUGUI(s_PendingClicks[i])) s_PendingClicks.RemoveAt(i);
@@ -140,6 +142,8 @@ namespace UnityEngine
                 case Slider s: return "[slider] " + c.gameObject.name + " = " + s.value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
                 case InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
                 case Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
+                case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
+                case TMP_Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
             }
             string text = TextOf(c);
             if (text != null && c.GetComponentInParent<Selectable>() == null && text.Length > 0) return Strip(text);

@@ -1,6 +1,6 @@
 // Stand-in of the engine's uGUI: canvases, graphics and the selectable controls. Controls only hold
 // their state and raise their events (Button.onClick, Toggle/Slider/InputField/Dropdown
-// onValueChanged); nothing is laid out on a screen or drawn.
+// onValueChanged); nothing is laid out on a screen or drawn. Also the input system's UI module type.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -79,6 +79,7 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
+        public BaseRaycaster module;
         public float distance, index;
         public int depth, sortingLayer, sortingOrder;
         public Vector3 worldPosition, worldNormal;
@@ -149,7 +150,7 @@ namespace UnityEngine.EventSystems
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
-            if (Hovered != null) raycastResults.Add(new RaycastResult { gameObject = Hovered });
+            if (Hovered != null) raycastResults.Add(new RaycastResult { gameObject = Hovered, module = Hovered.GetComponentInParent<BaseRaycaster>() });
         }
         public void UpdateModules() { }
     }
@@ -305,7 +306,6 @@ namespace UnityEngine.UI
         public override Texture mainTexture { get { return texture; } }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 
@@ -652,6 +652,7 @@ namespace UnityEngine
     }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     public sealed class Font : Object
     {
@@ -669,4 +670,9 @@ namespace UnityEngine
         public bool HasCharacter(char c) { return true; }
         public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
     }
+}
+
+namespace UnityEngine.InputSystem.UI
+{
+    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule { }
 }

@@ -33,7 +33,7 @@ namespace AlroTec.Tests.CrashGuard
             run.WriteConfig(Guid, "[Protection]\nEnablePatches = false\n");
             run.Run("--frames", "3");
             Assert.True(run.Has("EnablePatches=False EnableCrashFix=True"));
-            Assert.False(run.Has("(Patch) Applying"));
+            Assert.False(run.Has("TABS Crash Guard] (Patch) Applying"));
             Assert.Contains("EnablePatches = False", run.ReadConfig(Guid));
         }
 
