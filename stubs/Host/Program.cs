@@ -39,7 +39,7 @@ namespace Host
                     case "--frames": o.Frames = int.Parse(Next(), CultureInfo.InvariantCulture); break;
                     case "--ability": o.Abilities.Add(Next()); break;
                     case "--editor": o.Editor = Next(); break;
-                    case "--press": o.Presses.Add(AtFrame(Next())); break;
+                    case "--press": o.Presses.Add(AtFrames(Next())); break;
                     case "--click": o.Clicks.Add(AtFrame(Next())); break;
                     case "--scene": o.Scenes.Add(AtFrame(Next())); break;
                     case "--missing-script": o.Broken.Add(Next()); break;
@@ -49,6 +49,15 @@ namespace Host
                 }
             }
             return o;
+        }
+
+        /// <summary>"KEYS@FRAME", or "KEYS@FROM-TO" to hold keys over several frames.</summary>
+        private static KeyValuePair<int, string> AtFrames(string value)
+        {
+            int at = value.LastIndexOf('@'), dash = at < 0 ? -1 : value.IndexOf('-', at);
+            if (dash < 0) return AtFrame(value);
+            int from = int.Parse(value.Substring(at + 1, dash - at - 1), CultureInfo.InvariantCulture), to = int.Parse(value.Substring(dash + 1), CultureInfo.InvariantCulture);
+            return new KeyValuePair<int, string>(-(from * 100000 + to), value.Substring(0, at));
         }
 
         /// <summary>"TEXT@FRAME" → (frame, text).</summary>
@@ -216,7 +225,7 @@ namespace Host
             {
                 foreach (KeyCode k in m_Held) Input.Release(k);
                 m_Held.Clear();
-                foreach (var p in presses.Where(p => p.Key == frame))
+                foreach (var p in presses.Where(p => p.Key == frame || p.Key < 0 && Held(p.Key, frame)))
                     foreach (string part in p.Value.Split('+'))
                     {
                         KeyCode k = Parse(part.Trim());
@@ -224,6 +233,9 @@ namespace Host
                         m_Held.Add(k);
                     }
             }
+            /// <summary>A range "F-G" is stored as -(F * 100000 + G).</summary>
+            private static bool Held(int key, int frame) { int from = -key / 100000, to = -key % 100000; return frame >= from && frame <= to; }
+
             private static KeyCode Parse(string name)
             {
                 switch (name.ToLowerInvariant())
