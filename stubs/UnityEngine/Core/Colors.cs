@@ -2,12 +2,14 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
+    [DataContract]
     public struct Color : IEquatable<Color>
     {
-        public float r, g, b, a;
+        [DataMember] public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public float this[int i]

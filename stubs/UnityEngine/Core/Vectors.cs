@@ -1,12 +1,14 @@
 // Stand-in of the engine's value types: vectors, quaternions, matrices, Mathf, Random, Rect and Bounds.
 using System;
 using System.Globalization;
+using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
+    [DataContract]
     public struct Vector2 : IEquatable<Vector2>
     {
-        public float x, y;
+        [DataMember] public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public float this[int i] { get { return i == 0 ? x : y; } set { if (i == 0) x = value; else y = value; } }
         public static Vector2 zero { get { return new Vector2(0, 0); } }
@@ -87,10 +89,11 @@ namespace UnityEngine
         public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
     }
 
+    [DataContract]
     public struct Vector3 : IEquatable<Vector3>
     {
         public const float kEpsilon = 1e-5f;
-        public float x, y, z;
+        [DataMember] public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
         public float this[int i]
@@ -179,9 +182,10 @@ namespace UnityEngine
         public string ToString(string format, IFormatProvider p) { return "(" + x.ToString(format, p) + ", " + y.ToString(format, p) + ", " + z.ToString(format, p) + ")"; }
     }
 
+    [DataContract]
     public struct Vector4 : IEquatable<Vector4>
     {
-        public float x, y, z, w;
+        [DataMember] public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public Vector4(float x, float y, float z) : this(x, y, z, 0) { }
         public float this[int i]
@@ -213,9 +217,10 @@ namespace UnityEngine
         public override string ToString() { return "(" + Vector2.F(x) + ", " + Vector2.F(y) + ", " + Vector2.F(z) + ", " + Vector2.F(w) + ")"; }
     }
 
+    [DataContract]
     public struct Quaternion : IEquatable<Quaternion>
     {
-        public float x, y, z, w;
+        [DataMember] public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity { get { return new Quaternion(0, 0, 0, 1); } }
         public float this[int i]
