@@ -205,7 +205,7 @@ namespace AlroTec
         private readonly List<string> _names = new();
 
         private SavedNode _objectInput, _unitInput;
-        private Landfall.TABS.Unit _caster;
+        private Landfall.TABS.Unit _caster, _watched;
         private string _mode, _timeMode, _selectedSound;
         private bool _active, _stay, _muffle, _children, _contains, _stopOnDeath, _hadCaster;
         private float _amount, _from, _targetGain, _cutoff, _attack, _hold, _release;
@@ -248,7 +248,11 @@ namespace AlroTec
             // Undoes any previous run before new settings are taken.
             ResetAll();
             _caster = caster;
-            _hadCaster = caster != null;
+            // The Caster connection's first unit is the one watched for the restore on death; the
+            // node's own unit when nothing is connected.
+            var watched = unitInput != null ? IDK.Utility.GetValuePoolSmart(unitInput, caster)?.GetValues<Landfall.TABS.Unit>() : null;
+            _watched = watched != null && watched.Length > 0 ? watched[0] : caster;
+            _hadCaster = _watched != null;
             _stopOnDeath = stopOnDeath;
             _objectInput = objectInput;
             _unitInput = unitInput;
@@ -303,7 +307,7 @@ namespace AlroTec
         private void LateUpdate()
         {
             if (!_active) return;
-            if (_stopOnDeath && _hadCaster && (_caster == null || _caster.dead || _caster.data != null && _caster.data.Dead))
+            if (_stopOnDeath && _hadCaster && (_watched == null || _watched.dead || _watched.data != null && _watched.data.Dead))
             {
                 // Cleared so a caster's death triggers the release only once.
                 _stopOnDeath = false;
@@ -372,7 +376,7 @@ namespace AlroTec
                 if (values != null)
                     foreach (var go in values.GetValues<GameObject>() ?? Array.Empty<GameObject>())
                         if (go != null) _roots.Add(go.transform);
-                var units = _unitInput != null ? IDK.Utility.GetValuePoolSmart(_unitInput, _caster) : null;
+                var units = _objectInput != null ? IDK.Utility.GetValuePoolSmart(_objectInput, _caster) : null;
                 if (units != null)
                     foreach (var unit in units.GetValues<Landfall.TABS.Unit>() ?? Array.Empty<Landfall.TABS.Unit>())
                         if (unit != null) _roots.Add(unit.transform);
@@ -433,7 +437,7 @@ namespace AlroTec
             if (_listenerLease != null) { _listenerLease.Dispose(); _listenerLease = null; }
             foreach (var state in _sources.Values) state.Restore();
             _sources.Clear(); _dead.Clear(); _roots.Clear(); _names.Clear();
-            _objectInput = null; _unitInput = null; _caster = null; _active = false; _amount = 0; _phase = 0;
+            _objectInput = null; _unitInput = null; _caster = null; _watched = null; _active = false; _amount = 0; _phase = 0;
         }
     }
 

@@ -432,7 +432,7 @@ namespace AlroTec
 
 				AlroTecPlugin.Add(db, PulseX.KeyPulse, "Pulse (size / brightness)", "Effects",
 					new Color(1f, 0.75f, 0.35f),
-					new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.Program, NodeBlueprint.ConnectionType.GameObject, NodeBlueprint.ConnectionType.Split, NodeBlueprint.ConnectionType.Join },
+					new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.Program, NodeBlueprint.ConnectionType.multipleObject, NodeBlueprint.ConnectionType.Split, NodeBlueprint.ConnectionType.Join },
 					fields, typeof(PulseNode));
 				Registered = true;
 				if (AlroTecPlugin.Log != null)

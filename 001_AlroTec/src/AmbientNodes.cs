@@ -84,16 +84,16 @@ namespace AlroTec
                     AlroTecPlugin.Num("Peak intensity",5), AlroTecPlugin.Num("Threshold",.9f), AlroTecPlugin.Num("Soft knee",.5f), AlroTecPlugin.Num("Attack (s)",.025f),
                     AlroTecPlugin.Num("Hold (s)",.03f), AlroTecPlugin.Num("Fade out (s)",.22f), AlroTecPlugin.Drop("Time mode", new[]{"Unscaled time","Game time"}) }, typeof(BloomPulseNode));
             if (!db.ContainsKey("BACKGROUNDDEFOCUS"))
-                AlroTecPlugin.Add(db, "BACKGROUNDDEFOCUS", "Background defocus", "ambient", amber, new() { NodeBlueprint.ConnectionType.Void, NodeBlueprint.ConnectionType.Unit, NodeBlueprint.ConnectionType.GameObject }, new List<NodeBlueprint.Field> {
+                AlroTecPlugin.Add(db, "BACKGROUNDDEFOCUS", "Background defocus", "ambient", amber, new() { NodeBlueprint.ConnectionType.Void, NodeBlueprint.ConnectionType.Unit, NodeBlueprint.ConnectionType.TargetObjectInput }, new List<NodeBlueprint.Field> {
                     AlroTecPlugin.Drop("Focus on", new[]{"Connected object","Caster","Manual distance"}), AlroTecPlugin.Num("Manual or fallback focus distance (m)",10), AlroTecPlugin.Num("Strength (0 to 1)",1),
                     AlroTecPlugin.Num("Aperture (smaller = more blur)",1.2f), AlroTecPlugin.Num("Focal length (mm, larger = more blur)",85), AlroTecPlugin.Drop("Blur size", new[]{"Medium","Small","Large","Very large"}), AlroTecPlugin.Num("Attack (s)",.12f), AlroTecPlugin.Num("Hold (s)",.6f), AlroTecPlugin.Num("Fade out (s)",.25f),
                     AlroTecPlugin.Drop("Time mode", new[]{"Unscaled time","Game time"}) }, typeof(BackgroundDefocusNode));
             if (!db.ContainsKey("SPACEWARPTRAIL"))
-                AlroTecPlugin.Add(db, "SPACEWARPTRAIL", "Space distortion trail", "ambient", amber, new(){NodeBlueprint.ConnectionType.Void,NodeBlueprint.ConnectionType.Unit,NodeBlueprint.ConnectionType.GameObject,NodeBlueprint.ConnectionType.ParentObject}, new List<NodeBlueprint.Field>{
+                AlroTecPlugin.Add(db, "SPACEWARPTRAIL", "Space distortion trail", "ambient", amber, new(){NodeBlueprint.ConnectionType.Void,NodeBlueprint.ConnectionType.Unit,NodeBlueprint.ConnectionType.TargetObjectInput,NodeBlueprint.ConnectionType.ParentObject}, new List<NodeBlueprint.Field>{
                     AlroTecPlugin.Num("Follow duration (s, 0 = until stopped)",2), AlroTecPlugin.Num("Trail life (s)",.24f), AlroTecPlugin.Num("Width (m)",.65f), AlroTecPlugin.Num("Refraction (pixels)",8), AlroTecPlugin.Num("Space split (pixels)",5), AlroTecPlugin.Num("Ripple speed",18), AlroTecPlugin.Num("Sample spacing (m)",.06f), AlroTecPlugin.Num("Max samples (8 to 64)",48), AlroTecPlugin.Num("Shock ring amount (0 = off)",.12f), AlroTecPlugin.Num("Shock ring radius (m)",1.2f), AlroTecPlugin.Num("Shock ring life (s)",.16f), AlroTecPlugin.Num("Shock ring interval (s)",.18f), AlroTecPlugin.Drop("Visibility", new[]{"Respect walls","Always visible"}), AlroTecPlugin.Drop("Time mode",new[]{"Game time","Unscaled time"}), AlroTecPlugin.Drop("Warp preset", AmbientX.WarpPresets) }, typeof(SpaceWarpTrailNode));
             // The stop node has no settings and no Defaults entry.
             var stopFields=new List<NodeBlueprint.Field>();
-            if (!db.ContainsKey("SPACEWARPSTOP")) AlroTecPlugin.Add(db,"SPACEWARPSTOP","Stop space distortion trail","ambient",amber,new(){NodeBlueprint.ConnectionType.Void,NodeBlueprint.ConnectionType.Unit,NodeBlueprint.ConnectionType.GameObject},stopFields,typeof(SpaceWarpStopNode));
+            if (!db.ContainsKey("SPACEWARPSTOP")) AlroTecPlugin.Add(db,"SPACEWARPSTOP","Stop space distortion trail","ambient",amber,new(){NodeBlueprint.ConnectionType.Void,NodeBlueprint.ConnectionType.Unit,NodeBlueprint.ConnectionType.TargetObjectInput},stopFields,typeof(SpaceWarpStopNode));
             AmbientSoundReg.TryRegister();
             AmbientShake.Register();
             // Only nodes that exist are moved. Missing keys are skipped.

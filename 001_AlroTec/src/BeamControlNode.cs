@@ -125,7 +125,7 @@ namespace AlroTec
                     new List<NodeBlueprint.ConnectionType>
                     {
                         NodeBlueprint.ConnectionType.Value, NodeBlueprint.ConnectionType.Execution,
-                        NodeBlueprint.ConnectionType.GameObject, NodeBlueprint.ConnectionType.GameObjectList
+                        NodeBlueprint.ConnectionType.multipleObject, NodeBlueprint.ConnectionType.GameObjectList, NodeBlueprint.ConnectionType.ControlIn
                     },
                     new List<NodeBlueprint.Field>
                     {
@@ -137,7 +137,7 @@ namespace AlroTec
                     typeof(BeamControlNode));
             if (!db.ContainsKey("BEAMOBJECTS"))
                 AlroTecPlugin.Add(db, "BEAMOBJECTS", "Beam objects (my active layers)", "Effects", new Color(1f, 0.55f, 0.9f),
-                    new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.GameObjectList },
+                    new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.GameObjectList, NodeBlueprint.ConnectionType.multipleObject ^ NodeBlueprint.ConnectionType.Special },
                     new List<NodeBlueprint.Field> { AlroTecPlugin.Text("Layer name filter (empty = all)") }, typeof(BeamObjectsNode));
         }
     }

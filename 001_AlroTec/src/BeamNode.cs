@@ -191,7 +191,8 @@ namespace AlroTec
                     new Color(1f, 0.55f, 0.9f),
                     new List<NodeBlueprint.ConnectionType> {
                         NodeBlueprint.ConnectionType.ControlIn, NodeBlueprint.ConnectionType.Value,
-                        NodeBlueprint.ConnectionType.GameObject, NodeBlueprint.ConnectionType.Unit, NodeBlueprint.ConnectionType.Number
+                        NodeBlueprint.ConnectionType.multipleObject, NodeBlueprint.ConnectionType.Unit, NodeBlueprint.ConnectionType.Number,
+                        NodeBlueprint.ConnectionType.Execution, NodeBlueprint.ConnectionType.multipleObject ^ NodeBlueprint.ConnectionType.Special
                     }, fields, typeof(BeamNode));
             }
             // These run whether BEAM was added now or already present.

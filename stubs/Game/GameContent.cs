@@ -28,6 +28,13 @@ namespace GameStandIn
         public static void Create()
         {
             Units.Clear(); Weapons.Clear(); Projectiles.Clear(); Explosions.Clear(); Effects.Clear();
+            s_Body = new Material(Shader.Find("Standard")) { name = "Unit body", color = Color.white };
+            var post = ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.PostProcessResources>();
+            post.name = "PostProcessResources";
+            post.shaders.uber = Shader.Find("Hidden/PostProcessing/Uber");
+            post.shaders.bloom = Shader.Find("Hidden/PostProcessing/Bloom");
+            post.shaders.copyStd = Shader.Find("Hidden/PostProcessing/CopyStd");
+            post.shaders.texture2dLerp = Shader.Find("Hidden/PostProcessing/Texture2DLerp");
             GameObject small = MakeExplosion("Small Explosion", 60f, 2.5f, 6f);
             MakeExplosion("Big Explosion", 150f, 5f, 14f);
             GameObject arrow = MakeProjectile("Arrow", 40f, 9.81f, 35f, null);
@@ -62,6 +69,8 @@ namespace GameStandIn
         }
 
         private static Transform s_Prefabs;
+        /// <summary>The material of the units' torso renderer (the game's units are drawn; tint nodes recolour them).</summary>
+        private static Material s_Body;
 
         /// <summary>A prefab: an active object under an inactive holder, so its copies come out active.</summary>
         private static GameObject Prefab(string name)
@@ -110,6 +119,7 @@ namespace GameStandIn
             data.hip = Part<Hip>(r, "Hip", new Vector3(0f, 1f, 0f), new Vector3(0.35f, 0.25f, 0.25f), 15f).GetComponent<Rigidbody>();
             data.mainRig = data.hip;
             data.torso = Part<Torso>(r, "Torso", new Vector3(0f, 1.35f, 0f), new Vector3(0.4f, 0.45f, 0.25f), 20f).transform;
+            data.torso.gameObject.AddComponent<MeshRenderer>().sharedMaterial = s_Body;
             data.head = Part<Head>(r, "Head", new Vector3(0f, 1.75f, 0f), new Vector3(0.25f, 0.25f, 0.25f), 5f).transform;
             data.rightArm = Part<Transform>(r, "ArmRight", new Vector3(0.3f, 1.4f, 0f), new Vector3(0.12f, 0.35f, 0.12f), 3f);
             data.leftArm = Part<Transform>(r, "ArmLeft", new Vector3(-0.3f, 1.4f, 0f), new Vector3(0.12f, 0.35f, 0.12f), 3f);

@@ -98,6 +98,7 @@ namespace Host
             log.LogInfo("Game folder: " + root);
 
             Shaders();
+            ScreenText.Providers.Add(RenderValues.Lines);
             GameScenes.Register();
             GameContent.Create();
             GameScenes.BrokenObjects.AddRange(o.Broken);
@@ -215,6 +216,7 @@ namespace Host
                 "Legacy Shaders/Particles/Alpha Blended Premultiply", "Particles/Standard Unlit", "Hidden/PostProcessing/CopyStd",
                 "Hidden/PostProcessing/Uber", "Hidden/PostProcessing/Bloom", "Hidden/PostProcessing/Texture2DLerp" })
                 Shader.Available.Add(name);
+            Shader.Properties["Standard"] = new HashSet<string> { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" };
         }
 
         /// <summary>Holds the keys of "--press Ctrl+Shift+F11@5" for one frame.</summary>

@@ -123,6 +123,22 @@ namespace IDK
     /// <summary>The editor's resource lists, from the game's content.</summary>
     internal static class Catalogues
     {
+        /// <summary>The slash mesh: a 130° band of radius 0.8 to 1 in the y-z plane, 8 segments, with UVs.</summary>
+        private static Mesh SliceArc()
+        {
+            var v = new List<Vector3>(); var uv = new List<Vector2>(); var t = new List<int>();
+            for (int i = 0; i <= 8; i++)
+                for (int r = 0; r < 2; r++)
+                {
+                    float a = (i / 8f - 0.5f) * 130f * Mathf.Deg2Rad, radius = r == 0 ? 0.8f : 1f;
+                    v.Add(new Vector3(0f, Mathf.Cos(a) * radius, Mathf.Sin(a) * radius)); uv.Add(new Vector2(i / 8f, r));
+                    if (i > 0 && r == 1) { int b = v.Count - 1; t.AddRange(new[] { b - 3, b - 1, b - 2, b - 2, b - 1, b }); }
+                }
+            var mesh = new Mesh { name = "Slice" };
+            mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(t, 0);
+            return mesh;
+        }
+
         internal static void Fill()
         {
             foreach (var p in GameContent.Units) Main.units[p.Key] = p.Value;
@@ -137,6 +153,8 @@ namespace IDK
             {
                 Main.sliceEffect = new GameObject("Slice");
                 Main.sliceEffect.AddComponent<CodeAnimation>();
+                Main.sliceEffect.AddComponent<MeshFilter>().sharedMesh = SliceArc();
+                Main.sliceEffect.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Slice" };
                 Main.sliceEffect.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(Main.sliceEffect);
             }

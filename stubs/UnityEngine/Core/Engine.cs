@@ -311,6 +311,7 @@ namespace UnityEngine
             RunInvokes();
             RunCoroutines(ReadyAfterUpdate);
             Broadcast("LateUpdate");
+            RenderValues.RenderCameras();
             Broadcast("OnGUI");
             ScreenText.EndGUI();
             AfterGUI?.Invoke();

@@ -302,6 +302,7 @@ namespace UnityEngine.Rendering.PostProcessing
         public static Texture2D whiteTexture { get { return Texture2D.whiteTexture; } }
         public static void BlitFullscreenTriangle(CommandBuffer cmd, RenderTargetIdentifier source, RenderTargetIdentifier destination, PropertySheet propertySheet, int pass)
         {
+            foreach (var p in propertySheet.properties.Props) propertySheet.material.m_Props[p.Key] = p.Value;
             cmd.Blit(source, destination, propertySheet.material, pass);
         }
     }

@@ -32,6 +32,8 @@ namespace UnityEngine
         private static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
         /// <summary>Shader names the host ships (set by the host before the plugins start).</summary>
         public static readonly HashSet<string> Available = new HashSet<string>();
+        /// <summary>The properties of the shaders whose list the host gives; a shader not listed here has every property.</summary>
+        public static readonly Dictionary<string, HashSet<string>> Properties = new Dictionary<string, HashSet<string>>();
         public bool isSupported { get { return true; } }
         public int renderQueue { get; set; } = 2000;
         public static Shader Find(string name)
@@ -80,7 +82,7 @@ namespace UnityEngine
         public string[] shaderKeywords { get { return new List<string>(m_Keywords).ToArray(); } set { m_Keywords = new HashSet<string>(value ?? new string[0]); } }
         public int passCount { get { return 1; } }
 
-        public bool HasProperty(string name) { return m_Shader != null || m_Props.ContainsKey(name); }
+        public bool HasProperty(string name) { return m_Shader != null && (!Shader.Properties.TryGetValue(m_Shader.name, out HashSet<string> declared) || declared.Contains(name)) || m_Props.ContainsKey(name); }
         public bool HasProperty(int id) { return HasProperty(Shader.NameOf(id)); }
         private T Get<T>(string key, T fallback) { return m_Props.TryGetValue(key, out object v) && v is T t ? t : fallback; }
 
@@ -646,11 +648,16 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) { if (dest != null) dest.updateCount++; }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { Blit(source, dest); }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest); }
-        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
+        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { RenderValues.Note("commands " + buffer.name + ": " + string.Join("; ", buffer.m_Blits)); }
         public static void Blit(Texture source, Material mat) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
+        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix)
+        {
+            int[] t = mesh.triangles; int shown = 0;
+            for (int i = 0; i + 2 < t.Length; i += 3) if (t[i] != t[i + 1] || t[i] != t[i + 2]) shown++;
+            RenderValues.Note("mesh " + mesh.name + " triangles=" + shown + "/" + t.Length / 3);
+        }
         public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void CopyTexture(Texture src, Texture dst) { }
     }
@@ -665,9 +672,11 @@ namespace UnityEngine
         public static void LoadPixelMatrix() { }
         public static void LoadIdentity() { }
         public static void MultMatrix(Matrix4x4 m) { }
-        public static void Begin(int mode) { }
-        public static void End() { }
-        public static void Color(Color c) { }
+        private static int s_Mode;
+        private static Color s_Color = UnityEngine.Color.white;
+        public static void Begin(int mode) { s_Mode = mode; }
+        public static void End() { if (s_Mode == QUADS) RenderValues.Note("quad color=" + RenderValues.F(s_Color)); s_Mode = 0; }
+        public static void Color(Color c) { s_Color = c; }
         public static void Vertex(Vector3 v) { }
         public static void Vertex3(float x, float y, float z) { }
         public static void TexCoord2(float x, float y) { }
@@ -719,12 +728,13 @@ namespace UnityEngine.Rendering
     {
         public string name { get; set; }
         public int sizeInBytes { get { return 0; } }
-        public void Clear() { }
+        internal readonly List<string> m_Blits = new List<string>();
+        public void Clear() { m_Blits.Clear(); }
         public void Release() { }
         public void Dispose() { }
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { }
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) { }
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat, int pass) { }
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) { Blit(source, dest, mat, 0); }
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat, int pass) { m_Blits.Add(RenderValues.Describe(mat, true)); }
         public void SetGlobalFloat(string name, float value) { }
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
