@@ -128,7 +128,11 @@ namespace IDK
                     else if (f.fieldType >= NodeBlueprint.Field.FieldType.Object && f.fieldType <= NodeBlueprint.Field.FieldType.Particle)
                     {
                         Button b = Child(row.transform, "Button").AddComponent<Button>();
-                        Child(b.transform, "Text").AddComponent<TextMeshProUGUI>().text = "_";
+                        TextMeshProUGUI label = Child(b.transform, "Text").AddComponent<TextMeshProUGUI>();
+                        label.text = "_";
+                        // A sound field opens the editor's sound list; the pick becomes the field's value.
+                        if (f.fieldType == NodeBlueprint.Field.FieldType.Sound)
+                            b.onClick.AddListener(() => { NodeManager m = UnityEngine.Object.FindObjectOfType<NodeManager>(); if (m != null) m.ShowSounds(v => label.text = v); });
                     }
                     else
                     {

@@ -142,6 +142,7 @@ namespace IDK
                 row.SetActive(true);
                 Text label = row.GetComponentInChildren<Text>(true);
                 if (label != null) label.text = item;
+                foreach (TMPro.TMP_Text shown in row.GetComponentsInChildren<TMPro.TMP_Text>(true)) shown.text = item;
                 Button button = row.GetComponent<Button>();
                 if (button != null) button.onClick.AddListener(() => { onPick(value); itemsList.SetActive(false); });
             }

@@ -30,6 +30,7 @@ namespace IDK
         private void Start()
         {
             Catalogues.Fill();
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => Catalogues.FillSounds();
             BuiltInNodes.Register(Main.nodeDatabase);
             Logger.LogInfo("Node database ready: " + Main.nodeDatabase.Count + " nodes");
             int count = Main.LoadAbilities();

@@ -158,13 +158,19 @@ namespace IDK
                 Main.sliceEffect.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(Main.sliceEffect);
             }
+            FillSounds();
+            Main.components["Rigidbody"] = typeof(Rigidbody);
+            Main.components["Explosion"] = typeof(Explosion);
+        }
+
+        /// <summary>The sound list, from the game's sound player (read again on each scene load, once the player exists).</summary>
+        internal static void FillSounds()
+        {
             SoundPlayer player = ServiceLocator.GetService<SoundPlayer>();
             Main.sounds.Clear();
             if (player != null && player.soundBank != null)
                 foreach (SoundBankCategory c in player.soundBank.Categories)
                     foreach (SoundEffectInstance s in c.soundEffects) Main.sounds.Add(c.categoryName + "&" + s.soundRef);
-            Main.components["Rigidbody"] = typeof(Rigidbody);
-            Main.components["Explosion"] = typeof(Explosion);
         }
     }
 }

@@ -236,7 +236,18 @@ namespace UnityEngine.Rendering.PostProcessing
         public void Init(PostProcessResources resources) { m_Resources = resources; }
         public void InitBundles() { }
         public void ResetHistory() { }
-        public T GetSettings<T>() where T : PostProcessEffectSettings { return null; }
+        /// <summary>The effect of the highest-priority live volume on this layer's volume layers (no blending).</summary>
+        public T GetSettings<T>() where T : PostProcessEffectSettings
+        {
+            T best = null; float priority = float.MinValue;
+            foreach (Object o in Engine.AllLive(typeof(PostProcessVolume)))
+            {
+                var v = (PostProcessVolume)o;
+                T s = v.isActiveAndEnabled && v.weight > 0f && (volumeLayer.value & (1 << v.gameObject.layer)) != 0 && v.sharedProfile != null ? v.sharedProfile.GetSetting<T>() : null;
+                if (s != null && v.priority > priority) { best = s; priority = v.priority; }
+            }
+            return best;
+        }
     }
 
     public sealed class PostProcessResources : ScriptableObject
