@@ -151,12 +151,15 @@ namespace IDK
                 foreach (ParticleSystem ps in p.Value.GetComponentsInChildren<ParticleSystem>(true)) Main.particles[p.Key + " particles"] = ps.gameObject;
             if (Main.sliceEffect == null)
             {
+                // A prefab: an active object under an inactive holder, so its copies come out active.
+                var holder = new GameObject("Slice prefab");
+                holder.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(holder);
                 Main.sliceEffect = new GameObject("Slice");
+                Main.sliceEffect.transform.SetParent(holder.transform, false);
                 Main.sliceEffect.AddComponent<CodeAnimation>();
                 Main.sliceEffect.AddComponent<MeshFilter>().sharedMesh = SliceArc();
                 Main.sliceEffect.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Slice" };
-                Main.sliceEffect.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad(Main.sliceEffect);
             }
             FillSounds();
             Main.components["Rigidbody"] = typeof(Rigidbody);
