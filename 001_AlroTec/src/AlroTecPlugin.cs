@@ -522,6 +522,8 @@ namespace AlroTec
             nb.tab = tab;
             nb.type = NodeBlueprint.Type.SCRIPT;
             nb.color = color;
+            // A node that takes the run in through Do hands it on too (its code pulses connection 0).
+            if (connections.Contains(NodeBlueprint.ConnectionType.Do) && !connections.Contains(NodeBlueprint.ConnectionType.BeginNodeAssignable)) connections.Add(NodeBlueprint.ConnectionType.BeginNodeAssignable);
             nb.connections = connections;
             nb.fields = fields;
             nb.LongField = false;

@@ -121,6 +121,7 @@ namespace AlroTec
                 case "Backward": flat = Vector3.back; break;
                 case "Left":     flat = Vector3.left; break;
                 case "Right":    flat = Vector3.right; break;
+                case "Away from me": flat = frame != null && self != null ? frame.InverseTransformDirection(target.transform.position - self.transform.position) : Vector3.forward; break;
                 // Random z is at least 0.4, so a random fall always has a forward part.
                 case "Random":   flat = new Vector3(UnityEngine.Random.Range(-1f, 1f), 0f, UnityEngine.Random.Range(0.4f, 1f)); break;
                 default:         flat = Vector3.forward; break;

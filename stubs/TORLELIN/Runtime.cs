@@ -109,11 +109,11 @@ namespace IDK
             return image != null && pepsis.TryGetValue(image, out s) ? s : null;
         }
 
-        /// <summary>The ability object of a graph: an inactive template that carries a runner, cloned onto units.</summary>
+        /// <summary>The ability object of a graph: a registered one is an inactive template cloned onto units; an unregistered one is a live copy that runs once placed under a unit.</summary>
         public static GameObject CreateAbility(NodeScene scene, bool register = true)
         {
             var go = new GameObject(scene.sceneName);
-            go.SetActive(false);
+            go.SetActive(!register);
             UnityEngine.Object.DontDestroyOnLoad(go);
             SpecialAbility ability = go.AddComponent<SpecialAbility>();
             ability.Entity = new DatabaseEntity { GUID = new DatabaseID(-2, scene.id), Name = scene.sceneName };
