@@ -72,8 +72,9 @@ namespace AlroTec
         internal static Unit[] Targets(List<Node.Connection> connections, Unit caster)
         {
             // With no Unit connection, the node acts on the caster itself.
-            return Utility.GetNode(connections, NodeBlueprint.ConnectionType.Unit) != null
-                ? X.TargetUnits(connections, caster) : X.Self(caster);
+            SavedNode linked = Utility.GetNode(connections, NodeBlueprint.ConnectionType.Unit);
+            ValuePool pool = linked != null ? Utility.GetValuePoolSmart(linked, caster) : null;
+            return linked == null ? X.Self(caster) : (pool != null ? pool.GetValues<Unit>() : null) ?? new Unit[0];
         }
 
         internal static float Duration(float value)
