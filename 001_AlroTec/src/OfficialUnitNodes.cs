@@ -25,7 +25,7 @@ namespace AlroTec
                 AlroTecPlugin.Add(db, "AACEXTRA_GETUNITRIGTYPE", "Get unit rig type", "Data",
                     Color.white,
                     new List<NodeBlueprint.ConnectionType> {
-                        NodeBlueprint.ConnectionType.Object,
+                        NodeBlueprint.ConnectionType.Unit,
                         NodeBlueprint.ConnectionType.Variable2 },
                     new List<NodeBlueprint.Field>(),
                     typeof(GetOfficialRigTypeNode));
@@ -33,7 +33,7 @@ namespace AlroTec
                 AlroTecPlugin.Add(db, "AACEXTRA_UNITISHUMANOID", "Is official humanoid rig",
                     "Data", Color.white,
                     new List<NodeBlueprint.ConnectionType> {
-                        NodeBlueprint.ConnectionType.Object,
+                        NodeBlueprint.ConnectionType.Unit,
                         NodeBlueprint.ConnectionType.Variable2 },
                     new List<NodeBlueprint.Field>(),
                     typeof(IsOfficialHumanoidNode));
@@ -41,7 +41,7 @@ namespace AlroTec
                 AlroTecPlugin.Add(db, "AACEXTRA_GETUNITRIGS", "Get unit physics bodies", "Data",
                     Color.green,
                     new List<NodeBlueprint.ConnectionType> {
-                        NodeBlueprint.ConnectionType.Object,
+                        NodeBlueprint.ConnectionType.Unit,
                         NodeBlueprint.ConnectionType.GameObject },
                     new List<NodeBlueprint.Field>(),
                     typeof(GetOfficialUnitBodiesNode));

@@ -96,7 +96,7 @@ namespace AlroTec
             try {
                 bool state = X.Bool(fields, 0, true);
                 string mode = CollisionX.NormalizeMode(X.Get(fields, 1, CollisionX.Pass));
-                targetInput = connections == null ? null : Utility.GetNode(connections, NodeBlueprint.ConnectionType.Input);
+                targetInput = connections == null ? null : Utility.GetNode(connections, NodeBlueprint.ConnectionType.Target);
                 listInput = connections == null ? null : Utility.GetNode(connections, NodeBlueprint.ConnectionType.InputList);
                 // Connected units and pooled objects are combined, and the set removes duplicates.
                 if (targetInput != null && unit != null)

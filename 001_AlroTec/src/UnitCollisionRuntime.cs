@@ -732,7 +732,9 @@ internal static class ToggleCollisionReg
                 NodeBlueprint.ConnectionType.both,
                 NodeBlueprint.ConnectionType.normal,
                 NodeBlueprint.ConnectionType.invoke,
-                NodeBlueprint.ConnectionType.notConnectable
+                NodeBlueprint.ConnectionType.notConnectable,
+                NodeBlueprint.ConnectionType.Target,
+                NodeBlueprint.ConnectionType.InputList
             },
             new System.Collections.Generic.List<NodeBlueprint.Field>
             {

@@ -445,7 +445,7 @@ namespace AlroTec.IntegratedForce
                 DropField("Bypass limits", BypassCooldown, BypassAll)
             };
             Add(db, KEY_MAKE_ATTACK, "Make unit attack", "Unit Tools", new UnityEngine.Color(1f, 0.45f, 0.2f),
-                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(MakeUnitAttackNode));
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.Target), fields, typeof(MakeUnitAttackNode));
         }
 
         static void Add(Dictionary<string, NodeBlueprint> db, string key, string displayName, string tab, UnityEngine.Color color, List<NodeBlueprint.ConnectionType> connections, List<NodeBlueprint.Field> fields, Type nodeFunction)
