@@ -46,6 +46,8 @@ namespace AlroTec
     public class TimeAudioExempt : MonoBehaviour
     {
         private UnityEngine.AudioSource[] _sources;
+        // Each source's pitch before compensation, so the division never compounds.
+        private readonly Dictionary<int, float> _basePitch = new Dictionary<int, float>();
         private bool _active;
         private float _deadline = -1f; // <0 = infinite
 
@@ -108,12 +110,16 @@ namespace AlroTec
                         continue;
                     }
                     float ts = Time.timeScale;
-                    // Only adjusts in slow motion; when paused or at normal speed the pitch is
-                    // left alone.
+                    float basePitch;
+                    bool known = _basePitch.TryGetValue(src.GetInstanceID(), out basePitch);
+                    // Only adjusts in slow motion; when paused the pitch is left alone, and at
+                    // normal speed a compensated source gets its own pitch back.
+                    if (ts >= 0.999f && known) { src.pitch = basePitch; _basePitch.Remove(src.GetInstanceID()); }
                     if (ts > 0.0001f && ts < 0.999f)
                     {
-                        // Example: a pitch of 1 at timeScale 0.5 gives 2.
-                        float want = src.pitch / Mathf.Max(0.0001f, ts);
+                        if (!known) _basePitch[src.GetInstanceID()] = basePitch = src.pitch;
+                        // Example: a pitch of 1 at timeScale 0.5 gives 2, every frame.
+                        float want = basePitch / Mathf.Max(0.0001f, ts);
                         // Results outside 0.01–10 are not applied.
                         if (want > 0.01f && want < 10f)
                         {

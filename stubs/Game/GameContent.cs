@@ -38,6 +38,12 @@ namespace GameStandIn
             GameScenes.UnitBases.Clear();
             GameScenes.UnitBases.Add(Blueprint("Peasant", 100f, pitchfork, null, 80));
             GameScenes.UnitBases.Add(Blueprint("Squire", 160f, sword, null, 140));
+            GameObject helmet = Prefab("Helmet");
+            helmet.AddComponent<PropItem>();
+            helmet.AddComponent<MeshRenderer>();
+            ContentDatabase.Instance().AddProp(new DatabaseID(0, 601), helmet);
+            Units["Squire"].m_propDatabaseIds = new[] { new DatabaseID(0, 601) };
+            Units["Squire"].UnitBase.GetComponent<Unit>().RigType = Stitcher.TransformCatalog.RigType.Gorilla;
             Blueprint("Archer", 80f, bow, null, 120);
             GameScenes.SavedUnits.Clear();
             var copy = Object.Instantiate(GameScenes.UnitBases[0]);
@@ -49,7 +55,7 @@ namespace GameStandIn
             GameScenes.SavedUnits.Add(new KeyValuePair<string, UnitBlueprint>(imported.Name, imported));
             GameScenes.SavedUnits.Add(new KeyValuePair<string, UnitBlueprint>("Broken save", null));
             GameObject burn = Prefab("Burn");
-            burn.AddComponent<UnitEffectBase>().effectID = "Burn";
+            burn.AddComponent<BurnEffect>().effectID = "Burn";
             Effects["Burn"] = burn;
             GameObject dodge = Prefab("Dodge Back");
             dodge.AddComponent<DodgeMove>().moves = new[] { new DodgeMove.CombatMove { force = new Vector3(0f, 1f, -4f) } };
@@ -255,7 +261,16 @@ namespace GameStandIn
             Vector3 p = unit.transform.position, v = d != null ? d.currentVelocity : Vector3.zero;
             return string.Format(CultureInfo.InvariantCulture, "unit {0} team={1} pos=({2:0.00},{3:0.00},{4:0.00}) vel=({5:0.00},{6:0.00},{7:0.00}) health={8:0.0}/{9:0.0} alive={10} fallTime={11:0.00} grounded={12}",
                 unit.gameObject.name, unit.Team, p.x, p.y, p.z, v.x, v.y, v.z, d != null ? d.health : 0f, d != null ? d.maxHealth : 0f,
-                d != null && !d.Dead ? "yes" : "no", d != null ? d.fallTime : 0f, d != null && d.isGrounded ? "yes" : "no");
+                d != null && !d.Dead ? "yes" : "no", d != null ? d.fallTime : 0f, d != null && d.isGrounded ? "yes" : "no") + Props(unit);
+        }
+
+        /// <summary>" props=shown/total" for a unit that wears props, else nothing.</summary>
+        private static string Props(Unit unit)
+        {
+            PropItem[] props = unit.GetComponentsInChildren<PropItem>(true);
+            int shown = 0;
+            foreach (PropItem p in props) if (p.visible) shown++;
+            return props.Length == 0 ? "" : " props=" + shown + "/" + props.Length;
         }
     }
 }

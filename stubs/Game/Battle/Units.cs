@@ -261,6 +261,19 @@ namespace Landfall.TABS
         public virtual void DoEffect() { active = true; }
         public virtual void Ping() { pings++; }
     }
+
+    /// <summary>A burn: each start or refresh hurts the unit it sits on.</summary>
+    public class BurnEffect : UnitEffectBase
+    {
+        public float damage = 10f;
+        public override void DoEffect() { base.DoEffect(); Hurt(); }
+        public override void Ping() { base.Ping(); Hurt(); }
+        private void Hurt()
+        {
+            Unit u = GetComponentInParent<Unit>();
+            if (u != null && u.data != null && u.data.healthHandler != null) u.data.healthHandler.TakeDamage(damage * damageMultiplier, Vector3.zero, null, DamageType.Fire);
+        }
+    }
 }
 
 namespace Landfall.TABS.AI.Components
