@@ -229,5 +229,35 @@ namespace AlroTec.Tests.UnitNodes
             Assert.True(hurt < 340f, "an arrow hit a Blue unit within 1.1 s; the archer's own first shot comes after 1 s");
             Assert.True(run.Has("(AttackDir) Make unit attack 已加「Direction offset / Random spread」"));
         }
+        [Fact]
+        public void RunAbility_without_a_usable_pick_warns_and_still_continues()
+        {
+            // 6121: RUN_ABILITY with "_", with "Game: Nope" and with "AC: Nope" (on the closest enemy) -> SETHEALTH 55 SELF.
+            HostRun run = Battle(30, 6121);
+            Assert.True(run.Has("(RunAbilityNode) no ability selected."));
+            Assert.True(run.Has("(RunAbility) 找不到游戏技能/招式 'Nope'。"));
+            Assert.True(run.Has("(RunAbilityNode) game ability \"Nope\" could not be applied."));
+            Assert.True(run.Has("(RunAbilityNode) ability \"Nope\" was not found and could not be created."));
+            Assert.Equal(55f, UnitState.Of(run, "Peasant", "Red").Health);
+        }
+
+        [Fact]
+        public void Unit_nodes_fall_back_on_blank_or_unknown_fields()
+        {
+            // 6122: TRIPUNIT with blank duration/power and an unknown direction (stumble: 0.5 s, forward);
+            // ATTACKTUNE on an unknown "Who"; TIMEDUNITBUFF with blank fields (heal 10 %); APPLYUNITEFFECT with an
+            // unknown effect and with a blank multiplier (1); UNITPOSSESSOR with an unknown weapon switch and a NaN
+            // duration (1 s); TIMECONTROL "Restore previous time" with nothing stopped -> SETHEALTH 55 SELF.
+            HostRun run = Battle(40, 6122);
+            UnitState squire = UnitState.Of(run, "Squire", "Blue");
+            Assert.True(squire.Z > 8f && squire.FallTime == 0f, "pushed forward by the default power; a stumble of the default second is over");
+            Assert.False(run.Has("(AttackTune)"));
+            Assert.Equal(116f, UnitState.Of(run, "Squire", "Red").Health);
+            Assert.Equal(55f, UnitState.Of(run, "Peasant", "Red").Health);
+            UnitState peasant = UnitState.Of(run, "Peasant", "Blue");
+            Assert.Equal(90f, peasant.Health);
+            Assert.Equal(5f, peasant.Z);
+            Assert.False(run.Has("(Time control) begin"));
+        }
     }
 }
