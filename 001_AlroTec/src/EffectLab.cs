@@ -2046,7 +2046,7 @@ namespace AlroTec
             {
                 foreach (Dictionary<string, GameObject> d in _labCatalogs)
                 {
-                    if (d.TryGetValue(name, out prefab) && prefab != null)
+                    if (d != null && d.TryGetValue(name, out prefab) && prefab != null)
                     {
                         return prefab;
                     }

@@ -198,7 +198,7 @@ namespace AlroTec
     }
 
     internal static string T(string text)
-    { return UUiText.T(text, English); }
+    { string word; return English && text != null && !UUiText.ToEnglish.ContainsKey(text) && Words.TryGetValue(text, out word) ? word : UUiText.T(text, English); }
 
     /// <summary>
     /// Maps loading-stage names to Chinese labels. Unknown names, and all names in English mode,

@@ -460,6 +460,8 @@ namespace AlroTec
                 string value = values[i];
                 if (String.IsNullOrWhiteSpace(value) || value == "_") continue;
                 string kind = field.fieldType.ToString();
+                // RUN_ABILITY's picker names an ability, scanned below as a child, not a resource.
+                if (blueprint.nodeFunction == typeof(RunAbilityNode) && field.fieldType == NodeBlueprint.Field.FieldType.Ability) continue;
                 // This relies on FieldType's declared order: every value from Object through
                 // Particle names a catalog resource.
                 if (field.fieldType >= NodeBlueprint.Field.FieldType.Object &&

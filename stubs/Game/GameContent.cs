@@ -50,6 +50,8 @@ namespace GameStandIn
             GameScenes.SavedUnits.Add(new KeyValuePair<string, UnitBlueprint>("Broken save", null));
             GameObject burn = Prefab("Burn");
             burn.AddComponent<UnitEffectBase>().effectID = "Burn";
+            var flames = new GameObject("Flames", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
+            flames.transform.SetParent(burn.transform, false);
             Effects["Burn"] = burn;
             GameObject dodge = Prefab("Dodge Back");
             dodge.AddComponent<DodgeMove>().moves = new[] { new DodgeMove.CombatMove { force = new Vector3(0f, 1f, -4f) } };

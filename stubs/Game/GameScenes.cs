@@ -138,6 +138,11 @@ namespace GameStandIn
             Make("Water", typeof(PirateWaterManager));
             Make("DM UI", typeof(DMUIManager));
             Make("Game Mode", typeof(CurtainController), typeof(SandboxGameMode));
+            // The map's post-processing: a global volume whose profile holds the usual effects (all off).
+            PostProcessVolume post = Make("Post Process", typeof(PostProcessVolume)).GetComponent<PostProcessVolume>();
+            post.isGlobal = true;
+            foreach (Type t in new[] { typeof(Vignette), typeof(MotionBlur), typeof(DepthOfField), typeof(AmbientOcclusion), typeof(ColorGrading), typeof(AutoExposure) })
+                post.profile.AddSettings(t);
             AddBroken();
             BattleStarted?.Invoke(scene);
         }

@@ -22,6 +22,7 @@ namespace Host
         public string Editor;
         public readonly List<KeyValuePair<int, string>> Presses = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Clicks = new List<KeyValuePair<int, string>>();
+        public readonly List<KeyValuePair<int, string>> Types = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Scenes = new List<KeyValuePair<int, string>>();
         public readonly List<string> Broken = new List<string>();
         public bool Screen, Units;
@@ -41,6 +42,7 @@ namespace Host
                     case "--editor": o.Editor = Next(); break;
                     case "--press": o.Presses.Add(AtFrames(Next())); break;
                     case "--click": o.Clicks.Add(AtFrame(Next())); break;
+                    case "--type": o.Types.Add(AtFrame(Next())); break;
                     case "--scene": o.Scenes.Add(AtFrame(Next())); break;
                     case "--missing-script": o.Broken.Add(Next()); break;
                     case "--screen": o.Screen = true; break;
@@ -81,7 +83,7 @@ namespace Host
             catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
+                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--type LABEL=TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
                 return 2;
             }
             Run(o);
@@ -126,6 +128,7 @@ namespace Host
                 }
                 keys.Update(frame, o.Presses);
                 foreach (var c in o.Clicks.Where(c => c.Key == frame)) ScreenText.QueueClick(c.Value);
+                foreach (var t in o.Types.Where(t => t.Key == frame)) { int eq = t.Value.IndexOf('='); ScreenText.QueueType(t.Value.Substring(0, eq), t.Value.Substring(eq + 1)); }
                 Engine.Frame();
             }
             if (o.Units) foreach (string line in DescribeUnits()) Console.WriteLine(line);
@@ -215,6 +218,12 @@ namespace Host
                 "Legacy Shaders/Particles/Alpha Blended Premultiply", "Particles/Standard Unlit", "Hidden/PostProcessing/CopyStd",
                 "Hidden/PostProcessing/Uber", "Hidden/PostProcessing/Bloom", "Hidden/PostProcessing/Texture2DLerp" })
                 Shader.Available.Add(name);
+            // The post-processing package's resources asset, which the game ships with its cameras.
+            var resources = ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.PostProcessResources>();
+            resources.shaders.uber = Shader.Find("Hidden/PostProcessing/Uber");
+            resources.shaders.bloom = Shader.Find("Hidden/PostProcessing/Bloom");
+            resources.shaders.copyStd = Shader.Find("Hidden/PostProcessing/CopyStd");
+            resources.shaders.texture2dLerp = Shader.Find("Hidden/PostProcessing/Texture2DLerp");
         }
 
         /// <summary>Holds the keys of "--press Ctrl+Shift+F11@5" for one frame.</summary>

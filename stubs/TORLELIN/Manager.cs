@@ -124,6 +124,22 @@ namespace IDK
         {
             RefreshAbility();
             Debug.Log("Testing ability on a unit: " + (m_ability != null ? m_ability.name : "none"));
+            SpawnTestUnits();
+        }
+
+        private readonly List<GameObject> m_TestUnits = new List<GameObject>();
+
+        /// <summary>The test field: a red unit carrying the ability and a blue one facing it, in the editor scene; a new test replaces them.</summary>
+        private void SpawnTestUnits()
+        {
+            foreach (GameObject old in m_TestUnits) if (old != null) Destroy(old);
+            m_TestUnits.Clear();
+            if (!GameStandIn.GameContent.Units.TryGetValue("Peasant", out Landfall.TABS.UnitBlueprint bp)) return;
+            bp.Spawn(new Vector3(0f, 0f, -2f), Quaternion.identity, Landfall.TABS.Team.Red, out Landfall.TABS.Unit red);
+            bp.Spawn(new Vector3(0f, 0f, 2f), Quaternion.LookRotation(Vector3.back), Landfall.TABS.Team.Blue, out Landfall.TABS.Unit blue);
+            if (red != null) m_TestUnits.Add(red.gameObject);
+            if (blue != null) m_TestUnits.Add(blue.gameObject);
+            if (red != null && m_ability != null) Instantiate(m_ability, red.transform).SetActive(true);
         }
 
         /// <summary>Opens the searchable list panel with one button per item.</summary>

@@ -311,6 +311,9 @@ namespace UnityEngine
             RunInvokes();
             RunCoroutines(ReadyAfterUpdate);
             Broadcast("LateUpdate");
+            GL.BeginFrame();
+            Broadcast("OnRenderObject");
+            GL.EndFrame();
             Broadcast("OnGUI");
             ScreenText.EndGUI();
             AfterGUI?.Invoke();

@@ -665,11 +665,16 @@ namespace UnityEngine
         public static void LoadPixelMatrix() { }
         public static void LoadIdentity() { }
         public static void MultMatrix(Matrix4x4 m) { }
-        public static void Begin(int mode) { }
+        private static int s_Mode, s_Vertices;
+        /// <summary>Line segments drawn by OnRenderObject in the last frame (nothing is drawn; they are counted).</summary>
+        public static int LastFrameLines { get; private set; }
+        internal static void BeginFrame() { s_Vertices = 0; }
+        internal static void EndFrame() { LastFrameLines = s_Vertices / 2; }
+        public static void Begin(int mode) { s_Mode = mode; }
         public static void End() { }
         public static void Color(Color c) { }
-        public static void Vertex(Vector3 v) { }
-        public static void Vertex3(float x, float y, float z) { }
+        public static void Vertex(Vector3 v) { if (s_Mode == LINES) s_Vertices++; }
+        public static void Vertex3(float x, float y, float z) { if (s_Mode == LINES) s_Vertices++; }
         public static void TexCoord2(float x, float y) { }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public static void Flush() { }

@@ -119,6 +119,7 @@ namespace UnityEngine
         }
         internal static string Field(string text)
         {
+            text = ScreenText.TakeTyped(text);
             ScreenText.Record("field", text ?? "");
             return text;
         }

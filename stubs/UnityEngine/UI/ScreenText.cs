@@ -18,8 +18,26 @@ namespace UnityEngine
         /// <summary>Extra lines that stand-ins add for objects that are only values (for example the node editor's boards).</summary>
         public static readonly List<Func<IEnumerable<string>>> Providers = new List<Func<IEnumerable<string>>>();
 
+        private static readonly List<KeyValuePair<string, string>> s_PendingTypes = new List<KeyValuePair<string, string>>();
+        private static string s_LastLabel;
+
         /// <summary>IMGUI: records one drawn element of this frame.</summary>
-        public static void Record(string kind, string text) { s_Current.Add(kind.Length == 0 ? text : "[" + kind + "] " + text); }
+        public static void Record(string kind, string text)
+        {
+            if (kind.Length == 0) s_LastLabel = text;
+            s_Current.Add(kind.Length == 0 ? text : "[" + kind + "] " + text);
+        }
+
+        /// <summary>Host: type <paramref name="text"/> into the IMGUI text field drawn after the label <paramref name="label"/>.</summary>
+        public static void QueueType(string label, string text) { s_PendingTypes.Add(new KeyValuePair<string, string>(label, text)); }
+
+        /// <summary>IMGUI: the typed text when one is queued for the field after the last label, else <paramref name="text"/>.</summary>
+        internal static string TakeTyped(string text)
+        {
+            for (int i = 0; i < s_PendingTypes.Count; i++)
+                if (s_LastLabel != null && Matches(s_LastLabel, s_PendingTypes[i].Key)) { text = s_PendingTypes[i].Value; s_PendingTypes.RemoveAt(i); break; }
+            return text;
+        }
 
         /// <summary>Host: queue a click on the control whose caption is <paramref name="caption"/>.</summary>
         public static void QueueClick(string caption) { s_PendingClicks.Add(caption); }
@@ -113,6 +131,7 @@ namespace UnityEngine
                 Walk(canvas.transform, lines, 1);
             }
             if (s_LastFrame.Count > 0) { lines.Add("gui:"); foreach (string l in s_LastFrame) lines.Add("  " + l); }
+            if (GL.LastFrameLines > 0) lines.Add("gl lines: " + GL.LastFrameLines);
             foreach (var p in Providers)
             {
                 try { lines.AddRange(p()); } catch (Exception e) { lines.Add("(screen provider failed: " + e.Message + ")"); }
