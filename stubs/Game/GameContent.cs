@@ -52,6 +52,7 @@ namespace GameStandIn
             burn.AddComponent<UnitEffectBase>().effectID = "Burn";
             var flames = new GameObject("Flames", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
             flames.transform.SetParent(burn.transform, false);
+            flames.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Flames" };
             Effects["Burn"] = burn;
             GameObject dodge = Prefab("Dodge Back");
             dodge.AddComponent<DodgeMove>().moves = new[] { new DodgeMove.CombatMove { force = new Vector3(0f, 1f, -4f) } };

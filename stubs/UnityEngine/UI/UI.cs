@@ -181,7 +181,9 @@ namespace UnityEngine.EventSystems
             foreach (T h in target.GetComponents<T>())
             {
                 if (h is Behaviour b && !b.isActiveAndEnabled) continue;
-                functor(h, eventData); any = true;
+                // As in the engine, a handler's exception is logged and the event goes on.
+                try { functor(h, eventData); } catch (Exception e) { Debug.LogException(e); }
+                any = true;
             }
             return any;
         }
