@@ -56,6 +56,9 @@ namespace GameStandIn
             GameScenes.SavedUnits.Add(new KeyValuePair<string, UnitBlueprint>("Broken save", null));
             GameObject burn = Prefab("Burn");
             burn.AddComponent<BurnEffect>().effectID = "Burn";
+            var flames = new GameObject("Flames", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
+            flames.transform.SetParent(burn.transform, false);
+            flames.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Flames" };
             Effects["Burn"] = burn;
             GameObject dodge = Prefab("Dodge Back");
             dodge.AddComponent<DodgeMove>().moves = new[] { new DodgeMove.CombatMove { force = new Vector3(0f, 1f, -4f) } };
