@@ -32,6 +32,13 @@ namespace IDK
             Catalogues.Fill();
             BuiltInNodes.Register(Main.nodeDatabase);
             Logger.LogInfo("Node database ready: " + Main.nodeDatabase.Count + " nodes");
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += LoadLibrary;
+        }
+
+        /// <summary>The ability library is read when the first scene loads, once every plugin has started.</summary>
+        private void LoadLibrary(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        {
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= LoadLibrary;
             int count = Main.LoadAbilities();
             Logger.LogInfo("Loaded " + count + " abilities from " + Main.abilitespath);
         }
