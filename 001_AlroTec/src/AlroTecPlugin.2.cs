@@ -95,6 +95,8 @@ namespace AlroTec
         }
 
         private static string Key(string name) => Mark + name;
+        // The base is cut so the numbered name stays within Sanitize's 40 characters and lookups find it.
+        private static string Numbered(string name, int n) { string suffix = " #" + n; return name.Substring(0, Math.Min(name.Length, 40 - suffix.Length)) + suffix; }
 
         public static int Count => _molds.Count;
 
@@ -146,8 +148,8 @@ namespace AlroTec
                     // Suffixes start at 2. If "fx" and "fx #2" are both taken, the new mold
                     // becomes "fx #3".
                     int n = 2;
-                    while (_molds.ContainsKey(Key(name + " #" + n)) && n < 999) n++;
-                    name = name + " #" + n; key = Key(name);
+                    while (_molds.ContainsKey(Key(Numbered(name, n))) && n < 999) n++;
+                    name = Numbered(name, n); key = Key(name);
                 }
                 else
                 {
@@ -604,7 +606,7 @@ namespace AlroTec
                             "Cast object mold 存物体模具",
                             cat,
                             cJewel,
-                            new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.Event, NodeBlueprint.ConnectionType.Trigger, NodeBlueprint.ConnectionType.Object },
+                            new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.Event, NodeBlueprint.ConnectionType.Trigger, NodeBlueprint.ConnectionType.Object, NodeBlueprint.ConnectionType.Input, NodeBlueprint.ConnectionType.NextNode },
                             mcFields,
                             typeof(MoldCastNode));
                     }

@@ -576,8 +576,8 @@ namespace AlroTec
             return new List<global::IDK.NodeBlueprint.ConnectionType> {
                 global::IDK.NodeBlueprint.ConnectionType.InputFlow,
                 global::IDK.NodeBlueprint.ConnectionType.OutputFlow,
-                global::IDK.NodeBlueprint.ConnectionType.InputGameObject,
-                global::IDK.NodeBlueprint.ConnectionType.InputUnit };
+                global::IDK.NodeBlueprint.ConnectionType.TargetObjectInput,
+                global::IDK.NodeBlueprint.ConnectionType.Target };
         }
     }
 }

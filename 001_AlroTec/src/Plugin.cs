@@ -56,13 +56,13 @@ namespace AlroTec
             return new Pair();
         }
         /// <summary>
-        /// A MOLDCAST with no returned-variable connection also opens a block that needs its own
+        /// A MOLDCAST with no object connection also opens a block that needs its own
         /// break.
         /// </summary>
         private static bool IsBlockStart(SavedNode node)
         {
             return node.blueprint.nodeFunction == typeof(ReapetNode)
-                || node.blueprint.key == "MOLDCAST" && Utility.GetNode(node.connections, NodeBlueprint.ConnectionType.ReturnedVariableNode) == null;
+                || node.blueprint.key == "MOLDCAST" && Utility.GetNode(node.connections, NodeBlueprint.ConnectionType.Object) == null;
         }
 
         internal static System.Collections.IEnumerator Loop(SavedNode repeat, Unit unit, NodeRunner runner, string[] fields, SavedNode boundary)

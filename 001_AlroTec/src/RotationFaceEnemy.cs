@@ -64,7 +64,7 @@ internal static class RotationFaceEnemy {
         SavedNode input = null;
         // A failed lookup returns false instead of falling back, so a broken connection never
         // silently aims at the native target.
-        try { input = Utility.GetNode(connections, NodeBlueprint.ConnectionType.RESULT); }
+        try { input = Utility.GetNode(connections, NodeBlueprint.ConnectionType.Target); }
         catch (Exception e) { source = "connected Unit input lookup failed: " + e.Message; return false; }
         if (input != null) {
             Unit[] units;

@@ -56,7 +56,7 @@ namespace AlroTec
             // own unit.
             if (who == "From Unit / GameObject")
             {
-                Unit[] src = X.TargetUnits(connections, unit);
+                Unit[] src = AcNodeFixes.Input<Unit>(connections, unit, NodeBlueprint.ConnectionType.fromUnit);
                 if (src.Length > 0 && src[0] != null)
                 {
                     center   = src[0];

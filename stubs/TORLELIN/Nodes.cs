@@ -285,6 +285,19 @@ namespace IDK.NodeScripts
         }
     }
 
+    /// <summary>The input units as one object variable (a list of objects).</summary>
+    public class ObjectVariableNode : IValueNode
+    {
+        public override bool IsDynamic() { return true; }
+        public override ValuePool GetValuePool(SavedNode savedNode, Unit unit, List<Node.Connection> connections, string[] fields) { return GetDynamicValue(savedNode, unit, connections, fields); }
+        public override ValuePool GetDynamicValue(SavedNode savedNode, Unit unit, List<Node.Connection> connections, string[] fields)
+        {
+            var pool = new ValuePool();
+            pool.AddValue(new ObjectVariable { value = Array.ConvertAll(In.Units(connections, unit), u => (object)u) });
+            return pool;
+        }
+    }
+
     // ---------------- actions ----------------
 
     /// <summary>Plays a sound ("Category&amp;Name") at each input object.</summary>
@@ -485,8 +498,8 @@ namespace IDK.NodeScripts
             if (part != null)
                 foreach (GameObject o in In.Values<GameObject>(connections, unit, ConnectionType.Object))
                 {
-                    if (mode == "Position") TeleportPos(o, part);
-                    else if (mode == "Rotation") TeleportRot(o, part);
+                    if (mode == "Position only") TeleportPos(o, part);
+                    else if (mode == "Rotation only") TeleportRot(o, part);
                     else TeleportObject(o, part);
                 }
             yield return Utility.TriggerConnection(savedNode, nodeRunner, 0);

@@ -51,6 +51,7 @@ namespace IDK
         {
             var ports = new List<ConnectionType> { ConnectionType.Do, ConnectionType.BeginNodeAssignable };
             ports.AddRange(StockInputs);
+            ports.Add(ConnectionType.Input); ports.Add(ConnectionType.NextNode);
             if (extra != null) ports.AddRange(extra);
             Add(db, key, title, "Action", NodeBlueprint.Type.SCRIPT, function, ports, fields);
         }
@@ -88,6 +89,7 @@ namespace IDK
             Value(db, "GETHEALTH", "Get unit health", typeof(GetUnitHealth), Drop("Mode", "Normal", "Percent"));
             Value(db, "GETMAXHEALTH", "Get unit max health", typeof(GetMaxUnitHealth));
             Value(db, "NUMBER", "Number", typeof(NumberNode), Num("Value"));
+            Value(db, "OBJECTVARIABLE", "Object variable", typeof(ObjectVariableNode));
 
             Action(db, "PLAYSOUND", "Play sound", typeof(PlaySoundNode), null, Text("SoundRef", FieldType.Sound), Num("Volume"), Num("Pitch"));
             Action(db, "PLAYSLICE", "Play slice", typeof(PlaySlice), null);
@@ -101,7 +103,7 @@ namespace IDK
             Action(db, "ADDFORCE", "Add force", typeof(AddForceNode), null, Num("Forward"), Num("Right"), Num("Up"));
             Action(db, "ADDFORCEGLOBAL", "Add global force", typeof(AddGlobalForceNode), null, Num("X"), Num("Y"), Num("Z"));
             Action(db, "ROTATETOUNIT", "Rotate towards unit", typeof(RotateTowardsNode), new[] { ConnectionType.ReturnedVariableNode }, Drop("Body part", parts));
-            Action(db, "GOTOUNIT", "Go to unit", typeof(GoToUnitNode), null, Drop("Mode", "Both", "Position", "Rotation"), Drop("Body part", parts));
+            Action(db, "GOTOUNIT", "Go to unit", typeof(GoToUnitNode), null, Drop("Mode", "Both", "Position only", "Rotation only"), Drop("Body part", parts));
             Action(db, "FREAZE", "Freeze unit", typeof(FreezeNode), null, Num("Seconds"));
             Action(db, "SETHEALTH", "Set unit health", typeof(SetUnitHealth), null, Num("Value"), Drop("Mode", "Set", "Add", "Multiply", "Set (%)", "Add (%)"));
             Action(db, "SETUNITDAMAGE", "Set unit damage", typeof(SetUnitDamage), null, Num("Multiplier"));
