@@ -96,6 +96,21 @@ namespace IDK
     /// <summary>Builds node views from blueprints.</summary>
     internal static class NodeViews
     {
+        /// <summary>A view's field rows in blueprint field order, found by field name (rows may be moved among their siblings).</summary>
+        internal static List<NodeField> Rows(Node view)
+        {
+            var rows = new List<NodeField>(view.GetComponentsInChildren<NodeField>(true));
+            if (view.blueprint == null || view.blueprint.fields == null || view.blueprint.fields.Count != rows.Count) return rows;
+            var ordered = new List<NodeField>();
+            foreach (NodeBlueprint.Field f in view.blueprint.fields)
+            {
+                NodeField row = rows.Find(r => r.name == f.name && !ordered.Contains(r));
+                if (row == null) return rows;
+                ordered.Add(row);
+            }
+            return ordered;
+        }
+
         private static GameObject Child(Transform parent, string name)
         {
             var go = new GameObject(name, typeof(RectTransform));

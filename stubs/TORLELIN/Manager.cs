@@ -82,7 +82,7 @@ namespace IDK
                 saved.blueprint = view.blueprint;
                 saved.position = view.transform.position;
                 saved.corispondingNode = view;
-                foreach (NodeField f in view.GetComponentsInChildren<NodeField>(true)) saved.fields.Add(f.Value);
+                foreach (NodeField f in NodeViews.Rows(view)) saved.fields.Add(f.Value);
                 map[view] = saved;
             }
             foreach (Node view in views)
@@ -235,8 +235,8 @@ namespace IDK
                 view.corispondingNode = saved;
                 saved.corispondingNode = view;
                 view.transform.position = saved.position;
-                NodeField[] rows = view.GetComponentsInChildren<NodeField>(true);
-                for (int i = 0; i < rows.Length && i < saved.fields.Count; i++) rows[i].Value = saved.fields[i];
+                List<NodeField> rows = NodeViews.Rows(view);
+                for (int i = 0; i < rows.Count && i < saved.fields.Count; i++) rows[i].Value = saved.fields[i];
                 views[saved] = view;
             }
             foreach (var pair in views)

@@ -92,5 +92,14 @@ namespace AlroTec.Tests.Flow
             Assert.Contains("before=(0.00, 30.00, 0.00)", run.Lines("(Face enemy) frame=").Single());
             Assert.True(run.Has("(Face enemy) skipped: connected Unit input has no usable enemy"));
         }
+
+        [Fact]
+        public void Rotation_fields_in_the_editor_keep_their_values_when_moved_by_duration()
+        {
+            // The enhanced TRANSFORMROT view puts the vector space after the mode and the forward vector before the duration.
+            HostRun run = HostRun.Start("--frames", "10", "--editor", HostRun.Data("Flow/9301.ability"), "--screen");
+            string rows = string.Join("|", run.Output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("[field]") || l.StartsWith("[dropdown]")));
+            Assert.Contains("Dropdown = Turn left|[dropdown] Dropdown = Local|[field] InputField = 90|[field] InputField = 0|[field] InputField = 0|[field] InputField = 1|[field] InputField = 0|", rows);
+        }
     }
 }
