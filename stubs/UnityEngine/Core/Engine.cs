@@ -312,6 +312,9 @@ namespace UnityEngine
             RunCoroutines(ReadyAfterUpdate);
             Broadcast("LateUpdate");
             RenderValues.RenderCameras();
+            GL.BeginFrame();
+            Broadcast("OnRenderObject");
+            GL.EndFrame();
             Broadcast("OnGUI");
             ScreenText.EndGUI();
             AfterGUI?.Invoke();
