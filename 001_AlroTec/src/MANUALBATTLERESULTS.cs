@@ -465,6 +465,7 @@ namespace AlroTec
                 throw new MissingMethodException("Native MenuSettingsButton.UpdateUI(int) is unavailable");
             _update = Delegate.CreateDelegate(typeof(Action<int>), button, update, true) as Action<int>;
             _setting = button.settingsInstance;
+            _setting.OnValueChanged += _update;
         }
 
         void OnDestroy()

@@ -224,10 +224,10 @@ namespace AlroTec {
     }
 
     static bool IsExtendedId(string key) {
-      // The suffix " [torlelin:" plus 24 hex digits plus "]" is 31 characters. Length > 31 rejects a
+      // The suffix " [torlelin:" plus 24 hex digits plus "]" is 36 characters. Length > 36 rejects a
       // key that is only the suffix.
       return key != null && key.EndsWith("]", StringComparison.Ordinal)
-        && key.LastIndexOf(" [torlelin:", StringComparison.Ordinal) == key.Length - 31 && key.Length > 31;
+        && key.LastIndexOf(" [torlelin:", StringComparison.Ordinal) == key.Length - 36 && key.Length > 36;
     }
     static string Digest(string value) {
       using (SHA256 sha = SHA256.Create())

@@ -29,9 +29,12 @@ namespace GameStandIn
         {
             Units.Clear(); Weapons.Clear(); Projectiles.Clear(); Explosions.Clear(); Effects.Clear();
             GameObject small = MakeExplosion("Small Explosion", 60f, 2.5f, 6f);
-            MakeExplosion("Big Explosion", 150f, 5f, 14f);
+            GameObject sparks = new GameObject("Sparks", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
+            sparks.transform.SetParent(MakeExplosion("Big Explosion", 150f, 5f, 14f).transform, false);
+            Asset("Spark Burst").AddComponent<Explosion>().damage = 20f;
             GameObject arrow = MakeProjectile("Arrow", 40f, 9.81f, 35f, null);
             MakeProjectile("Fireball", 20f, 0f, 20f, small);
+            MakeProjectile("Web", 10f, 9.81f, 35f, null);
             GameObject pitchfork = Melee("Pitchfork", 35f, 2.2f, 1.3f);
             GameObject sword = Melee("Sword", 60f, 1.9f, 1.2f);
             GameObject bow = Bow("Bow", arrow);
@@ -39,6 +42,9 @@ namespace GameStandIn
             GameScenes.UnitBases.Add(Blueprint("Peasant", 100f, pitchfork, null, 80));
             GameScenes.UnitBases.Add(Blueprint("Squire", 160f, sword, null, 140));
             Blueprint("Archer", 80f, bow, null, 120);
+            GameObject shield = Held("Shield", new Vector3(0.6f, 0.8f, 0.1f), Vector3.zero, 3f);
+            shield.AddComponent<ShieldWobble>();
+            Blueprint("Shieldbearer", 120f, sword, shield, 110).UnitBase.AddComponent<BlockMove>();
             GameScenes.SavedUnits.Clear();
             var copy = Object.Instantiate(GameScenes.UnitBases[0]);
             copy.Name = "Peasant copy";
@@ -75,6 +81,23 @@ namespace GameStandIn
             }
             var go = new GameObject(name);
             go.transform.SetParent(s_Prefabs, false);
+            return go;
+        }
+
+        private static Transform s_Assets;
+
+        /// <summary>A game asset loaded in memory but listed nowhere (no scene, not in the catalogues).</summary>
+        private static GameObject Asset(string name)
+        {
+            if (s_Assets == null)
+            {
+                var holder = new GameObject("Assets");
+                holder.SetActive(false);
+                s_Assets = holder.transform;
+            }
+            var go = new GameObject(name);
+            go.transform.SetParent(s_Assets, false);
+            Resources.Register(name, go);
             return go;
         }
 

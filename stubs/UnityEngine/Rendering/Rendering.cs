@@ -679,6 +679,13 @@ namespace UnityEngine
     {
         /// <summary>Assets the host registered by path.</summary>
         public static readonly Dictionary<string, Object> Registered = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Registers an asset by path. Assets belong to no scene, so a GameObject asset's root leaves its scene.</summary>
+        public static void Register(string path, Object asset)
+        {
+            Registered[path] = asset;
+            GameObject go = asset as GameObject ?? (asset as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.MoveToScene(null);
+        }
         public static T Load<T>(string path) where T : Object { return Registered.TryGetValue(path, out Object o) ? o as T : null; }
         public static Object Load(string path) { return Registered.TryGetValue(path, out Object o) ? o : null; }
         public static Object Load(string path, Type type) { Object o = Load(path); return o != null && type.IsInstanceOfType(o) ? o : null; }
