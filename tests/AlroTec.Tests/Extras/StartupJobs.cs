@@ -60,7 +60,7 @@ namespace AlroTec.Tests.Extras
             HostRun run = HostRun.Start("--frames", "3");
             Assert.Matches(@"\(Patch\) owner=quavelor.torlelin.extras classes: applied=2\d\d skipped=\d incompatible=\d waiting=0", run.Log);
             Assert.True(run.Has("(Patch) AcSelectorUcmStaleUiPatch: skipped by preparation"));
-            Assert.True(run.Has("(Patch) Disabled incompatible patch class DealDamageIndicatorRatePatch; rollback=True"));
+            Assert.True(run.Has("(Patch) DealDamageIndicatorRatePatch: applied targets=1"));
         }
 
         [Fact]
