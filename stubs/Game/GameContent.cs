@@ -31,7 +31,7 @@ namespace GameStandIn
             GameObject small = MakeExplosion("Small Explosion", 60f, 2.5f, 6f);
             GameObject sparks = new GameObject("Sparks", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
             sparks.transform.SetParent(MakeExplosion("Big Explosion", 150f, 5f, 14f).transform, false);
-            Asset("Spark Burst").AddComponent<Explosion>().damage = 20f;
+            Asset("Thunderclap").AddComponent<Explosion>().damage = 20f;
             GameObject arrow = MakeProjectile("Arrow", 40f, 9.81f, 35f, null);
             MakeProjectile("Fireball", 20f, 0f, 20f, small);
             MakeProjectile("Web", 10f, 9.81f, 35f, null);

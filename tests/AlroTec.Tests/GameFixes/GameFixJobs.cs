@@ -299,7 +299,7 @@ namespace AlroTec.Tests.GameFixes
         public void J34_Catalogue_lists_an_in_memory_explosion_asset()
         {
             HostRun run = Run(null, "--frames", "14", "--scene", "Battle@3", "--press", "F9@6", "--click", "Library@8", "--click", "Explosions@10", "--screen");
-            Assert.Matches(@"\[button\] Assets\+Spark Burst \[torlelin:[0-9A-F]{24}\]", run.Output);
+            Assert.Matches(@"\[button\] Assets\+Thunderclap \[torlelin:[0-9A-F]{24}\]", run.Output);
             Assert.Contains("[button] Small Explosion", run.Output);
             Assert.True(run.Has("(Shared catalog) generation=1 ambiguous preview-only=0"));
         }
