@@ -358,6 +358,7 @@ namespace IDK.NodeScripts
                 {
                     GameObject go = UnityEngine.Object.Instantiate<GameObject>(prefab);
                     go.transform.position = o.transform.position;
+                    go.SetActive(true);
                     Explosion explosion = go.GetComponent<Explosion>();
                     if (explosion != null)
                     {
@@ -591,7 +592,7 @@ namespace IDK.NodeScripts
     {
         public override IEnumerator RunNode(SavedNode savedNode, Unit unit, List<Node.Connection> connections, string[] fields, NodeRunner nodeRunner)
         {
-            Variable[] counts = In.Values<Variable>(connections, unit, ConnectionType.Variable);
+            Variable[] counts = In.Values<Variable>(connections, unit, ConnectionType.Variable, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue);
             int times = counts.Length > 0 ? (int)counts[0].value : 0;
             for (int i = 0; i < times; i++) yield return Utility.TriggerConnection(savedNode, nodeRunner, 0);
         }
@@ -660,7 +661,7 @@ namespace IDK.NodeScripts
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override IEnumerator RunNode(SavedNode savedNode, Unit unit, List<Node.Connection> connections, string[] fields, NodeRunner nodeRunner)
         {
-            Variable[] values = In.Values<Variable>(connections, unit, ConnectionType.Variable);
+            Variable[] values = In.Values<Variable>(connections, unit, ConnectionType.Variable, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue);
             float a = values.Length > 0 ? values[0].value : 0f, b = In.Num(fields, 1, 0f);
             string op = In.Text(fields, 0, ">");
             bool pass = op == "<" ? a < b : op == "=" ? Mathf.Approximately(a, b) : a > b;

@@ -31,7 +31,7 @@ namespace IDK
             return list;
         }
 
-        private static readonly ConnectionType[] StockInputs = { ConnectionType.Unit, ConnectionType.Target, ConnectionType.Object, ConnectionType.TargetObjectInput, ConnectionType.GameObject, ConnectionType.FIELD_BODY, ConnectionType.Variable, ConnectionType.Any };
+        private static readonly ConnectionType[] StockInputs = { ConnectionType.Unit, ConnectionType.Target, ConnectionType.Object, ConnectionType.TargetObjectInput, ConnectionType.GameObject, ConnectionType.FIELD_BODY, ConnectionType.Variable, ConnectionType.Any, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue };
 
         private static NodeBlueprint.Field Num(string name) { return new NodeBlueprint.Field(name, TMP_InputField.ContentType.DecimalNumber); }
         private static NodeBlueprint.Field Text(string name, FieldType kind = FieldType.Text) { return new NodeBlueprint.Field(name, TMP_InputField.ContentType.Standard) { fieldType = kind }; }
@@ -52,6 +52,7 @@ namespace IDK
             var ports = new List<ConnectionType> { ConnectionType.Do, ConnectionType.BeginNodeAssignable };
             ports.AddRange(StockInputs);
             if (extra != null) ports.AddRange(extra);
+            foreach (ConnectionType t in NodeBlueprint.ExecInputs) if (!ports.Contains(t)) ports.Add(t);
             Add(db, key, title, "Action", NodeBlueprint.Type.SCRIPT, function, ports, fields);
         }
 

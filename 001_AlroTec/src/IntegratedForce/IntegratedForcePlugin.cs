@@ -420,7 +420,7 @@ namespace AlroTec.IntegratedForce
                 NumField("Size"), NumField("Duration (s)"),
                 DropField("Force mode", ModeImpulseWeight, ModeConstantWeight, ModeImpulseAbsolute, ModeConstantAbsolute)
             };
-            Add(db, KEY_FORCE_WORLD, "Custom force on unit", "Unit Tools", UnityEngine.Color.magenta, Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(WorldForceNode));
+            Add(db, KEY_FORCE_WORLD, "Custom force on unit", "Unit Tools", UnityEngine.Color.magenta, Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Target, NodeBlueprint.ConnectionType.String), fields, typeof(WorldForceNode));
         }
 
         static void RegisterForceRelative(Dictionary<string, NodeBlueprint> db)
@@ -434,7 +434,7 @@ namespace AlroTec.IntegratedForce
                 DropField("Direction space", SpaceFacing, SpaceTransform, SpaceWorld)
             };
             Add(db, KEY_FORCE_RELATIVE, "Custom force (unit-relative)", "Unit Tools", new UnityEngine.Color(0.85f, 0.35f, 0.9f),
-                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(RelativeForceNode));
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Target, NodeBlueprint.ConnectionType.String), fields, typeof(RelativeForceNode));
         }
 
         static void RegisterMakeAttack(Dictionary<string, NodeBlueprint> db)
