@@ -34,6 +34,8 @@ namespace AlroTec
             // This output fires when a limited hit sets pendingTrigger. Fields 4 and 5 added below
             // are read by index in RunNode and Start.
             blueprint.connections.Add(NodeBlueprint.ConnectionType.Output);
+            // The node now runs on flow (Enable/Disable), so it also needs the run's input port.
+            blueprint.connections.Add(NodeBlueprint.ConnectionType.Do);
             blueprint.fields.Add(AlroTecPlugin.Drop("Operation", Operations));
             blueprint.fields.Add(AlroTecPlugin.Num("Active duration (s, 0 = until disabled)", 0));
             blueprint.nodeFunction = typeof(ControlledDamageLimiterNode);
