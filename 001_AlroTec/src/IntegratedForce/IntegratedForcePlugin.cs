@@ -648,7 +648,7 @@ namespace AlroTec.IntegratedForce
                 DropField("Output", OutMarker, OutHitObject, OutSelf)
             };
             Add(db, KEY_HIT_TRIGGER, "On hit", "Triggers", new UnityEngine.Color(1f, 0.75f, 0.2f),
-                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.Object), fields, typeof(OnHitTriggerNode));
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.Object, NodeBlueprint.ConnectionType.BeginNodeAssignable), fields, typeof(OnHitTriggerNode));
         }
 
         // A trigger node: it subscribes to the caster's swings itself, so Trigger replaces Normal
@@ -657,7 +657,7 @@ namespace AlroTec.IntegratedForce
         {
             var fields = new List<NodeBlueprint.Field> { DropField("Hand", HandBoth, HandLeft, HandRight) };
             Add(db, KEY_SWING_TRIGGER, "On weapon swing", "Triggers", new UnityEngine.Color(1f, 0.6f, 0.3f),
-                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(OnSwingTriggerNode));
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.BeginNodeAssignable), fields, typeof(OnSwingTriggerNode));
             db[KEY_SWING_TRIGGER].type = NodeBlueprint.Type.Trigger;
         }
     }
