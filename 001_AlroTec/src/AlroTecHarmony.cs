@@ -84,7 +84,7 @@ namespace AlroTec
 			// caster's main target.
 			if (Utility.GetNode(connections, NodeBlueprint.ConnectionType.Unit) != null)
 			{
-				Landfall.TABS.Unit[] units = X.TargetUnits(connections, caster);
+				Landfall.TABS.Unit[] units = AcNodeFixes.Units(connections, caster);
 				if (units.Length != 0)
 					target = units[0];
 			}
