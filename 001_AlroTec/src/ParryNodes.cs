@@ -32,7 +32,7 @@ namespace AlroTec
   public override ValuePool GetValuePool(SavedNode savedNode,Unit unit,List<Node.Connection> connections,string[] fields){return ParryRuntime.OutputPool(savedNode,unit);}
   public override IEnumerator RunNode(SavedNode savedNode,Unit unit,List<Node.Connection> connections,string[] fields,NodeRunner nodeRunner)
   {
-   GameObject[] objects=NodeToolX.Objects(connections,unit);   Unit[] targets=X.TargetUnits(connections,unit);
+   GameObject[] objects=AcNodeFixes.Objects(connections,unit);   Unit[] targets=X.TargetUnits(connections,unit);
    // CurrentEvent is null when this runs outside a parry. The running unit then acts as defender.
    ParryEvent context=ParryRuntime.CurrentEvent;
    Unit defender=context!=null?context.Defender:unit;
@@ -116,7 +116,7 @@ namespace AlroTec
    // again later never registers a node twice.
    Dictionary<string,NodeBlueprint> db=Main.nodeDatabase;if(db==null)return;Color color=new Color(.9f,.67f,.2f);
    if(!db.ContainsKey("PARRYWINDOW"))AlroTecPlugin.Add(db,"PARRYWINDOW","Parry window","Action",color,
-    new List<NodeBlueprint.ConnectionType>{NodeBlueprint.ConnectionType.trigger,NodeBlueprint.ConnectionType.output,NodeBlueprint.ConnectionType.InputField,NodeBlueprint.ConnectionType.ObjectValue},
+    new List<NodeBlueprint.ConnectionType>{NodeBlueprint.ConnectionType.trigger,NodeBlueprint.ConnectionType.output,NodeBlueprint.ConnectionType.Target,NodeBlueprint.ConnectionType.TargetObjectInput},
     new List<NodeBlueprint.Field>{AlroTecPlugin.Drop("Action",new[]{"Open timed window","Open until closed","Close window"}),AlroTecPlugin.Drop("Defenders",new[]{"Self","Unit input"}),AlroTecPlugin.Num("Window duration (s)",.25f),
     AlroTecPlugin.Num("Perfect interval at window start (s)",.06f),AlroTecPlugin.Num("Front arc (degrees, 360 = all directions)",120f),AlroTecPlugin.Drop("Attack types",new[]{"Melee and projectiles","Melee only","Projectiles only"}),AlroTecPlugin.Drop("Contact rule",new[]{"Any hit on defender","Connected guard objects"}),AlroTecPlugin.Num("Damage blocked (0 to 1)",1f),AlroTecPlugin.Num("Gameplay impulse blocked (0 to 1)",1f),AlroTecPlugin.Num("Max successful parries (0 = unlimited)",1f),
     AlroTecPlugin.Num("Parry power (0 = ignore prefab requirement)",0f),AlroTecPlugin.Drop("After projectile parry",new[]{"Reverse automatically","Hold for Deflect projectile","Discard projectile"}),AlroTecPlugin.Num("Repeat contact protection (real s)",.12f),AlroTecPlugin.Drop("Window time mode",new[]{"Game time","Unscaled time"}),
@@ -128,10 +128,10 @@ namespace AlroTec
     // Only this entry is switched to the trigger type after Add.
     db["WHENPARRIED"].type=NodeBlueprint.Type.trigger;}
    if(!db.ContainsKey("DEFLECTPROJECTILE"))AlroTecPlugin.Add(db,"DEFLECTPROJECTILE","Deflect projectile","Projectiles",color,
-    new List<NodeBlueprint.ConnectionType>{NodeBlueprint.ConnectionType.trigger,NodeBlueprint.ConnectionType.output,NodeBlueprint.ConnectionType.ObjectValue,NodeBlueprint.ConnectionType.InputField,NodeBlueprint.ConnectionType.StringValue},
+    new List<NodeBlueprint.ConnectionType>{NodeBlueprint.ConnectionType.trigger,NodeBlueprint.ConnectionType.output,NodeBlueprint.ConnectionType.Object,NodeBlueprint.ConnectionType.Target,NodeBlueprint.ConnectionType.StringValue},
     new List<NodeBlueprint.Field>{AlroTecPlugin.Drop("Direction",new[]{"Back to attacker","Reverse incoming","Reflect from contact normal","Defender facing","Connected target"}),AlroTecPlugin.Num("Incoming speed multiplier",1f),AlroTecPlugin.Num("Incoming damage multiplier",1f),AlroTecPlugin.Drop("Transfer team and ownership to defender",new[]{"Yes","No"}),AlroTecPlugin.Drop("Gravity",new[]{"Keep gravity","Gravity off"}),AlroTecPlugin.Drop("Homing",new[]{"Disable homing","Retarget to reflected target","Keep existing targeting"}),AlroTecPlugin.Num("Ignore defender after deflection (real s)",.12f),AlroTecPlugin.Num("Max reflections (0 = unlimited)",3f)},typeof(DeflectProjectileNode));
    if(!db.ContainsKey("PARRYPROPERTIES"))AlroTecPlugin.Add(db,"PARRYPROPERTIES","Parry properties","Weapons",color,
-    new List<NodeBlueprint.ConnectionType>{NodeBlueprint.ConnectionType.trigger,NodeBlueprint.ConnectionType.output,NodeBlueprint.ConnectionType.ObjectValue,NodeBlueprint.ConnectionType.InputField},
+    new List<NodeBlueprint.ConnectionType>{NodeBlueprint.ConnectionType.trigger,NodeBlueprint.ConnectionType.output,NodeBlueprint.ConnectionType.TargetObjectInput,NodeBlueprint.ConnectionType.Target},
     new List<NodeBlueprint.Field>{AlroTecPlugin.Drop("Attacks to configure",new[]{"GameObject input","Self weapons","Unit input weapons"}),AlroTecPlugin.Drop("Parry rule",new[]{"Can be parried","Perfect parry only","Cannot be parried","Remove custom rule"}),AlroTecPlugin.Num("Max reflections (0 = unlimited)",3f),AlroTecPlugin.Drop("Include child attacks",new[]{"Yes","No"}),AlroTecPlugin.Drop("Reset current reflection count",new[]{"No","Yes"})},typeof(ParryPropertiesNode));
   }
  }
