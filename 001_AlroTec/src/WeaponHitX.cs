@@ -36,7 +36,7 @@ namespace AlroTec
             if (database == null || database.ContainsKey(Key)) return;
             AlroTecPlugin.Add(database, Key, "Weapon hit controls", "Weapons",
                 new Color(.80f,.40f,.25f), new List<NodeBlueprint.ConnectionType>{NodeBlueprint.ConnectionType.bottom, NodeBlueprint.ConnectionType.data,
-                    NodeBlueprint.ConnectionType.value, NodeBlueprint.ConnectionType.target},
+                    NodeBlueprint.ConnectionType.value, NodeBlueprint.ConnectionType.Target},
                 new List<NodeBlueprint.Field>{
                 AlroTecPlugin.Drop("Weapons to configure", new[] { "Self weapons", "Unit input weapons", "GameObject input" }),
                 AlroTecPlugin.Drop("Operation", new[] { "Apply switches", "Restore all" }),
