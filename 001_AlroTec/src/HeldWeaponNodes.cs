@@ -79,7 +79,7 @@ namespace AlroTec
         /// <summary>
         /// Self yields only the caster, or nothing when there is no caster.
         /// </summary>
-        internal static Unit[] Targets(List<Node.Connection> connections, Unit caster, string selection) => selection == Self ? (caster != null ? new Unit[]{caster} : new Unit[0]) : AcNodeFixes.Units(connections, caster);
+        internal static Unit[] Targets(List<Node.Connection> connections, Unit caster, string selection) => selection == Self ? (caster != null ? new Unit[]{caster} : new Unit[0]) : X.TargetUnits(connections, caster);
 
         internal static bool SuppressFists(WeaponHandler handler) => handler != null && Busy.Contains(handler);
 
