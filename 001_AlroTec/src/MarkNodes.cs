@@ -592,7 +592,8 @@ namespace AlroTec
                         NodeBlueprint.ConnectionType.Input,
                         NodeBlueprint.ConnectionType.Success,
                         NodeBlueprint.ConnectionType.Failure,
-                        NodeBlueprint.ConnectionType.targetingForce,
+                        NodeBlueprint.ConnectionType.Target,
+                        NodeBlueprint.ConnectionType.TargetObjectInput,
                         NodeBlueprint.ConnectionType.Targeting,
                         NodeBlueprint.ConnectionType.targetingForceAll,
                         NodeBlueprint.ConnectionType.toggleCastSucceededWithThis
@@ -628,7 +629,8 @@ namespace AlroTec
                         NodeBlueprint.ConnectionType.Input,
                         NodeBlueprint.ConnectionType.Success,
                         NodeBlueprint.ConnectionType.Failure,
-                        NodeBlueprint.ConnectionType.targetingForce
+                        NodeBlueprint.ConnectionType.Target,
+                        NodeBlueprint.ConnectionType.TargetObjectInput
                     },
                     new List<NodeBlueprint.Field>
                     {
@@ -662,7 +664,8 @@ namespace AlroTec
                         NodeBlueprint.ConnectionType.Input,
                         NodeBlueprint.ConnectionType.Success,
                         NodeBlueprint.ConnectionType.Failure,
-                        NodeBlueprint.ConnectionType.targetingForce,
+                        NodeBlueprint.ConnectionType.Target,
+                        NodeBlueprint.ConnectionType.TargetObjectInput,
                         NodeBlueprint.ConnectionType.Targeting,
                         NodeBlueprint.ConnectionType.targetingForceAll,
                         NodeBlueprint.ConnectionType.toggleCastSucceededWithThis
@@ -699,9 +702,12 @@ namespace AlroTec
                     new List<NodeBlueprint.ConnectionType>
                     {
                         NodeBlueprint.ConnectionType.Failure,
-                        NodeBlueprint.ConnectionType.targetingForce,
+                        NodeBlueprint.ConnectionType.Target,
+                        NodeBlueprint.ConnectionType.TargetObjectInput,
                         NodeBlueprint.ConnectionType
-                            .toggleCastSucceededWithThis
+                            .toggleCastSucceededWithThis,
+                        // The stack count is a number output, read like other number values.
+                        NodeBlueprint.ConnectionType.Variable2
                     },
                     new List<NodeBlueprint.Field>
                     {
@@ -786,7 +792,8 @@ namespace AlroTec
                         NodeBlueprint.ConnectionType.Input,
                         NodeBlueprint.ConnectionType.Success,
                         NodeBlueprint.ConnectionType.Failure,
-                        NodeBlueprint.ConnectionType.targetingForce
+                        NodeBlueprint.ConnectionType.Target,
+                        NodeBlueprint.ConnectionType.TargetObjectInput
                     },
                     watchFields,
                     typeof(WatchMarkNode));

@@ -249,9 +249,10 @@ namespace IDK
             if (nodeScene == null || caster == null) yield break;
             foreach (SavedNode node in nodeScene.everyNode)
             {
-                if (node == null || !(node.InstanceFunction is ITriggerNode trigger)) continue;
-                triggerNodes.Add(node);
+                if (node == null) continue;
                 node.nodeRunners[caster] = this;
+                if (!(node.InstanceFunction is ITriggerNode trigger)) continue;
+                triggerNodes.Add(node);
                 trigger.StartFrame(node, caster, node.connections, node.fields.ToArray(), this);
             }
             yield return null;
