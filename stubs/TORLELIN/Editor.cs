@@ -135,6 +135,9 @@ namespace IDK
                         TMP_InputField input = Child(row.transform, "InputField").AddComponent<TMP_InputField>();
                         input.contentType = f.contentType;
                         input.textComponent = Child(input.transform, "Text").AddComponent<TextMeshProUGUI>();
+                        TextMeshProUGUI hint = Child(input.transform, "Placeholder").AddComponent<TextMeshProUGUI>();
+                        hint.text = f.name;
+                        input.placeholder = hint;
                     }
                 }
             Transform recives = Child(root.transform, "Recives").transform;

@@ -142,7 +142,7 @@ namespace UnityEngine
                 case Slider s: return "[slider] " + c.gameObject.name + " = " + s.value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
                 case InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
                 case Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
-                case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
+                case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + (f.text == "" && f.placeholder is TMP_Text hint ? "(" + hint.text + ")" : f.text);
                 case TMP_Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
             }
             string text = TextOf(c);
