@@ -65,7 +65,7 @@ namespace AlroTec
         internal static float Num(string[] f, int i, float def)
         {
             if (f == null || i < 0 || i >= f.Length) return def;
-            float v; return float.TryParse(f[i], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : def;
+            float v; return float.TryParse(f[i], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out v) && !float.IsNaN(v) && !float.IsInfinity(v) ? v : def;
         }
         /// <summary>
         /// Blank text also gives def, not just a missing index.
@@ -77,7 +77,7 @@ namespace AlroTec
         }
         internal static float ParseF(string[] f, int i)
         {
-            float v; return f != null && i < f.Length && float.TryParse(f[i], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0f;
+            float v; return f != null && i < f.Length && float.TryParse(f[i], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out v) && !float.IsNaN(v) && !float.IsInfinity(v) ? v : 0f;
         }
 
         /// <summary>

@@ -108,6 +108,7 @@ namespace AlroTec.Tests.Combat
             UnitState me = Unit(run, "Peasant", "Red");
             Assert.True(me.Alive && me.Health == 80f, run.Output);
             Assert.True(run.Count("If 0 < 1000: True") >= 1, run.Log);
+            Assert.True(run.Has("[AlroTec] damage tracking hook registered") && run.Has("[AlroTec-OnHit] velocity guard hooked"), run.Log);
         }
 
         [Fact]

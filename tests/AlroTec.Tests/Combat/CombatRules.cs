@@ -11,10 +11,12 @@ namespace AlroTec.Tests.Combat
         {
             // Aimed add force with "Manual": the stock Up push (an aim would have turned it sideways).
             // Custom force with direction (0,0,0) and size -1: straight up with the default size 2.
+            // V2 with size "NaN" and offset "Infinity": default size, no offset, away from the caster.
             HostRun run = Battle(7030, 25);
             UnitState me = Unit(run, "Peasant", "Red"), enemy = Unit(run, "Peasant", "Blue");
             Assert.True(me.Y > 0.5f && me.X < -2f, run.Output);
             Assert.True(enemy.Y > 5f, run.Output);
+            Assert.True(Unit(run, "Squire", "Blue").Z > 6f, run.Output);
         }
 
         [Fact]
