@@ -29,16 +29,28 @@ namespace GameStandIn
         {
             Units.Clear(); Weapons.Clear(); Projectiles.Clear(); Explosions.Clear(); Effects.Clear();
             GameObject small = MakeExplosion("Small Explosion", 60f, 2.5f, 6f);
-            MakeExplosion("Big Explosion", 150f, 5f, 14f);
+            GameObject sparks = new GameObject("Sparks", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
+            sparks.transform.SetParent(MakeExplosion("Big Explosion", 150f, 5f, 14f).transform, false);
+            Asset("Thunderclap").AddComponent<Explosion>().damage = 20f;
             GameObject arrow = MakeProjectile("Arrow", 40f, 9.81f, 35f, null);
             MakeProjectile("Fireball", 20f, 0f, 20f, small);
+            MakeProjectile("Web", 10f, 9.81f, 35f, null);
             GameObject pitchfork = Melee("Pitchfork", 35f, 2.2f, 1.3f);
             GameObject sword = Melee("Sword", 60f, 1.9f, 1.2f);
             GameObject bow = Bow("Bow", arrow);
             GameScenes.UnitBases.Clear();
             GameScenes.UnitBases.Add(Blueprint("Peasant", 100f, pitchfork, null, 80));
             GameScenes.UnitBases.Add(Blueprint("Squire", 160f, sword, null, 140));
+            GameObject helmet = Prefab("Helmet");
+            helmet.AddComponent<PropItem>();
+            helmet.AddComponent<MeshRenderer>();
+            ContentDatabase.Instance().AddProp(new DatabaseID(0, 601), helmet);
+            Units["Squire"].m_propDatabaseIds = new[] { new DatabaseID(0, 601) };
+            Units["Squire"].UnitBase.GetComponent<Unit>().RigType = Stitcher.TransformCatalog.RigType.Gorilla;
             Blueprint("Archer", 80f, bow, null, 120);
+            GameObject shield = Held("Shield", new Vector3(0.6f, 0.8f, 0.1f), Vector3.zero, 3f);
+            shield.AddComponent<ShieldWobble>();
+            Blueprint("Shieldbearer", 120f, sword, shield, 110).UnitBase.AddComponent<BlockMove>();
             GameScenes.SavedUnits.Clear();
             var copy = Object.Instantiate(GameScenes.UnitBases[0]);
             copy.Name = "Peasant copy";
@@ -49,7 +61,10 @@ namespace GameStandIn
             GameScenes.SavedUnits.Add(new KeyValuePair<string, UnitBlueprint>(imported.Name, imported));
             GameScenes.SavedUnits.Add(new KeyValuePair<string, UnitBlueprint>("Broken save", null));
             GameObject burn = Prefab("Burn");
-            burn.AddComponent<UnitEffectBase>().effectID = "Burn";
+            burn.AddComponent<BurnEffect>().effectID = "Burn";
+            var flames = new GameObject("Flames", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
+            flames.transform.SetParent(burn.transform, false);
+            flames.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Flames" };
             Effects["Burn"] = burn;
             GameObject dodge = Prefab("Dodge Back");
             dodge.AddComponent<DodgeMove>().moves = new[] { new DodgeMove.CombatMove { force = new Vector3(0f, 1f, -4f) } };
@@ -75,6 +90,23 @@ namespace GameStandIn
             }
             var go = new GameObject(name);
             go.transform.SetParent(s_Prefabs, false);
+            return go;
+        }
+
+        private static Transform s_Assets;
+
+        /// <summary>A game asset loaded in memory but listed nowhere (no scene, not in the catalogues).</summary>
+        private static GameObject Asset(string name)
+        {
+            if (s_Assets == null)
+            {
+                var holder = new GameObject("Assets");
+                holder.SetActive(false);
+                s_Assets = holder.transform;
+            }
+            var go = new GameObject(name);
+            go.transform.SetParent(s_Assets, false);
+            Resources.Register(name, go);
             return go;
         }
 
@@ -255,7 +287,16 @@ namespace GameStandIn
             Vector3 p = unit.transform.position, v = d != null ? d.currentVelocity : Vector3.zero;
             return string.Format(CultureInfo.InvariantCulture, "unit {0} team={1} pos=({2:0.00},{3:0.00},{4:0.00}) vel=({5:0.00},{6:0.00},{7:0.00}) health={8:0.0}/{9:0.0} alive={10} fallTime={11:0.00} grounded={12}",
                 unit.gameObject.name, unit.Team, p.x, p.y, p.z, v.x, v.y, v.z, d != null ? d.health : 0f, d != null ? d.maxHealth : 0f,
-                d != null && !d.Dead ? "yes" : "no", d != null ? d.fallTime : 0f, d != null && d.isGrounded ? "yes" : "no");
+                d != null && !d.Dead ? "yes" : "no", d != null ? d.fallTime : 0f, d != null && d.isGrounded ? "yes" : "no") + Props(unit);
+        }
+
+        /// <summary>" props=shown/total" for a unit that wears props, else nothing.</summary>
+        private static string Props(Unit unit)
+        {
+            PropItem[] props = unit.GetComponentsInChildren<PropItem>(true);
+            int shown = 0;
+            foreach (PropItem p in props) if (p.visible) shown++;
+            return props.Length == 0 ? "" : " props=" + shown + "/" + props.Length;
         }
     }
 }

@@ -82,7 +82,7 @@ namespace IDK
                 saved.blueprint = view.blueprint;
                 saved.position = view.transform.position;
                 saved.corispondingNode = view;
-                foreach (NodeField f in view.GetComponentsInChildren<NodeField>(true)) saved.fields.Add(f.Value);
+                foreach (NodeField f in NodeViews.Rows(view)) saved.fields.Add(f.Value);
                 map[view] = saved;
             }
             foreach (Node view in views)
@@ -124,6 +124,22 @@ namespace IDK
         {
             RefreshAbility();
             Debug.Log("Testing ability on a unit: " + (m_ability != null ? m_ability.name : "none"));
+            SpawnTestUnits();
+        }
+
+        private readonly List<GameObject> m_TestUnits = new List<GameObject>();
+
+        /// <summary>The test field: a red unit carrying the ability and a blue one facing it, in the editor scene; a new test replaces them.</summary>
+        private void SpawnTestUnits()
+        {
+            foreach (GameObject old in m_TestUnits) if (old != null) Destroy(old);
+            m_TestUnits.Clear();
+            if (!GameStandIn.GameContent.Units.TryGetValue("Peasant", out Landfall.TABS.UnitBlueprint bp)) return;
+            bp.Spawn(new Vector3(0f, 0f, -2f), Quaternion.identity, Landfall.TABS.Team.Red, out Landfall.TABS.Unit red);
+            bp.Spawn(new Vector3(0f, 0f, 2f), Quaternion.LookRotation(Vector3.back), Landfall.TABS.Team.Blue, out Landfall.TABS.Unit blue);
+            if (red != null) m_TestUnits.Add(red.gameObject);
+            if (blue != null) m_TestUnits.Add(blue.gameObject);
+            if (red != null && m_ability != null) Instantiate(m_ability, red.transform).SetActive(true);
         }
 
         /// <summary>Opens the searchable list panel with one button per item.</summary>
@@ -235,8 +251,8 @@ namespace IDK
                 view.corispondingNode = saved;
                 saved.corispondingNode = view;
                 view.transform.position = saved.position;
-                NodeField[] rows = view.GetComponentsInChildren<NodeField>(true);
-                for (int i = 0; i < rows.Length && i < saved.fields.Count; i++) rows[i].Value = saved.fields[i];
+                List<NodeField> rows = NodeViews.Rows(view);
+                for (int i = 0; i < rows.Count && i < saved.fields.Count; i++) rows[i].Value = saved.fields[i];
                 views[saved] = view;
             }
             foreach (var pair in views)
