@@ -420,7 +420,7 @@ namespace AlroTec.IntegratedForce
                 NumField("Size"), NumField("Duration (s)"),
                 DropField("Force mode", ModeImpulseWeight, ModeConstantWeight, ModeImpulseAbsolute, ModeConstantAbsolute)
             };
-            Add(db, KEY_FORCE_WORLD, "Custom force on unit", "Unit Tools", UnityEngine.Color.magenta, Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(WorldForceNode));
+            Add(db, KEY_FORCE_WORLD, "Custom force on unit", "Unit Tools", UnityEngine.Color.magenta, Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Target, NodeBlueprint.ConnectionType.String), fields, typeof(WorldForceNode));
         }
 
         static void RegisterForceRelative(Dictionary<string, NodeBlueprint> db)
@@ -434,7 +434,7 @@ namespace AlroTec.IntegratedForce
                 DropField("Direction space", SpaceFacing, SpaceTransform, SpaceWorld)
             };
             Add(db, KEY_FORCE_RELATIVE, "Custom force (unit-relative)", "Unit Tools", new UnityEngine.Color(0.85f, 0.35f, 0.9f),
-                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(RelativeForceNode));
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Target, NodeBlueprint.ConnectionType.String), fields, typeof(RelativeForceNode));
         }
 
         static void RegisterMakeAttack(Dictionary<string, NodeBlueprint> db)
@@ -648,7 +648,7 @@ namespace AlroTec.IntegratedForce
                 DropField("Output", OutMarker, OutHitObject, OutSelf)
             };
             Add(db, KEY_HIT_TRIGGER, "On hit", "Triggers", new UnityEngine.Color(1f, 0.75f, 0.2f),
-                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.Object), fields, typeof(OnHitTriggerNode));
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.Object, NodeBlueprint.ConnectionType.BeginNodeAssignable), fields, typeof(OnHitTriggerNode));
         }
 
         // A trigger node: it subscribes to the caster's swings itself, so Trigger replaces Normal
@@ -657,7 +657,7 @@ namespace AlroTec.IntegratedForce
         {
             var fields = new List<NodeBlueprint.Field> { DropField("Hand", HandBoth, HandLeft, HandRight) };
             Add(db, KEY_SWING_TRIGGER, "On weapon swing", "Triggers", new UnityEngine.Color(1f, 0.6f, 0.3f),
-                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String), fields, typeof(OnSwingTriggerNode));
+                Conn(NodeBlueprint.ConnectionType.Connector, NodeBlueprint.ConnectionType.Damage, NodeBlueprint.ConnectionType.String, NodeBlueprint.ConnectionType.BeginNodeAssignable), fields, typeof(OnSwingTriggerNode));
             db[KEY_SWING_TRIGGER].type = NodeBlueprint.Type.Trigger;
         }
     }
