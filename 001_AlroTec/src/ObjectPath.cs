@@ -109,7 +109,7 @@ namespace AlroTec
                 UnityEngine.Color.white,
                 new List<NodeBlueprint.ConnectionType>
                 {
-                    NodeBlueprint.ConnectionType.TargetObjectInput, NodeBlueprint.ConnectionType.GiveTargetObjectInput,
+                    NodeBlueprint.ConnectionType.TargetObjectInput, NodeBlueprint.ConnectionType.TargetObjectInput ^ NodeBlueprint.ConnectionType.Special,
                     NodeBlueprint.ConnectionType.Particle
                 },
                 new List<NodeBlueprint.Field>
