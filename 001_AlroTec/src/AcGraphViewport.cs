@@ -117,4 +117,9 @@ public sealed class AcNodeDrag : MonoBehaviour, IBeginDragHandler, IEndDragHandl
 /// </summary>
 [HarmonyPatch] internal static class AcViewportLoadedPatch{ static MethodBase TargetMethod(){MethodInfo method=RuntimePerf.Iterator(AccessTools.Method(typeof(StreamedSceneManager),"EnterNodeSceneEnumerator"));if(!MethodPatchSafety.Allows(method))throw new InvalidOperationException("AC viewport load iterator cannot be patched safely");return method;} static void Prefix(out NodeScene __state){__state=StreamedSceneManager.currentscene;} static void Postfix(bool __result,NodeScene __state){if(!__result&&__state==StreamedSceneManager.currentscene&&SceneManager.GetActiveScene().name=="AbilityCreator")AcGraphViewport.Loaded(__state);}}
 [HarmonyPatch(typeof(NodeBlueprint),"Spawn")] internal static class AcViewportSpawnPatch{static void Postfix(IDK.Node __result){AcGraphViewport.Spawned(__result);}}
+/// <summary>
+/// The wheel zooms around the cursor, unless the lab window or the resource list owns it. Either way
+/// the editor's own zoom is held off for that frame.
+/// </summary>
+[HarmonyPatch(typeof(NodeManager),"Update")] internal static class AcViewportWheelPatch{static void Prefix(NodeManager __instance,out bool __state){__state=false;if(__instance==null||!__instance.canScroll||Input.mouseScrollDelta.y==0f)return;Vector2 wheel=AcEditorScroll.Filter(__instance);if(wheel.y==0f||AcGraphViewport.Wheel(__instance,wheel)){__instance.canScroll=false;__state=true;}} static void Postfix(NodeManager __instance,bool __state){if(__state)__instance.canScroll=true;}}
 }

@@ -10,7 +10,9 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using GameStandIn;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -23,6 +25,9 @@ namespace Host
         public readonly List<KeyValuePair<int, string>> Presses = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Clicks = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Scenes = new List<KeyValuePair<int, string>>();
+        /// <summary>Mouse and typing: "mouse:TARGET", "wheel:N", "type:PATH=TEXT" at a frame; "--drag" values as given.</summary>
+        public readonly List<KeyValuePair<int, string>> Mouse = new List<KeyValuePair<int, string>>();
+        public readonly List<string> Drags = new List<string>();
         public readonly List<string> Broken = new List<string>();
         public bool Screen, Units;
 
@@ -42,6 +47,10 @@ namespace Host
                     case "--press": o.Presses.Add(AtFrames(Next())); break;
                     case "--click": o.Clicks.Add(AtFrame(Next())); break;
                     case "--scene": o.Scenes.Add(AtFrame(Next())); break;
+                    case "--mouse": o.Mouse.Add(AtFrame("mouse:" + Next())); break;
+                    case "--wheel": o.Mouse.Add(AtFrame("wheel:" + Next())); break;
+                    case "--type": o.Mouse.Add(AtFrame("type:" + Next())); break;
+                    case "--drag": o.Drags.Add(Next()); break;
                     case "--missing-script": o.Broken.Add(Next()); break;
                     case "--screen": o.Screen = true; break;
                     case "--units": o.Units = true; break;
@@ -81,7 +90,7 @@ namespace Host
             catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
+                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--mouse PATH|X,Y@FRAME] [--wheel N@FRAME] [--drag [Middle:]PATH@FRAME[-TO]:DX,DY|PATH] [--type PATH=TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
                 return 2;
             }
             Run(o);
@@ -117,6 +126,7 @@ namespace Host
             if (o.Abilities.Count > 0 && !scenes.Any(s => s.Value == GameScenes.Battle)) scenes.Add(new KeyValuePair<int, string>(5, GameScenes.Battle));
             if (o.Editor != null) scenes.Add(new KeyValuePair<int, string>(5, "editor:" + o.Editor));
             var keys = new Keys();
+            var pointer = new Pointer(o);
             for (int frame = 1; frame <= o.Frames; frame++)
             {
                 foreach (var s in scenes.Where(s => s.Key == frame))
@@ -125,6 +135,7 @@ namespace Host
                     else SceneManager.LoadScene(s.Value);
                 }
                 keys.Update(frame, o.Presses);
+                pointer.Update(frame);
                 foreach (var c in o.Clicks.Where(c => c.Key == frame)) ScreenText.QueueClick(c.Value);
                 Engine.Frame();
             }
@@ -215,6 +226,113 @@ namespace Host
                 "Legacy Shaders/Particles/Alpha Blended Premultiply", "Particles/Standard Unlit", "Hidden/PostProcessing/CopyStd",
                 "Hidden/PostProcessing/Uber", "Hidden/PostProcessing/Bloom", "Hidden/PostProcessing/Texture2DLerp" })
                 Shader.Available.Add(name);
+        }
+
+        /// <summary>
+        /// The mouse, as the event system would drive it: "--mouse PATH@F" puts the pointer on an object
+        /// (PATH = object names from an ancestor down, "A/B"; or screen "X,Y"), "--wheel N@F" turns the wheel,
+        /// "--drag [Middle:]PATH@F[-G]:DX,DY|PATH" presses on an object, drags it over frames F..G (default F+1)
+        /// by DX,DY pixels or onto another object, and releases; "--type PATH=TEXT@F" types into an input field.
+        /// </summary>
+        private sealed class Pointer
+        {
+            private sealed class Drag { public int From, To; public PointerEventData.InputButton Button; public string Source, Target; public GameObject Handler, Drop; public PointerEventData Data; public Vector2 Step; }
+            private readonly Options m_Options;
+            private readonly List<Drag> m_Drags = new List<Drag>();
+            public Pointer(Options o)
+            {
+                m_Options = o;
+                foreach (string d in o.Drags)
+                {
+                    int at = d.LastIndexOf('@'), colon = d.IndexOf(':', at);
+                    string[] frames = d.Substring(at + 1, colon - at - 1).Split('-');
+                    var drag = new Drag { Source = d.Substring(0, at), Target = d.Substring(colon + 1), From = int.Parse(frames[0], CultureInfo.InvariantCulture) };
+                    drag.To = frames.Length > 1 ? int.Parse(frames[1], CultureInfo.InvariantCulture) : drag.From + 1;
+                    if (drag.Source.StartsWith("Middle:")) { drag.Button = PointerEventData.InputButton.Middle; drag.Source = drag.Source.Substring(7); }
+                    m_Drags.Add(drag);
+                }
+            }
+
+            public void Update(int frame)
+            {
+                foreach (var m in m_Options.Mouse.Where(m => m.Key == frame))
+                {
+                    string value = m.Value.Substring(m.Value.IndexOf(':') + 1);
+                    if (m.Value.StartsWith("wheel:")) Input.mouseScrollDelta = new Vector2(0f, float.Parse(value, CultureInfo.InvariantCulture));
+                    else if (m.Value.StartsWith("mouse:")) MoveTo(value);
+                    else Type(value.Substring(0, value.IndexOf('=')), value.Substring(value.IndexOf('=') + 1));
+                }
+                foreach (Drag d in m_Drags) Step(d, frame);
+            }
+
+            private static GameObject MoveTo(string target)
+            {
+                string[] xy = target.Split(',');
+                float x = 0f, y = 0f;
+                bool point = xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y);
+                GameObject go = point ? null : Find(target);
+                if (point) Input.mousePosition = new Vector3(x, y, 0f);
+                else if (go != null) Input.mousePosition = go.transform.position;
+                else Debug.LogWarning("--mouse: nothing at " + target);
+                EventSystem.Hovered = go;
+                return go;
+            }
+
+            private static void Step(Drag d, int frame)
+            {
+                KeyCode key = d.Button == PointerEventData.InputButton.Middle ? KeyCode.Mouse2 : KeyCode.Mouse0;
+                if (frame == d.From)
+                {
+                    GameObject source = MoveTo(d.Source);
+                    d.Handler = source != null ? ExecuteEvents.GetEventHandler<IDragHandler>(source) : null;
+                    if (d.Handler == null) { Debug.LogWarning("--drag: nothing to drag at " + d.Source); return; }
+                    Vector2 start = Input.mousePosition, end = start;
+                    string[] dxy = d.Target.Split(',');
+                    if (dxy.Length == 2) end = start + new Vector2(float.Parse(dxy[0], CultureInfo.InvariantCulture), float.Parse(dxy[1], CultureInfo.InvariantCulture));
+                    else if ((d.Drop = Find(d.Target)) != null) end = d.Drop.transform.position;
+                    d.Step = (end - start) / Math.Max(1, d.To - d.From);
+                    d.Data = new PointerEventData(EventSystem.current) { button = d.Button, position = start, pressPosition = start, pointerDrag = d.Handler, dragging = true };
+                    d.Data.pointerPressRaycast = new RaycastResult { gameObject = source };
+                    Input.Press(key);
+                    ExecuteEvents.Execute(d.Handler, d.Data, ExecuteEvents.beginDragHandler);
+                }
+                if (d.Handler == null || frame <= d.From || frame > d.To) return;
+                d.Data.delta = d.Step;
+                d.Data.position += d.Step;
+                Input.mousePosition = d.Data.position;
+                ExecuteEvents.Execute(d.Handler, d.Data, ExecuteEvents.dragHandler);
+                if (frame < d.To) return;
+                EventSystem.Hovered = d.Drop;
+                d.Data.pointerCurrentRaycast = new RaycastResult { gameObject = d.Drop };
+                d.Data.dragging = false;
+                ExecuteEvents.Execute(d.Handler, d.Data, ExecuteEvents.endDragHandler);
+                Input.Release(key);
+            }
+
+            private static void Type(string path, string text)
+            {
+                GameObject go = Find(path);
+                InputField field = go != null ? go.GetComponentInChildren<InputField>() : null;
+                TMPro.TMP_InputField tmp = go != null ? go.GetComponentInChildren<TMPro.TMP_InputField>() : null;
+                if (field != null) { field.text = text; field.onEndEdit.Invoke(text); }
+                else if (tmp != null) { tmp.text = text; tmp.onEndEdit.Invoke(text); }
+                else Debug.LogWarning("--type: no input field at " + path);
+            }
+
+            /// <summary>The first active object whose name is PATH's last part, with the other parts among its ancestors in order.</summary>
+            private static GameObject Find(string path)
+            {
+                string[] parts = path.Split('/');
+                foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(typeof(Transform)))
+                {
+                    var t = (Transform)o;
+                    if (t.name != parts[parts.Length - 1]) continue;
+                    int i = parts.Length - 2;
+                    for (Transform p = t.parent; p != null && i >= 0; p = p.parent) if (p.name == parts[i]) i--;
+                    if (i < 0) return t.gameObject;
+                }
+                return null;
+            }
         }
 
         /// <summary>Holds the keys of "--press Ctrl+Shift+F11@5" for one frame.</summary>

@@ -122,7 +122,8 @@ namespace UnityEngine
 
         private static void Walk(Transform t, List<string> lines, int depth)
         {
-            if (!t.gameObject.activeInHierarchy) return;
+            // Inactive, zero-scaled or fully transparent groups are not on screen.
+            if (!t.gameObject.activeInHierarchy || t.localScale.x == 0f || t.localScale.y == 0f || (t.GetComponent<CanvasGroup>()?.alpha ?? 1f) <= 0f) return;
             string pad = new string(' ', depth * 2);
             foreach (Component c in t.gameObject.GetComponents<Component>())
             {
@@ -145,6 +146,10 @@ namespace UnityEngine
                 case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
                 case TMP_Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
             }
+            Graphic g = c as Graphic;
+            if (g != null && g.color.a <= 0f) return null;
+            int quads = g != null ? g.MeshQuads() : 0;
+            if (quads > 0) return "[mesh] " + c.gameObject.name + ": " + quads + " quads";
             string text = TextOf(c);
             if (text != null && c.GetComponentInParent<Selectable>() == null && text.Length > 0) return Strip(text);
             return null;

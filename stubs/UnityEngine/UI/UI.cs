@@ -240,6 +240,8 @@ namespace UnityEngine.UI
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) { return raycastTarget; }
         protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
+        /// <summary>Screen text: the quads this graphic's own mesh has (0 for graphics drawn by the engine).</summary>
+        internal int MeshQuads() { var vh = new VertexHelper(); OnPopulateMesh(vh); return vh.currentIndexCount / 6; }
         public virtual void SetNativeSize() { }
     }
 
