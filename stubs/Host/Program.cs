@@ -136,7 +136,8 @@ namespace Host
                 }
                 keys.Update(frame, o.Presses);
                 pointer.Update(frame);
-                foreach (var c in o.Clicks.Where(c => c.Key == frame)) ScreenText.QueueClick(c.Value);
+                foreach (var c in o.Clicks.Where(c => c.Key == frame))
+                    if (c.Value.Contains('/')) Pointer.Click(c.Value); else ScreenText.QueueClick(c.Value);
                 Engine.Frame();
             }
             if (o.Units) foreach (string line in DescribeUnits()) Console.WriteLine(line);
@@ -307,6 +308,18 @@ namespace Host
                 d.Data.dragging = false;
                 ExecuteEvents.Execute(d.Handler, d.Data, ExecuteEvents.endDragHandler);
                 Input.Release(key);
+            }
+
+            /// <summary>"--click A/B@F": a click on the control at that path (for controls whose caption is not unique).</summary>
+            public static void Click(string path)
+            {
+                GameObject go = Find(path);
+                Selectable s = go != null ? go.GetComponentInChildren<Selectable>() : null;
+                if (s == null) { Debug.LogWarning("--click: no control at " + path); return; }
+                var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, pointerPress = s.gameObject, clickCount = 1 };
+                ExecuteEvents.Execute(s.gameObject, data, ExecuteEvents.pointerDownHandler);
+                ExecuteEvents.Execute(s.gameObject, data, ExecuteEvents.pointerUpHandler);
+                ExecuteEvents.Execute(s.gameObject, data, ExecuteEvents.pointerClickHandler);
             }
 
             private static void Type(string path, string text)

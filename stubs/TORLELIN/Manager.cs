@@ -154,12 +154,15 @@ namespace IDK
             return NodeBlueprint.IsExecOutput(t) || !NodeBlueprint.IsExecInput(t) && !NodeBlueprint.IsOutput(t);
         }
 
-        /// <summary>Builds the preview ability of the board, kept in the editor scene.</summary>
+        /// <summary>Builds the preview ability of the board: its template stays in the editor scene, its graph is listed with the abilities.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RefreshAbility()
         {
             if (m_ability != null) Destroy(m_ability);
-            m_ability = Main.CreateAbility(BuildNodeScene(), false);
+            NodeScene preview = BuildNodeScene();
+            DontDestroyOnLoad(preview.gameObject);
+            Main.nodeScenes.Add(preview);
+            m_ability = Main.CreateAbility(preview, false);
             SceneManager.MoveGameObjectToScene(m_ability, gameObject.scene);
         }
 

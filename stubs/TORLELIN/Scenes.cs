@@ -107,9 +107,13 @@ namespace IDK
             StreamedSceneManager.s_Entering = false;
         }
 
-        /// <summary>The editor's board as text: zoom and offset, each node with its board position and selection, each wire.</summary>
+        /// <summary>The selector's row icons; the editor's board as text: zoom and offset, each node with its board position, height and selection, each wire.</summary>
         private static IEnumerable<string> Board()
         {
+            if (SceneManager.GetActiveScene().name == "Ability Selector")
+                foreach (Image icon in Object.FindObjectsOfType<Image>())
+                    if (icon.name == "Icon" && icon.transform.parent.GetComponentInChildren<TMP_Text>() != null)
+                        yield return "selector icon of '" + icon.transform.parent.GetComponentInChildren<TMP_Text>().text + "': " + (icon.sprite != null ? "set" : "none");
             if (SceneManager.GetActiveScene().name != "AbilityCreator") yield break;
             GameObject board = GameObject.Find("nodesScaler");
             if (board == null) yield break;
@@ -121,7 +125,8 @@ namespace IDK
                 Node node = child.GetComponent<Node>();
                 if (node == null) continue;
                 Vector2 p = ((RectTransform)child).anchoredPosition;
-                yield return string.Format(c, "  node '{0}' at ({1:0.#},{2:0.#}){3}", child.name, p.x, p.y, node.GetComponentInChildren<Outline>() != null ? " [selected]" : "");
+                RectTransform bg = child.Find("Background") as RectTransform;
+                yield return string.Format(c, "  node '{0}' at ({1:0.#},{2:0.#}) height={3:0.#}{4}", child.name, p.x, p.y, bg != null ? bg.rect.height * bg.localScale.y : 0f, node.GetComponentInChildren<Outline>() != null ? " [selected]" : "");
                 foreach (NodeConnector port in node.Connections.Values)
                     if (port != null && port.other != null && port.other.node != null && NodeManager.StoresLink(port.connectionType))
                         yield return "    wire " + port.connectionType + " -> '" + port.other.node.name + "'." + port.other.connectionType;

@@ -86,6 +86,7 @@ namespace UnityEngine
         {
             foreach (Component t in c.GetComponentsInChildren<Component>())
             {
+                if (t is Graphic g && g.color.a <= 0f) continue;
                 string s = TextOf(t);
                 if (s != null) return Strip(s);
             }
@@ -138,13 +139,16 @@ namespace UnityEngine
         {
             switch (c)
             {
-                case Button b: return "[button] " + Caption(b);
+                case Button b: return "[button] " + Caption(b).Trim().Replace("\n", " / ");
                 case Toggle t: return "[" + (t.isOn ? "x" : " ") + "] " + Caption(t);
                 case Slider s: return "[slider] " + c.gameObject.name + " = " + s.value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
                 case InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
                 case Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
-                case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
-                case TMP_Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
+                case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + (f.text.Length == 0 && f.placeholder is TMP_Text p && p.enabled ? "(" + Strip(p.text) + ")" : f.text);
+                case TMP_Dropdown d:
+                    // The caption shows the option, and whatever else a caption was given.
+                    string option = d.options.Count > d.value ? d.options[d.value].text : "", shown = d.captionText != null ? Strip(d.captionText.text).Replace("\n", " / ") : option;
+                    return "[dropdown] " + c.gameObject.name + " = " + option + (shown != option ? " | " + shown : "");
             }
             Graphic g = c as Graphic;
             if (g != null && g.color.a <= 0f) return null;
