@@ -57,10 +57,10 @@ namespace AlroTec
     internal static class MigrationDefaults
     {
         /// <summary>
-        /// Only keys listed in Defaults are touched. A null spawn result is skipped.
+        /// Only keys listed in Defaults are touched. A null spawn result or key is skipped.
         /// </summary>
         static void Postfix(NodeBlueprint __instance,Node __result)
-        { if(__result==null)return; if(Ac10Migration.Defaults.TryGetValue(__instance.key,out string[] values)) for(int i=0;i<values.Length;++i)NodeFieldDefaults.Set(__result,i,values[i]); }
+        { if(__result==null||__instance.key==null)return; if(Ac10Migration.Defaults.TryGetValue(__instance.key,out string[] values)) for(int i=0;i<values.Length;++i)NodeFieldDefaults.Set(__result,i,values[i]); }
     }
     public sealed class SelectRangeNode:IValueNode
     {

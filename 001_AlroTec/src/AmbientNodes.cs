@@ -108,7 +108,7 @@ namespace AlroTec
     {
         static void Postfix(NodeBlueprint __instance, Node __result)
         {
-            if (__result == null || !AmbientReg.Defaults.TryGetValue(__instance.key, out string[] vals)) return;
+            if (__result == null || __instance.key == null || !AmbientReg.Defaults.TryGetValue(__instance.key, out string[] vals)) return;
             // A mismatch applies no defaults at all rather than putting values in the wrong slots.
             if (__instance.fields.Count != vals.Length) { AmbientX.Warn("Defaults field count mismatch: " + __instance.key); return; }
             for (int i = 0; i < vals.Length; i++) NodeFieldDefaults.Set(__result, i, vals[i]);

@@ -144,7 +144,7 @@ namespace AlroTec
   private static void Postfix(NodeBlueprint __instance,Node __result)
   {
    // Spawns of other keys and null results are left untouched.
-   string[] defaults;if(__result==null||!ParryReg.Defaults.TryGetValue(__instance.key,out defaults))return;
+   string[] defaults;if(__result==null||__instance.key==null||!ParryReg.Defaults.TryGetValue(__instance.key,out defaults))return;
    // On a count mismatch no defaults are written at all, so values never land in the wrong field.
    if(__instance.fields.Count!=defaults.Length){ParryX.Warn("Default count mismatch: "+__instance.key);return;}
    // Default index i goes to field i.
