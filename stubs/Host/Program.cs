@@ -24,8 +24,9 @@ namespace Host
         public string Editor;
         public readonly List<KeyValuePair<int, string>> Presses = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Clicks = new List<KeyValuePair<int, string>>();
+        public readonly List<KeyValuePair<int, string>> Types = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Scenes = new List<KeyValuePair<int, string>>();
-        /// <summary>Mouse and typing: "mouse:TARGET", "wheel:N", "type:PATH=TEXT" at a frame; "--drag" values as given.</summary>
+        /// <summary>Mouse: "mouse:TARGET" and "wheel:N" at a frame; "--drag" values as given.</summary>
         public readonly List<KeyValuePair<int, string>> Mouse = new List<KeyValuePair<int, string>>();
         public readonly List<string> Drags = new List<string>();
         public readonly List<string> Broken = new List<string>();
@@ -46,10 +47,10 @@ namespace Host
                     case "--editor": o.Editor = Next(); break;
                     case "--press": o.Presses.Add(AtFrames(Next())); break;
                     case "--click": o.Clicks.Add(AtFrame(Next())); break;
+                    case "--type": o.Types.Add(AtFrame(Next())); break;
                     case "--scene": o.Scenes.Add(AtFrame(Next())); break;
                     case "--mouse": o.Mouse.Add(AtFrame("mouse:" + Next())); break;
                     case "--wheel": o.Mouse.Add(AtFrame("wheel:" + Next())); break;
-                    case "--type": o.Mouse.Add(AtFrame("type:" + Next())); break;
                     case "--drag": o.Drags.Add(Next()); break;
                     case "--missing-script": o.Broken.Add(Next()); break;
                     case "--screen": o.Screen = true; break;
@@ -90,7 +91,7 @@ namespace Host
             catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--mouse PATH|X,Y@FRAME] [--wheel N@FRAME] [--drag [Middle:]PATH@FRAME[-TO]:DX,DY|PATH] [--type PATH=TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
+                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--mouse PATH|X,Y@FRAME] [--wheel N@FRAME] [--drag [Middle:]PATH@FRAME[-TO]:DX,DY|PATH] [--type LABEL|PATH=TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
                 return 2;
             }
             Run(o);
@@ -138,6 +139,7 @@ namespace Host
                 pointer.Update(frame);
                 foreach (var c in o.Clicks.Where(c => c.Key == frame))
                     if (c.Value.Contains('/')) Pointer.Click(c.Value); else ScreenText.QueueClick(c.Value);
+                foreach (var t in o.Types.Where(t => t.Key == frame)) { int eq = t.Value.IndexOf('='); if (!Pointer.Type(t.Value.Substring(0, eq), t.Value.Substring(eq + 1))) ScreenText.QueueType(t.Value.Substring(0, eq), t.Value.Substring(eq + 1)); }
                 Engine.Frame();
             }
             if (o.Units) foreach (string line in DescribeUnits()) Console.WriteLine(line);
@@ -227,13 +229,19 @@ namespace Host
                 "Legacy Shaders/Particles/Alpha Blended Premultiply", "Particles/Standard Unlit", "Hidden/PostProcessing/CopyStd",
                 "Hidden/PostProcessing/Uber", "Hidden/PostProcessing/Bloom", "Hidden/PostProcessing/Texture2DLerp" })
                 Shader.Available.Add(name);
+            // The post-processing package's resources asset, which the game ships with its cameras.
+            var resources = ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.PostProcessResources>();
+            resources.shaders.uber = Shader.Find("Hidden/PostProcessing/Uber");
+            resources.shaders.bloom = Shader.Find("Hidden/PostProcessing/Bloom");
+            resources.shaders.copyStd = Shader.Find("Hidden/PostProcessing/CopyStd");
+            resources.shaders.texture2dLerp = Shader.Find("Hidden/PostProcessing/Texture2DLerp");
         }
 
         /// <summary>
         /// The mouse, as the event system would drive it: "--mouse PATH@F" puts the pointer on an object
         /// (PATH = object names from an ancestor down, "A/B"; or screen "X,Y"), "--wheel N@F" turns the wheel,
         /// "--drag [Middle:]PATH@F[-G]:DX,DY|PATH" presses on an object, drags it over frames F..G (default F+1)
-        /// by DX,DY pixels or onto another object, and releases; "--type PATH=TEXT@F" types into an input field.
+        /// by DX,DY pixels or onto another object, and releases. "--type PATH=TEXT@F" types into an input field.
         /// </summary>
         private sealed class Pointer
         {
@@ -260,8 +268,7 @@ namespace Host
                 {
                     string value = m.Value.Substring(m.Value.IndexOf(':') + 1);
                     if (m.Value.StartsWith("wheel:")) Input.mouseScrollDelta = new Vector2(0f, float.Parse(value, CultureInfo.InvariantCulture));
-                    else if (m.Value.StartsWith("mouse:")) MoveTo(value);
-                    else Type(value.Substring(0, value.IndexOf('=')), value.Substring(value.IndexOf('=') + 1));
+                    else MoveTo(value);
                 }
                 foreach (Drag d in m_Drags) Step(d, frame);
             }
@@ -322,14 +329,15 @@ namespace Host
                 ExecuteEvents.Execute(s.gameObject, data, ExecuteEvents.pointerClickHandler);
             }
 
-            private static void Type(string path, string text)
+            /// <summary>"--type PATH=TEXT@F" into a uGUI or TMP input field at that path; false when there is none (then an IMGUI label is meant).</summary>
+            public static bool Type(string path, string text)
             {
                 GameObject go = Find(path);
                 InputField field = go != null ? go.GetComponentInChildren<InputField>() : null;
                 TMPro.TMP_InputField tmp = go != null ? go.GetComponentInChildren<TMPro.TMP_InputField>() : null;
                 if (field != null) { field.text = text; field.onEndEdit.Invoke(text); }
                 else if (tmp != null) { tmp.text = text; tmp.onEndEdit.Invoke(text); }
-                else Debug.LogWarning("--type: no input field at " + path);
+                return field != null || tmp != null;
             }
 
             /// <summary>The first active object whose name is PATH's last part, with the other parts among its ancestors in order.</summary>

@@ -25,7 +25,6 @@ namespace IDK
         private GameObject itemsList;
         private GameObject baseButton;
         private float zoom = 1f;
-        private Unit m_testUnit;
 
         public GameObject Ability
         {
@@ -183,16 +182,23 @@ namespace IDK
         public void TestUnit()
         {
             RefreshAbility();
-            if (m_testUnit != null) Destroy(m_testUnit.gameObject);
-            foreach (UnitBlueprint blueprint in Main.units.Values)
-            {
-                blueprint.Spawn(Vector3.zero, Quaternion.identity, Team.Red, out m_testUnit);
-                break;
-            }
-            if (m_testUnit == null || m_ability == null) return;
-            GameObject copy = Instantiate(m_ability, m_testUnit.transform);
-            copy.SetActive(true);
-            Debug.Log("Testing ability '" + m_ability.name + "' on " + m_testUnit.name);
+            Debug.Log("Testing ability on a unit: " + (m_ability != null ? m_ability.name : "none"));
+            SpawnTestUnits();
+        }
+
+        private readonly List<GameObject> m_TestUnits = new List<GameObject>();
+
+        /// <summary>The test field: a red unit carrying the ability and a blue one facing it, in the editor scene; a new test replaces them.</summary>
+        private void SpawnTestUnits()
+        {
+            foreach (GameObject old in m_TestUnits) if (old != null) Destroy(old);
+            m_TestUnits.Clear();
+            if (!GameStandIn.GameContent.Units.TryGetValue("Peasant", out Landfall.TABS.UnitBlueprint bp)) return;
+            bp.Spawn(new Vector3(0f, 0f, -2f), Quaternion.identity, Landfall.TABS.Team.Red, out Landfall.TABS.Unit red);
+            bp.Spawn(new Vector3(0f, 0f, 2f), Quaternion.LookRotation(Vector3.back), Landfall.TABS.Team.Blue, out Landfall.TABS.Unit blue);
+            if (red != null) m_TestUnits.Add(red.gameObject);
+            if (blue != null) m_TestUnits.Add(blue.gameObject);
+            if (red != null && m_ability != null) Instantiate(m_ability, red.transform).SetActive(true);
         }
 
         /// <summary>Opens the searchable list panel with one button per item; a pick closes it.</summary>

@@ -154,7 +154,7 @@ namespace AlroTec.Tests.Editor
         public void J124_Test_unit_preview_graph_is_dropped_when_the_editor_closes()
         {
             HostRun run = Editor("7130", 60, "--click", "Test@15", "--click", "Back@30");
-            Assert.True(run.Has("Testing ability 'Clang' on Peasant"));
+            Assert.True(run.Has("Testing ability on a unit: Clang"));
             Assert.True(run.Has("(AC graph) Ready ability='Clang(Clone)' caster=Peasant"));
             // Without the cleanup the preview graph would be a third "Clang" row.
             Assert.True(run.Has("AC selector built: items=2 skipped=0"));
