@@ -138,7 +138,7 @@ namespace Host
                 keys.Update(frame, o.Presses);
                 pointer.Update(frame);
                 foreach (var c in o.Clicks.Where(c => c.Key == frame))
-                    if (c.Value.Contains('/')) Pointer.Click(c.Value); else ScreenText.QueueClick(c.Value);
+                    if (!c.Value.Contains('/') || !Pointer.Click(c.Value)) ScreenText.QueueClick(c.Value);
                 foreach (var t in o.Types.Where(t => t.Key == frame)) { int eq = t.Value.IndexOf('='); if (!Pointer.Type(t.Value.Substring(0, eq), t.Value.Substring(eq + 1))) ScreenText.QueueType(t.Value.Substring(0, eq), t.Value.Substring(eq + 1)); }
                 Engine.Frame();
             }
@@ -317,16 +317,17 @@ namespace Host
                 Input.Release(key);
             }
 
-            /// <summary>"--click A/B@F": a click on the control at that path (for controls whose caption is not unique).</summary>
-            public static void Click(string path)
+            /// <summary>"--click A/B@F": a click on the control at that path (for controls whose caption is not unique); false when there is none.</summary>
+            public static bool Click(string path)
             {
                 GameObject go = Find(path);
                 Selectable s = go != null ? go.GetComponentInChildren<Selectable>() : null;
-                if (s == null) { Debug.LogWarning("--click: no control at " + path); return; }
+                if (s == null) return false;
                 var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, pointerPress = s.gameObject, clickCount = 1 };
                 ExecuteEvents.Execute(s.gameObject, data, ExecuteEvents.pointerDownHandler);
                 ExecuteEvents.Execute(s.gameObject, data, ExecuteEvents.pointerUpHandler);
                 ExecuteEvents.Execute(s.gameObject, data, ExecuteEvents.pointerClickHandler);
+                return true;
             }
 
             /// <summary>"--type PATH=TEXT@F" into a uGUI or TMP input field at that path; false when there is none (then an IMGUI label is meant).</summary>

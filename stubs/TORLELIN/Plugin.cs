@@ -3,6 +3,7 @@
 // ability there, fills the resource catalogues from the game content, and keeps its own
 // projectile team filter on the game's projectile hit.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
@@ -27,11 +28,13 @@ namespace IDK
             EditorScenes.Register();
         }
 
-        private void Start()
+        /// <summary>Fills the node database, then reads the abilities a frame later, once other plugins have added their nodes.</summary>
+        private IEnumerator Start()
         {
             Catalogues.Fill();
             BuiltInNodes.Register(Main.nodeDatabase);
             Logger.LogInfo("Node database ready: " + Main.nodeDatabase.Count + " nodes");
+            yield return null;
             int count = Main.LoadAbilities();
             Logger.LogInfo("Loaded " + count + " abilities from " + Main.abilitespath);
         }

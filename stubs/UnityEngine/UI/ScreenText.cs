@@ -100,11 +100,11 @@ namespace UnityEngine
         }
 
         /// <summary>The label a control shows: the first text below it, else its object name.</summary>
-        public static string Caption(Component c)
+        public static string Caption(Component c, bool visibleOnly = false)
         {
             foreach (Component t in c.GetComponentsInChildren<Component>())
             {
-                if (t is Graphic g && g.color.a <= 0f) continue;
+                if (visibleOnly && t is Graphic g && g.color.a <= 0f) continue;
                 string s = TextOf(t);
                 if (s != null) return Strip(s);
             }
@@ -158,7 +158,10 @@ namespace UnityEngine
         {
             switch (c)
             {
-                case Button b: return "[button] " + Caption(b).Trim().Replace("\n", " / ");
+                case Button b:
+                    // The first text below the button, and the text actually shown when that one is transparent.
+                    string first = Caption(b), visible = Caption(b, true).Trim().Replace("\n", " / ");
+                    return "[button] " + first + (visible != first ? " | " + visible : "");
                 case Toggle t: return "[" + (t.isOn ? "x" : " ") + "] " + Caption(t);
                 case Slider s: return "[slider] " + c.gameObject.name + " = " + s.value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
                 case InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
