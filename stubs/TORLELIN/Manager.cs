@@ -99,8 +99,8 @@ namespace IDK
         {
             Node copy = source.blueprint.Spawn();
             copy.transform.position = source.transform.position + new Vector3(40f, -40f, 0f);
-            NodeField[] from = source.GetComponentsInChildren<NodeField>(true), to = copy.GetComponentsInChildren<NodeField>(true);
-            for (int i = 0; i < from.Length && i < to.Length; i++) to[i].Value = from[i].Value;
+            List<NodeField> from = NodeViews.Rows(source), to = NodeViews.Rows(copy);
+            for (int i = 0; i < from.Count && i < to.Count; i++) to[i].Value = from[i].Value;
         }
 
         /// <summary>Builds a graph from the node views on the board: one SavedNode per view, links by the views' node ids.</summary>
@@ -119,14 +119,7 @@ namespace IDK
                 node.position = view.transform.position;
                 node.corispondingNode = view;
                 view.corispondingNode = node;
-                Transform rows = view.transform.Find("Fields");
-                if (view.blueprint != null && view.blueprint.fields != null)
-                    foreach (NodeBlueprint.Field f in view.blueprint.fields)
-                    {
-                        Transform row = rows != null ? rows.Find(f.name) : null;
-                        NodeField field = row != null ? row.GetComponent<NodeField>() : null;
-                        node.fields.Add(field != null ? field.Value : "");
-                    }
+                foreach (NodeField f in NodeViews.Rows(view)) node.fields.Add(f.Value);
                 byId[view.GetNodeInstanceID()] = node;
                 saved.Add(node);
             }
@@ -405,12 +398,8 @@ namespace IDK
                     view.corispondingNode = saved;
                     saved.corispondingNode = view;
                     view.transform.position = saved.position;
-                    Transform rows = view.transform.Find("Fields");
-                    for (int i = 0; i < saved.fields.Count && saved.blueprint.fields != null && i < saved.blueprint.fields.Count; i++)
-                    {
-                        Transform row = rows != null ? rows.Find(saved.blueprint.fields[i].name) : null;
-                        if (row != null && row.GetComponent<NodeField>() != null) row.GetComponent<NodeField>().Value = saved.fields[i];
-                    }
+                    List<NodeField> rows = NodeViews.Rows(view);
+                    for (int i = 0; i < rows.Count && i < saved.fields.Count; i++) rows[i].Value = saved.fields[i];
                     views[saved] = view;
                 }
             foreach (var pair in views)

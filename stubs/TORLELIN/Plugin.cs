@@ -3,7 +3,6 @@
 // ability there, fills the resource catalogues from the game content, and keeps its own
 // projectile team filter on the game's projectile hit.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
@@ -28,13 +27,18 @@ namespace IDK
             EditorScenes.Register();
         }
 
-        /// <summary>Fills the node database, then reads the abilities a frame later, once other plugins have added their nodes.</summary>
-        private IEnumerator Start()
+        private void Start()
         {
             Catalogues.Fill();
             BuiltInNodes.Register(Main.nodeDatabase);
             Logger.LogInfo("Node database ready: " + Main.nodeDatabase.Count + " nodes");
-            yield return null;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += LoadLibrary;
+        }
+
+        /// <summary>The ability library is read when the first scene loads, once every plugin has started.</summary>
+        private void LoadLibrary(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        {
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= LoadLibrary;
             int count = Main.LoadAbilities();
             Logger.LogInfo("Loaded " + count + " abilities from " + Main.abilitespath);
         }
