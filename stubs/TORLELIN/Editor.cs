@@ -139,7 +139,7 @@ namespace IDK
             return go;
         }
 
-        private static readonly Vector2 Top = new Vector2(0.5f, 1f), Centre = new Vector2(0.5f, 0.5f);
+        private static readonly Vector2 Top = new Vector2(0.5f, 1f);
 
         internal static Node Build(NodeBlueprint blueprint)
         {

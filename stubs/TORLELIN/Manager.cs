@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Landfall.TABS;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

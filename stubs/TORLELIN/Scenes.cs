@@ -107,7 +107,7 @@ namespace IDK
             StreamedSceneManager.s_Entering = false;
         }
 
-        /// <summary>The selector's row icons; the editor's board as text: zoom and offset, each node with its board position, height and selection, each wire.</summary>
+        /// <summary>The selector's row icons; the editor's board as text: zoom and offset, each node with its board position, height, hidden field rows and selection, each wire.</summary>
         private static IEnumerable<string> Board()
         {
             if (SceneManager.GetActiveScene().name == "Ability Selector")
@@ -126,7 +126,11 @@ namespace IDK
                 if (node == null) continue;
                 Vector2 p = ((RectTransform)child).anchoredPosition;
                 RectTransform bg = child.Find("Background") as RectTransform;
-                yield return string.Format(c, "  node '{0}' at ({1:0.#},{2:0.#}) height={3:0.#}{4}", child.name, p.x, p.y, bg != null ? bg.rect.height * bg.localScale.y : 0f, node.GetComponentInChildren<Outline>() != null ? " [selected]" : "");
+                var hidden = new List<string>();
+                foreach (NodeField row in NodeViews.Rows(node))
+                    if (row.transform.localScale.y == 0f || (row.GetComponent<CanvasGroup>() != null && row.GetComponent<CanvasGroup>().alpha <= 0f)) hidden.Add(row.name);
+                yield return string.Format(c, "  node '{0}' at ({1:0.#},{2:0.#}) height={3:0.#}{4}{5}", child.name, p.x, p.y, bg != null ? bg.rect.height * bg.localScale.y : 0f,
+                    hidden.Count > 0 ? " hidden rows: " + string.Join(", ", hidden) : "", node.GetComponentInChildren<Outline>() != null ? " [selected]" : "");
                 foreach (NodeConnector port in node.Connections.Values)
                     if (port != null && port.other != null && port.other.node != null && NodeManager.StoresLink(port.connectionType))
                         yield return "    wire " + port.connectionType + " -> '" + port.other.node.name + "'." + port.other.connectionType;

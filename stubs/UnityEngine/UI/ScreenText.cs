@@ -142,14 +142,14 @@ namespace UnityEngine
 
         private static void Walk(Transform t, List<string> lines, int depth)
         {
-            // Inactive, zero-scaled or fully transparent groups are not on screen.
-            if (!t.gameObject.activeInHierarchy || t.localScale.x == 0f || t.localScale.y == 0f || (t.GetComponent<CanvasGroup>()?.alpha ?? 1f) <= 0f) return;
+            if (!t.gameObject.activeInHierarchy) return;
             string pad = new string(' ', depth * 2);
             foreach (Component c in t.gameObject.GetComponents<Component>())
             {
                 if (c == null) continue;
                 string line = Describe(c);
-                if (line != null) lines.Add(pad + line);
+                // A second line tells what a control shows beside its value.
+                if (line != null) foreach (string part in line.Split('\n')) lines.Add(pad + part);
             }
             foreach (Transform child in t) Walk(child, lines, depth + 1);
         }
@@ -161,7 +161,7 @@ namespace UnityEngine
                 case Button b:
                     // The first text below the button, and the text actually shown when that one is transparent.
                     string first = Caption(b), visible = Caption(b, true).Trim().Replace("\n", " / ");
-                    return "[button] " + first + (visible != first ? " | " + visible : "");
+                    return "[button] " + first + (visible != first ? "\n  shown: " + visible : "");
                 case Toggle t: return "[" + (t.isOn ? "x" : " ") + "] " + Caption(t);
                 case Slider s: return "[slider] " + c.gameObject.name + " = " + s.value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
                 case InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
@@ -170,7 +170,7 @@ namespace UnityEngine
                 case TMP_Dropdown d:
                     // The caption shows the option, and whatever else a caption was given.
                     string option = d.options.Count > d.value ? d.options[d.value].text : "", shown = d.captionText != null ? Strip(d.captionText.text).Replace("\n", " / ") : option;
-                    return "[dropdown] " + c.gameObject.name + " = " + option + (shown != option ? " | " + shown : "");
+                    return "[dropdown] " + c.gameObject.name + " = " + option + (shown != option ? "\n  shown: " + shown : "");
             }
             Graphic g = c as Graphic;
             if (g != null && g.color.a <= 0f) return null;

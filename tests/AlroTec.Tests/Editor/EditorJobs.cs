@@ -105,9 +105,9 @@ namespace AlroTec.Tests.Editor
         {
             HostRun run = Editor("7120", 30, "--type", "Add global force/X=@14", "--click", "Go to unit/Aim at/Dropdown@15");
             Assert.Contains("[field] InputField = (Forward force / aimed forward)", run.Output);
-            Assert.Contains("[dropdown] Dropdown = Main target | Aim at / Main target", run.Output);
+            Assert.Contains("shown: Aim at / Main target", run.Output);
             Assert.Contains("[field] InputField = 15", run.Output);
-            Assert.Contains("[dropdown] Dropdown = Away from me | Aim at / Away from me · Needs a unit destination", run.Output);
+            Assert.Contains("shown: Aim at / Away from me · Needs a unit destination", run.Output);
             Assert.Contains("[ ] Camera direction · Needs a unit destination", run.Output);
             Assert.Contains("node 'Add global force' at (40,160) height=237", run.Output);
         }
@@ -192,7 +192,7 @@ namespace AlroTec.Tests.Editor
             Assert.True(run.Has("Recognized earlier enhanced layout ADDFORCEGLOBAL (5) -> AACEX_ADDFORCEGLOBAL_V2"));
             Assert.True(run.Has("Preserved unversioned/blank extra fields for ADDFORCE (4)"));
             Assert.True(run.Has("(FieldPadFix) 技能 'Old forces' 补齐了 2 个缺失字段"));
-            Assert.Contains("[dropdown] Dropdown = Freeze for duration | Control / Freeze for duration", run.Output);
+            Assert.Contains("shown: Control / Freeze for duration", run.Output);
             // The legacy copy (AACEX_LEGACY_ADDFORCE_F4) is not listed beside its original.
             Assert.Equal(1, run.Output.Split('\n').Count(l => l.Trim() == "[button] [Old] Add force"));
             Assert.DoesNotContain("AACEX_", run.Output.Substring(run.Output.IndexOf("screen:")));
@@ -205,8 +205,8 @@ namespace AlroTec.Tests.Editor
             Assert.False(battle.Has("Missing provider node 'ADD_ABSOLUTE_FORCE'"));
             Assert.Matches(@"unit Peasant team=Red pos=\([-0-9.]+,[1-9][0-9.]*,", battle.Output);
             HostRun editor = Editor("7128", 24, "--click", "Unit Tools@14", "--click", "SPAWN_UNIT_SIMPLE@16");
-            Assert.Contains("[dropdown] Dropdown = Face once | Facing / Face once", editor.Output);
-            Assert.Contains("[dropdown] Dropdown = Don't | Aim forward at target / Don't", editor.Output);
+            Assert.Contains("shown: Facing / Face once", editor.Output);
+            Assert.Contains("shown: Aim forward at target / Don't", editor.Output);
         }
 
         [Fact]

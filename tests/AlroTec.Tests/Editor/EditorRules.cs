@@ -55,8 +55,9 @@ namespace AlroTec.Tests.Editor
             HostRun run = HostRun.Start("--frames", "24", "--editor", Variant("7120", "0###5###0###Main target###15", "0###5###0###Manual (use the values)###15"),
                 "--type", "Add global force/X=@14", "--screen");
             Assert.Contains("[field] InputField = (X)", run.Output);
-            Assert.Contains("[dropdown] Dropdown = Manual (use the values) | Aim at / Manual (use the values)", run.Output);
-            Assert.DoesNotContain("[field] InputField = 15", run.Output);
+            Assert.Contains("shown: Aim at / Manual (use the values)", run.Output);
+            // The background is refitted to the rows left.
+            Assert.Contains("node 'Add global force' at (40,160) height=229 hidden rows: Aim offset (deg)", run.Output);
         }
 
         [Fact]
