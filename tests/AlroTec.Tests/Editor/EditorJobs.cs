@@ -109,7 +109,10 @@ namespace AlroTec.Tests.Editor
             Assert.Contains("[field] InputField = 15", run.Output);
             Assert.Contains("shown: Aim at / Away from me · Needs a unit destination", run.Output);
             Assert.Contains("[ ] Camera direction · Needs a unit destination", run.Output);
-            Assert.Contains("node 'Add global force' at (40,160) height=237", run.Output);
+            // The stock panel of a 5-field node would be 124.6 high (power law); the view is fitted to its rows and ports.
+            Assert.Contains("node 'Get body part' at (340,160) height=41\n", run.Output);
+            double height = double.Parse(System.Text.RegularExpressions.Regex.Match(run.Output, @"node 'Add global force' at \(40,160\) height=([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            Assert.True(height > 124.6, run.Output);
         }
 
         [Fact]

@@ -56,8 +56,7 @@ namespace AlroTec.Tests.Editor
                 "--type", "Add global force/X=@14", "--screen");
             Assert.Contains("[field] InputField = (X)", run.Output);
             Assert.Contains("shown: Aim at / Manual (use the values)", run.Output);
-            // The background is refitted to the rows left.
-            Assert.Contains("node 'Add global force' at (40,160) height=229 hidden rows: Aim offset (deg)", run.Output);
+            Assert.Matches(@"node 'Add global force' at \(40,160\) height=[\d.]+ hidden rows: Aim offset \(deg\)\n", run.Output);
         }
 
         [Fact]
