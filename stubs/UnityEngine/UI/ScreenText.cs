@@ -100,10 +100,11 @@ namespace UnityEngine
         }
 
         /// <summary>The label a control shows: the first text below it, else its object name.</summary>
-        public static string Caption(Component c)
+        public static string Caption(Component c, bool visibleOnly = false)
         {
             foreach (Component t in c.GetComponentsInChildren<Component>())
             {
+                if (visibleOnly && t is Graphic g && g.color.a <= 0f) continue;
                 string s = TextOf(t);
                 if (s != null) return Strip(s);
             }
@@ -147,7 +148,8 @@ namespace UnityEngine
             {
                 if (c == null) continue;
                 string line = Describe(c);
-                if (line != null) lines.Add(pad + line);
+                // A second line tells what a control shows beside its value.
+                if (line != null) foreach (string part in line.Split('\n')) lines.Add(pad + part);
             }
             foreach (Transform child in t) Walk(child, lines, depth + 1);
         }
@@ -156,14 +158,24 @@ namespace UnityEngine
         {
             switch (c)
             {
-                case Button b: return "[button] " + Caption(b);
+                case Button b:
+                    // The first text below the button, and the text actually shown when that one is transparent.
+                    string first = Caption(b), visible = Caption(b, true).Trim().Replace("\n", " / ");
+                    return "[button] " + first + (visible != first ? "\n  shown: " + visible : "");
                 case Toggle t: return "[" + (t.isOn ? "x" : " ") + "] " + Caption(t);
                 case Slider s: return "[slider] " + c.gameObject.name + " = " + s.value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
                 case InputField f: return "[field] " + c.gameObject.name + " = " + f.text;
                 case Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
-                case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + (f.text == "" && f.placeholder is TMP_Text hint ? "(" + hint.text + ")" : f.text);
-                case TMP_Dropdown d: return "[dropdown] " + c.gameObject.name + " = " + (d.options.Count > d.value ? d.options[d.value].text : "");
+                case TMP_InputField f: return "[field] " + c.gameObject.name + " = " + (f.text.Length == 0 && f.placeholder is TMP_Text p && p.enabled ? "(" + Strip(p.text) + ")" : f.text);
+                case TMP_Dropdown d:
+                    // The caption shows the option, and whatever else a caption was given.
+                    string option = d.options.Count > d.value ? d.options[d.value].text : "", shown = d.captionText != null ? Strip(d.captionText.text).Replace("\n", " / ") : option;
+                    return "[dropdown] " + c.gameObject.name + " = " + option + (shown != option ? "\n  shown: " + shown : "");
             }
+            Graphic g = c as Graphic;
+            if (g != null && g.color.a <= 0f) return null;
+            int quads = g != null ? g.MeshQuads() : 0;
+            if (quads > 0) return "[mesh] " + c.gameObject.name + ": " + quads + " quads";
             string text = TextOf(c);
             if (text != null && c.GetComponentInParent<Selectable>() == null && text.Length > 0) return Strip(text);
             return null;
