@@ -30,13 +30,13 @@ namespace IDK.NodeScripts
         internal static Unit[] Units(List<Node.Connection> c, Unit unit) { return Values<Unit>(c, unit, ConnectionType.Unit, ConnectionType.Target); }
         internal static GameObject[] Objects(List<Node.Connection> c, Unit unit)
         {
-            var list = new List<GameObject>(Values<GameObject>(c, unit, ConnectionType.Object, ConnectionType.TargetObjectInput, ConnectionType.GameObject));
+            var list = new List<GameObject>(Values<GameObject>(c, unit, ConnectionType.Object, ConnectionType.TargetObjectInput, ConnectionType.GameObject, ConnectionType.GiveGameObject));
             if (list.Count == 0) foreach (Unit u in Units(c, unit)) list.Add(u.data != null && u.data.mainRig != null ? u.data.mainRig.gameObject : u.gameObject);
             return list.ToArray();
         }
         internal static Rigidbody[] Bodies(List<Node.Connection> c, Unit unit)
         {
-            var list = new List<Rigidbody>(Values<Rigidbody>(c, unit, ConnectionType.FIELD_BODY));
+            var list = new List<Rigidbody>(Values<Rigidbody>(c, unit, ConnectionType.FIELD_BODY, ConnectionType.GiveGameObject));
             if (list.Count == 0) foreach (GameObject o in Objects(c, unit)) { Rigidbody r = o.GetComponentInParent<Rigidbody>(); if (r != null) list.Add(r); }
             return list.ToArray();
         }
@@ -605,7 +605,7 @@ namespace IDK.NodeScripts
     {
         public override IEnumerator RunNode(SavedNode savedNode, Unit unit, List<Node.Connection> connections, string[] fields, NodeRunner nodeRunner)
         {
-            Variable[] counts = In.Values<Variable>(connections, unit, ConnectionType.Variable, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue);
+            Variable[] counts = In.Values<Variable>(connections, unit, ConnectionType.Variable, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue, ConnectionType.GivefromVariable);
             int times = counts.Length > 0 ? (int)counts[0].value : 0;
             for (int i = 0; i < times; i++) yield return Utility.TriggerConnection(savedNode, nodeRunner, 0);
         }
@@ -674,7 +674,7 @@ namespace IDK.NodeScripts
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override IEnumerator RunNode(SavedNode savedNode, Unit unit, List<Node.Connection> connections, string[] fields, NodeRunner nodeRunner)
         {
-            Variable[] values = In.Values<Variable>(connections, unit, ConnectionType.Variable, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue);
+            Variable[] values = In.Values<Variable>(connections, unit, ConnectionType.Variable, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue, ConnectionType.GivefromVariable);
             float a = values.Length > 0 ? values[0].value : 0f, b = In.Num(fields, 1, 0f);
             string op = In.Text(fields, 0, ">");
             bool pass = op == "<" ? a < b : op == "=" ? Mathf.Approximately(a, b) : a > b;

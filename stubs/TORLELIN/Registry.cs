@@ -31,7 +31,7 @@ namespace IDK
             return list;
         }
 
-        private static readonly ConnectionType[] StockInputs = { ConnectionType.Unit, ConnectionType.Target, ConnectionType.Object, ConnectionType.TargetObjectInput, ConnectionType.GameObject, ConnectionType.FIELD_BODY, ConnectionType.Variable, ConnectionType.Any, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue };
+        private static readonly ConnectionType[] StockInputs = { ConnectionType.Unit, ConnectionType.Target, ConnectionType.Object, ConnectionType.TargetObjectInput, ConnectionType.GameObject, ConnectionType.FIELD_BODY, ConnectionType.Variable, ConnectionType.Any, ConnectionType.ReadOutput, ConnectionType.ReadOutputValue, ConnectionType.GiveGameObject, ConnectionType.GivefromVariable };
 
         private static NodeBlueprint.Field Num(string name) { return new NodeBlueprint.Field(name, TMP_InputField.ContentType.DecimalNumber); }
         private static NodeBlueprint.Field Text(string name, FieldType kind = FieldType.Text) { return new NodeBlueprint.Field(name, TMP_InputField.ContentType.Standard) { fieldType = kind }; }

@@ -211,6 +211,17 @@ namespace AlroTec.Tests.UnitNodes
         }
 
         [Fact]
+        public void J52_J53_Unit_bodies_and_weight_feed_stock_nodes()
+        {
+            // 6123: ADDFORCEGLOBAL (0,3,0) on GETUNITRIGS of SELF; IFVARIABLE "> 0" on GETUNITWEIGHT of SELF.
+            HostRun run = HostRun.Prepare();
+            run.WriteConfig("quavelor.torlelin.extras", "[Performance]\nVerboseNodeLogs = true\n");
+            run.Run("--frames", "12", "--units", "--ability", Ability(6123));
+            Assert.True(run.Has("If 66 > 0: True"), run.Log);
+            Assert.True(UnitState.Of(run, "Peasant", "Red").Y > 1f);
+        }
+
+        [Fact]
         public void J54_ToggleUnitCollision_disable_all_keeps_weapons_off_the_unit()
         {
             // 6115: START -> TOGGLEUNITCOLLISION (with weapons, "Disable all collisions") on the Blue Squire.

@@ -89,7 +89,7 @@ namespace AlroTec.Tests.Windows
         {
             HostRun first = HostRun.Start("--frames", "20", "--editor", HostRun.Data("Windows/1104.ability"), "--click", "Save ability@12");
             // The check waits for the shared effect catalogue, which is built a few milliseconds a frame.
-            HostRun run = HostRun.Start("--frames", "90", "--screen", "--editor", Saved(first, "1104.ability"), "--press", "Ctrl+Shift+F11@14",
+            HostRun run = HostRun.Start("--frames", "300", "--screen", "--editor", Saved(first, "1104.ability"), "--press", "Ctrl+Shift+F11@14",
                 "--click", "Only missing / unconfirmed@20");
             Assert.Contains("Saved dependencies checked. Saving the ability updates the list.", run.Output);
             Assert.Contains("[x] Only missing / unconfirmed", run.Output);
