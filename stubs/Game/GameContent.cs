@@ -72,6 +72,7 @@ namespace GameStandIn
             ContentDatabase.Instance().AddCombatMove(dodge);
             GameObject cry = Prefab("Battle Cry");
             cry.AddComponent<SpecialAbility>().Entity = new DatabaseEntity { Name = "Battle Cry", GUID = new DatabaseID(0, 501) };
+            cry.AddComponent<ConditionalEvent>().events = new[] { new ConditionalEvent.ConditionalEventInstance { range = 12f, cooldown = 2f } };
             ContentDatabase.Instance().AddCombatMove(cry);
             GameScenes.BattleStarted -= SpawnBattle;
             GameScenes.BattleStarted += SpawnBattle;
@@ -284,14 +285,15 @@ namespace GameStandIn
         /// <summary>Every unit alive in the loaded scenes (dead ones included until destroyed).</summary>
         public static List<Unit> AllUnits() { return new List<Unit>(Unit.All); }
 
-        /// <summary>One line of unit state: team, name, position, velocity, health, alive, fall time.</summary>
+        /// <summary>One line of unit state: team, name, position, velocity, health, alive, fall time, animation state.</summary>
         public static string Describe(Unit unit)
         {
             DataHandler d = unit.data;
             Vector3 p = unit.transform.position, v = d != null ? d.currentVelocity : Vector3.zero;
-            return string.Format(CultureInfo.InvariantCulture, "unit {0} team={1} pos=({2:0.00},{3:0.00},{4:0.00}) vel=({5:0.00},{6:0.00},{7:0.00}) health={8:0.0}/{9:0.0} alive={10} fallTime={11:0.00} grounded={12}",
+            return string.Format(CultureInfo.InvariantCulture, "unit {0} team={1} pos=({2:0.00},{3:0.00},{4:0.00}) vel=({5:0.00},{6:0.00},{7:0.00}) health={8:0.0}/{9:0.0} alive={10} fallTime={11:0.00} grounded={12} anim={13}",
                 unit.gameObject.name, unit.Team, p.x, p.y, p.z, v.x, v.y, v.z, d != null ? d.health : 0f, d != null ? d.maxHealth : 0f,
-                d != null && !d.Dead ? "yes" : "no", d != null ? d.fallTime : 0f, d != null && d.isGrounded ? "yes" : "no") + Props(unit);
+                d != null && !d.Dead ? "yes" : "no", d != null ? d.fallTime : 0f, d != null && d.isGrounded ? "yes" : "no",
+                unit.GetComponent<AnimationHandler>() != null ? unit.GetComponent<AnimationHandler>().currentState : 0) + Props(unit);
         }
 
         /// <summary>" props=shown/total" for a unit that wears props, else nothing.</summary>

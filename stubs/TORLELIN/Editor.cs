@@ -176,7 +176,7 @@ namespace IDK
             return node;
         }
 
-        /// <summary>One field row: a dropdown, a resource button that opens the editor's list, or a text input with the title as placeholder.</summary>
+        /// <summary>One field row: a dropdown, a resource (or source) button that opens the editor's list, or a text input with the title as placeholder.</summary>
         private static void Row_(Transform fields, NodeBlueprint.Field f, int index)
         {
             GameObject row = Child(fields, f.name, new Vector2(0f, -index * Row), new Vector2(Width - 20f, Row - 2f), Top);
@@ -191,7 +191,7 @@ namespace IDK
                 else foreach (string o in f.dropDowns) d.options.Add(new TMP_Dropdown.OptionData(o));
                 d.RefreshShownValue();
             }
-            else if (f.fieldType >= FieldType.Object && f.fieldType <= FieldType.Particle)
+            else if (f.fieldType >= FieldType.Object && f.fieldType <= FieldType.Particle || f.fieldType == FieldType.Source)
             {
                 GameObject go = Child(row.transform, "Button", Vector2.zero, size, Top);
                 go.AddComponent<Image>();

@@ -225,6 +225,7 @@ namespace Landfall.TABS
         {
             ConditionalEventInstance e = events[index];
             e.sinceFired = 0f;
+            Debug.Log("ConditionalEvent: " + transform.root.name + " fires " + name + " event " + index + " at t=" + Time.time.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
             foreach (Move move in e.moves) if (move != null) move.DoMove();
             e.continuousEvent.Invoke();
         }

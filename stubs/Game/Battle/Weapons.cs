@@ -2,7 +2,7 @@
 // melee weapons (swing + CollisionWeapon contact damage), range weapons (projectiles through the
 // ProjectilesSpawnManager) and the small weapon-side components the game reads. The engine stand-in
 // has no contact solver, so a CollisionWeapon looks for overlapping body colliders itself each
-// physics step and calls its own OnCollisionEnter.
+// physics step and sends OnCollisionEnter to the weapon and to the body part it touched.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -397,7 +397,10 @@ namespace Landfall.TABS
                     if (melee != null && melee.isSwinging && GetComponent<Holdable>() == null) relative += (c.bounds.center - b.center).normalized * 6f;
                     Vector3 point = c.ClosestPoint(b.center);
                     var contact = new ContactPoint { point = point, normal = (b.center - point).sqrMagnitude > 1e-6f ? (b.center - point).normalized : -relative.normalized, thisCollider = own, otherCollider = c };
-                    OnCollisionEnter(new Collision { collider = c, rigidbody = body, relativeVelocity = relative, contacts = new[] { contact } });
+                    // As the engine does, every script on both objects hears of the contact (a weapon on the far side reports its own contacts).
+                    gameObject.SendMessage("OnCollisionEnter", new Collision { collider = c, rigidbody = body, relativeVelocity = relative, contacts = new[] { contact } }, SendMessageOptions.DontRequireReceiver);
+                    var back = new ContactPoint { point = point, normal = -contact.normal, thisCollider = c, otherCollider = own };
+                    if (c.GetComponent<CollisionWeapon>() == null) c.gameObject.SendMessage("OnCollisionEnter", new Collision { collider = own, rigidbody = mine, relativeVelocity = -relative, contacts = new[] { back } }, SendMessageOptions.DontRequireReceiver);
                 }
             }
             m_Touching.Clear();

@@ -121,6 +121,15 @@ namespace AlroTec.Tests.Combat
         }
 
         [Fact]
+        public void J62_Damage_limiter_V2_Disable_lifts_the_cap()
+        {
+            // V2 "Enable" with limit 0 until disabled; every 3 s a V2 "Disable": capped hits first, then the Peasant falls.
+            HostRun run = Battle(7040, 300);
+            Assert.True(run.Count("If 0 < 1000: True") >= 1, run.Log);
+            Assert.False(Unit(run, "Peasant", "Red").Alive, run.Output);
+        }
+
+        [Fact]
         public void J63_J64_Damage_triggers_fire_per_hit_dealt_and_per_round_taken()
         {
             // Dealt (weapon only) fires per pitchfork hit, dealt (skill only) never; taken fires once per 2 hits.
@@ -137,6 +146,14 @@ namespace AlroTec.Tests.Combat
             HostRun run = Battle(7011, 250);
             Assert.True(run.Count("If 0 > -1: True") >= 3, run.Log);
             Assert.Equal(0, run.Count("If 0 > -2"));
+        }
+
+        [Fact]
+        public void J65_On_hit_physics_path_fires_when_an_enemy_weapon_touches_the_watched_hand()
+        {
+            // 7041: START → ONHITTRIGGER V2 (physics collisions only, enemies only) on the caster's left hand → If.
+            HostRun run = Battle(7041, 150);
+            Assert.True(run.Count("If 0 > -1: True") >= 1, run.Log);
         }
 
         [Fact]

@@ -63,6 +63,32 @@ namespace AlroTec.Tests.GameFixes
             Assert.True(held > -4.5f && held < free - 1f, "held " + held + ", free " + free);
         }
 
+        [Fact]
+        public void J19_Blocked_unit_neither_dodges_nor_fires_its_granted_ability_until_the_block_ends()
+        {
+            // 5120: START → UNITPOSSESSOR (other abilities Disable for 1 s); RUN_ABILITY grants "Battle Cry" (a conditional
+            // event, in range from the start, 2 s cooldown) and performs "Dodge Back" after 0.3 s.
+            HostRun run = Run(null, "--frames", "60", "--ability", Ability(5120), "--units");
+            Assert.True(run.Has("(RunAbility) 让单位出招 'Dodge Back'（1 段，新建了 DodgeMove）"));
+            // The move was cut: the Peasant walked level with the Squire instead of jumping back.
+            Assert.Equal(Z(run, "Squire", "Red"), Z(run, "Peasant", "Red"), 1);
+            // The granted ability first fires once the block has lapsed (set at about 0.1 s).
+            Match fired = Regex.Match(run.Log, @"ConditionalEvent: Peasant fires TORLELIN_granted_Battle Cry event 0 at t=([\d.]+)");
+            Assert.True(fired.Success, run.Log);
+            Assert.True(float.Parse(fired.Groups[1].Value, CultureInfo.InvariantCulture) >= 1f, fired.Value);
+        }
+
+        [Fact]
+        public void J19_Walking_block_keeps_a_pushed_unit_out_of_its_walk_animation()
+        {
+            // 5121: START → UNITPOSSESSOR (walking Disable); every 0.1 s a sideways push on the caster.
+            HostRun run = Run(null, "--frames", "40", "--ability", Ability(5121), "--units");
+            string held = Unit(run, "Peasant", "Red");
+            Assert.True(Value(held, @"vel=\((-?[\d.]+),") > 0.5f, held);
+            Assert.Contains(" anim=0", held);
+            Assert.Contains(" anim=1", Unit(run, "Squire", "Red"));
+        }
+
         // ---------------- J20 weapon-hit gates ----------------
 
         [Fact]
@@ -150,6 +176,31 @@ namespace AlroTec.Tests.GameFixes
         {
             HostRun run = Run("[ModCompat]\nEnableWebUnblockable = false\n", "--frames", "120", "--ability", Ability(5106));
             Assert.True(run.Has("BlockMove: Shieldbearer blocked Web(Clone)"));
+        }
+
+        [Fact]
+        public void J24_Projectiles_that_ignore_a_team_fly_through_its_units()
+        {
+            // 5122: two aimed arrows at the closest enemy: 30 damage "Same team only" (ignores Blue), 7 "Other team only".
+            HostRun run = Run(null, "--frames", "30", "--ability", Ability(5122), "--units");
+            Assert.Equal(93f, Health(run, "Peasant", "Blue"));
+            Assert.Equal(100f, Health(run, "Peasant", "Red"));
+        }
+
+        [Fact]
+        public void J24_Grab_throw_slam_damage_is_capped()
+        {
+            // Another plugin's grab-throw skill slams its target for half the two units' max health (100 + 100).
+            HostRun run = HostRun.Prepare();
+            string bin = System.IO.Path.GetDirectoryName(HostRun.HostDll);
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(run.Root, "BepInEx", "plugins"));
+            System.IO.File.Copy(System.IO.Path.Combine(bin, "..", "..", "..", "..", "tests", "NodePack", "bin", System.IO.Path.GetFileName(bin), "WeaponNodePack.dll"),
+                System.IO.Path.Combine(run.Root, "BepInEx", "plugins", "WeaponNodePack.dll"));
+            run.WriteConfig(Extras, "[ModCompat]\nThrowDamageCap = 50\n");
+            run.Run("--frames", "40", "--scene", "Battle@3", "--units");
+            Assert.True(run.Has("AlroTec integrated force nodes: capped grab-throw slam damage to 50 in WeaponNodePack.GrabThrow::Slam."));
+            Assert.True(run.Has("Grab throw: Peasant slams Peasant (Blue) for 50"));
+            Assert.Equal(50f, Health(run, "Peasant", "Blue"));
         }
 
         // ---------------- J25 optional damage gear ----------------

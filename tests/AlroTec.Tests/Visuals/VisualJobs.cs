@@ -225,6 +225,37 @@ namespace AlroTec.Tests.Visuals
         }
 
         [Fact]
+        public void J85_J94_J100_J107_J109_J111_Nodes_added_from_the_node_menu_start_with_their_defaults()
+        {
+            HostRun run = HostRun.Start("--frames", "26", "--screen", "--scene", "Ability Selector@3", "--click", "New Ability@6",
+                "--click", "Tab Gameobjects@10", "--click", "MOLDPOUR@11", "--click", "Tab Effects@12", "--click", "BEAM@13",
+                "--click", "Tab ambient@14", "--click", "SCREENFLASH@15", "--click", "EVERYTHINGSILENTER@16",
+                "--click", "Tab Action@17", "--click", "AACEX_COLOR_V2@18", "--click", "AACEX_PLAYSLICE_V2@19",
+                "--click", "Control sound volume/Except sound (pick from list)/Button@21", "--click", "Combat&Arrow Hit  [0.25 s]@23");
+            string screen = run.Output.Substring(run.Output.IndexOf("screen:"));
+            string Node(string title, string next)
+            {
+                int from = screen.IndexOf("\n              " + title + "\n"), to = from < 0 ? -1 : screen.IndexOf(next, from + title.Length + 16);
+                Assert.True(from >= 0 && to > from, title + " not on the board:\n" + screen);
+                return screen.Substring(from, to - from);
+            }
+            // Pour: Scale 1; beam: its preset; flash: white at 0.85 for 0.035 + 0.09 s; silenter: 800 Hz and the picked sound;
+            // colour: white, full opacity, no transition; slash: radius 1.8 over 0.5 s.
+            Assert.Contains("[field] InputField = 1\n                [dropdown] Dropdown = Skip quietly", Node("Spawn from mold", "Create beam"));
+            string beam = Node("Create beam", "Screen flash");
+            Assert.Contains("Dropdown = Soft energy (editable color)", beam);
+            Assert.Contains("[field] InputField = 12\n                [field] InputField = 1.5\n                [field] InputField = 16", beam);
+            Assert.Contains("InputField = 0.85\n                [field] InputField = 0\n                [field] InputField = 0.035\n                [field] InputField = 0.09", Node("Screen flash", "Control sound volume"));
+            string silenter = Node("Control sound volume", "Color object RGB");
+            Assert.Contains("[field] InputField = 800", silenter);
+            Assert.Contains("[button] Combat&Arrow Hit\n", silenter);
+            string color = Node("Color object RGB", "Play slash effect");
+            Assert.Contains("[field] InputField = -1\n", color);
+            Assert.Contains("Dropdown = Replace source hue", color);
+            Assert.Contains("[field] InputField = 1.8\n                [field] InputField = 0.75\n                [field] InputField = 130", Node("Play slash effect", "[button] Action"));
+        }
+
+        [Fact]
         public void J112_Sound_edit_plays_a_trimmed_faster_global_copy()
         {
             HostRun run = Battle(9420);

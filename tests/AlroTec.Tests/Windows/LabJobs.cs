@@ -105,6 +105,20 @@ namespace AlroTec.Tests.Windows
         }
 
         [Fact]
+        public void J134_Slash_style_preview_redraws_the_native_Slice_mesh()
+        {
+            HostRun run = HostRun.Start("--frames", "34", "--screen", "--editor", HostRun.Data("Extras/lift.ability"), "--click", "Test@10",
+                "--press", "F9@12", "--click", "Library@14", "--click", "Particles@16", "--click", "TORLELIN slash: Fan slash@18");
+            Assert.Matches(@"\(Lab\) preview=Automatic resource=AACSLICE:Fan slash target=\[Red\] Peasant #\d+", run.Log);
+            Assert.DoesNotContain("native Slice mesh/material is unavailable", run.Output);
+            Assert.Contains("Preview: AACSLICE:Fan slash", run.Output);
+            // The fan is a deformed copy of the editor's Slice prefab mesh, drawn with its material.
+            string arc = run.Output.Split('\n').Single(l => l.Contains("[values] renderer [lab] AACSLICE:Fan slash/Arc (native mesh and texture)"));
+            Assert.Contains("mesh=48", arc);
+            Assert.Contains("material=TORLELIN native Slice material", arc);
+        }
+
+        [Fact]
         public void Favourites_file_is_read_noted_searched_and_rewritten_with_a_backup()
         {
             HostRun run = HostRun.Prepare();
@@ -155,6 +169,23 @@ namespace AlroTec.Tests.Windows
             Assert.Contains("Particle #1   Flames", run.Output);
             Assert.Contains("Emission", run.Output);
             Assert.True(run.Has("(Lab) 已生成真单位假人：'Squire'"));
+        }
+
+        [Fact]
+        public void J135_Live_pulse_and_scroll_sliders_retune_the_running_nodes()
+        {
+            // 1135: on start, PULSE (brightness 0.5, phase 0.25) and SCROLLTEX (0.5, 0.25 per s) on the caster's torso.
+            HostRun run = HostRun.Start("--frames", "30", "--screen", "--ability", HostRun.Data("Windows/1135.ability"), "--press", "F9@10",
+                "--click", "Inspect@12", "--type", "Amount=1.2@14", "--type", "Across=2@14");
+            Assert.Matches(@"PULSE #1   Torso\s+Amount\s+\[slider\] 1\.2\s", run.Output);
+            Assert.Matches(@"SCROLLTEX #1   Torso\s+Across\s+\[slider\] 2\s+2\.00\s+Vertical\s+\[slider\] 0\.25", run.Output);
+            string torso = run.Output.Split('\n').First(l => l.Contains("[values] renderer Peasant/Torso"));
+            // The pulse swell now reaches 1 + 1.2; U ran at 0.5 then 2 per s while V kept 0.25.
+            Assert.Contains("_Color=(2.2,2.2,2.2,1)", torso);
+            Match offset = Regex.Match(torso, @"_MainTex_ST\.offset=\(([\d.]+),([\d.]+)\)");
+            Assert.True(offset.Success, torso);
+            float u = float.Parse(offset.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), v = float.Parse(offset.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+            Assert.True(u > 2f * v + 0.2f, torso);
         }
 
         [Fact]
