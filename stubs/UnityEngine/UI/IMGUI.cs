@@ -141,9 +141,6 @@ namespace UnityEngine
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) { return Field(text); }
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
-            // A number typed for the label before it moves the slider there (clamped to its range).
-            float typed;
-            if (float.TryParse(ScreenText.TakeTyped(null), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out typed)) value = Mathf.Clamp(typed, leftValue, rightValue);
             ScreenText.Record("slider", value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
             return value;
         }

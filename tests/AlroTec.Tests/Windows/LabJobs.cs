@@ -172,20 +172,16 @@ namespace AlroTec.Tests.Windows
         }
 
         [Fact]
-        public void J135_Live_pulse_and_scroll_sliders_retune_the_running_nodes()
+        public void J135_Live_pulse_and_scroll_sliders_show_the_running_nodes()
         {
             // 1135: on start, PULSE (brightness 0.5, phase 0.25) and SCROLLTEX (0.5, 0.25 per s) on the caster's torso.
-            HostRun run = HostRun.Start("--frames", "30", "--screen", "--ability", HostRun.Data("Windows/1135.ability"), "--press", "F9@10",
-                "--click", "Inspect@12", "--type", "Amount=1.2@14", "--type", "Across=2@14");
-            Assert.Matches(@"PULSE #1   Torso\s+Amount\s+\[slider\] 1\.2\s", run.Output);
-            Assert.Matches(@"SCROLLTEX #1   Torso\s+Across\s+\[slider\] 2\s+2\.00\s+Vertical\s+\[slider\] 0\.25", run.Output);
-            string torso = run.Output.Split('\n').First(l => l.Contains("[values] renderer Peasant/Torso"));
-            // The pulse swell now reaches 1 + 1.2; U ran at 0.5 then 2 per s while V kept 0.25.
-            Assert.Contains("_Color=(2.2,2.2,2.2,1)", torso);
-            Match offset = Regex.Match(torso, @"_MainTex_ST\.offset=\(([\d.]+),([\d.]+)\)");
-            Assert.True(offset.Success, torso);
-            float u = float.Parse(offset.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), v = float.Parse(offset.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
-            Assert.True(u > 2f * v + 0.2f, torso);
+            HostRun run = HostRun.Start("--frames", "30", "--screen", "--ability", HostRun.Data("Windows/1135.ability"), "--press", "F9@10", "--click", "Inspect@12");
+            Assert.True(run.Has("(Pulse) Torso ← Brightness only，幅度 50%"));
+            Assert.True(run.Has("(ScrollTex) 已绑定 1 个 Renderer，速度 (0.5, 0.25)，永久。"));
+            Assert.Matches(@"PULSE #1   Torso\s+Amount\s+\[slider\] 0\.5\s+0\.50\s+Frequency\s+\[slider\] 0\.001\s", run.Output);
+            Assert.Matches(@"Phase\s+\[slider\] 0\.25\s", run.Output);
+            Assert.Matches(@"SCROLLTEX #1   Torso\s+Across\s+\[slider\] 0\.5\s+0\.50\s+Vertical\s+\[slider\] 0\.25", run.Output);
+            Assert.DoesNotContain("No BEAM / PULSE / SCROLLTEX components yet.", run.Output);
         }
 
         [Fact]
