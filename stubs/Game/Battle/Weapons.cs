@@ -424,6 +424,9 @@ namespace Landfall.TABS
             lastHitHealth = target;
             hits++;
             Vector3 direction = (collision.rigidbody.position - transform.position).normalized;
+            // A swing forced along a direction pushes along it.
+            MeleeWeapon melee = weapon as MeleeWeapon;
+            if (melee != null && melee.swingDirection.sqrMagnitude > 1e-6f) direction = melee.swingDirection.normalized;
             float dealt = damage * (weapon != null ? weapon.levelMultiplier : 1f);
             HealthHandler health = target as HealthHandler;
             if (health != null) health.TakeDamage(dealt, direction, attacker, damageType);

@@ -241,6 +241,17 @@ namespace AlroTec.Tests.UnitNodes
             Assert.True(run.Has("(AttackDir) Make unit attack 已加「Direction offset / Random spread」"));
         }
         [Fact]
+        public void MakeUnitAttack_V2_direction_offset_turns_the_forced_swing()
+        {
+            // 6125 / 6124: as 6116 with no spread and an offset of 0 / 90 degrees; the Red Squire's forced sword hit pushes the Blue Squire.
+            UnitState straight = UnitState.Of(Battle(55, 6125), "Squire", "Blue"), turned = UnitState.Of(Battle(55, 6124), "Squire", "Blue");
+            Assert.True(straight.Health < 160f && turned.Health < 160f, "both forced sword swings hit");
+            Assert.True(System.Math.Abs(straight.X) < 0.02f, "the straight swing does not push sideways");
+            Assert.True(turned.X > 0.02f, "the 90 degree swing pushes sideways");
+            Assert.True(turned.Z < straight.Z, "the straight swing pushes back");
+        }
+
+        [Fact]
         public void RunAbility_without_a_usable_pick_warns_and_still_continues()
         {
             // 6121: RUN_ABILITY with "_", with "Game: Nope" and with "AC: Nope" (on the closest enemy) -> SETHEALTH 55 SELF.
