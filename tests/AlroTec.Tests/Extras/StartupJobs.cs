@@ -58,7 +58,7 @@ namespace AlroTec.Tests.Extras
         public void J4_Every_patch_class_is_applied_on_its_own()
         {
             HostRun run = HostRun.Start("--frames", "3");
-            Assert.Matches(@"\(Patch\) owner=quavelor.torlelin.extras classes: applied=2\d\d skipped=\d incompatible=\d waiting=0", run.Log);
+            Assert.Matches(@"\(Patch\) owner=quavelor.torlelin.extras classes: applied=2\d\d skipped=1 incompatible=0 waiting=0", run.Log);
             Assert.True(run.Has("(Patch) AcSelectorUcmStaleUiPatch: skipped by preparation"));
             Assert.True(run.Has("(Patch) DealDamageIndicatorRatePatch: applied targets=1"));
         }
