@@ -337,7 +337,7 @@ namespace AlroTec
             catch { return "技能保存路径无效"; }
             try
             {
-                string json = JsonConvert.SerializeObject(saved, new Vector3Json());
+                string json = JsonConvert.SerializeObject(saved);
                 if (manifest != null) json = SkillDependencyData.Embed(json, manifest);
                 string folder = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
@@ -528,26 +528,6 @@ namespace AlroTec
         {
             try { return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase); }
             catch { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
-        }
-
-        /// <summary>
-        /// Vector3 has computed properties that refer back to Vector3, so it is written as plain
-        /// x, y and z, which the loader reads back into the fields.
-        /// </summary>
-        sealed class Vector3Json : JsonConverter
-        {
-            public override bool CanConvert(Type objectType) { return objectType == typeof(Vector3); }
-            public override bool CanRead { get { return false; } }
-            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) { throw new NotSupportedException(); }
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
-            {
-                Vector3 v = (Vector3)value;
-                writer.WriteStartObject();
-                writer.WritePropertyName("x"); writer.WriteValue(v.x);
-                writer.WritePropertyName("y"); writer.WriteValue(v.y);
-                writer.WritePropertyName("z"); writer.WriteValue(v.z);
-                writer.WriteEndObject();
-            }
         }
     }
 
