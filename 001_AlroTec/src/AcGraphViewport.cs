@@ -121,5 +121,5 @@ public sealed class AcNodeDrag : MonoBehaviour, IBeginDragHandler, IEndDragHandl
 /// The wheel zooms around the cursor, unless the lab window or the resource list owns it. Either way
 /// the editor's own zoom is held off for that frame.
 /// </summary>
-[HarmonyPatch(typeof(NodeManager),"Update")] internal static class AcViewportWheelPatch{static void Prefix(NodeManager __instance,out bool __state){__state=false;if(__instance==null||!__instance.canScroll||Input.mouseScrollDelta.y==0f)return;Vector2 wheel=AcEditorScroll.Filter(__instance);if(wheel.y==0f||AcGraphViewport.Wheel(__instance,wheel)){__instance.canScroll=false;__state=true;}} static void Postfix(NodeManager __instance,bool __state){if(__state)__instance.canScroll=true;}}
+[HarmonyPatch(typeof(NodeManager),"Update")] internal static class AcViewportWheelPatch{static void Prefix(NodeManager __instance,out bool __state){__state=false;if(__instance==null||!__instance.canScroll)return;Vector2 wheel=AcEditorScroll.Filter(__instance);if(Input.mouseScrollDelta.y==0f)return;if(wheel.y==0f||AcGraphViewport.Wheel(__instance,wheel)){__instance.canScroll=false;__state=true;}} static void Postfix(NodeManager __instance,bool __state){if(__state)__instance.canScroll=true;}}
 }

@@ -108,7 +108,7 @@ namespace AlroTec
                     Rigidbody obj = bodies[i];
                     if (obj == (UnityEngine.Object)null) continue;
                     Vector3 f, r, u;
-                    BuildFrame(obj, aim, out f, out r, out u);
+                    BuildFrame(obj, aim, out f, out u, out r);
                     obj.AddForce(f * fwd);
                     obj.AddForce(r * right);
                     obj.AddForce(u * up);

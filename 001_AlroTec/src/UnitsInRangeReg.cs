@@ -52,7 +52,8 @@ namespace AlroTec
                         NodeBlueprint.ConnectionType.after,
                         NodeBlueprint.ConnectionType.fromUnit,
                         NodeBlueprint.ConnectionType.fromGameobject,
-                        NodeBlueprint.ConnectionType.override_Type,
+                        // The unit handed on now, read like other unit values.
+                        NodeBlueprint.ConnectionType.Unit ^ NodeBlueprint.ConnectionType.Special,
                     }, fields, typeof(UnitsInRangeNode));
 
                 if (AlroTecPlugin.Log != null)

@@ -40,10 +40,10 @@ namespace AlroTec.Tests.Combat
         [Fact]
         public void J56_Aimed_add_force_pushes_along_the_rotated_aim()
         {
-            // Forward 3000 with aim "Myself (body forward)" turned 90° pushes the Peasant (facing +z) along +x.
+            // Right 3000 with aim "Myself (body forward)" turned 90° (forward +x) pushes the Peasant (facing +z) back along -z, not up.
             HostRun run = Battle(7001, 40);
             UnitState me = Unit(run, "Peasant", "Red");
-            Assert.True(me.X > -1.5f && me.Z < -4.5f, run.Output);
+            Assert.True(me.Z < -6f && me.X < -2f, run.Output);
         }
 
         [Fact]

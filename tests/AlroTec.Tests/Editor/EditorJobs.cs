@@ -118,10 +118,13 @@ namespace AlroTec.Tests.Editor
         [Fact]
         public void J121_Resource_list_opens_keeps_the_wheel_and_the_pick_is_saved()
         {
-            HostRun run = Editor("7121", 30, "--click", "[Old] Spawn projectile/Projectile/Button@14", "--wheel", "3@16", "--click", "Fireball@18", "--click", "Save ability@20");
+            // The wheel over the open list leaves the zoom (saved at 1); once the list is closed, the next turn over the board zooms.
+            HostRun run = Editor("7121", 45, "--click", "[Old] Spawn projectile/Projectile/Button@14", "--wheel", "3@16", "--click", "Fireball@18", "--click", "Save ability@20", "--mouse", "On start@34", "--wheel", "3@35");
             Assert.Contains("[button] Fireball", run.Output);
-            Assert.Contains("editor board: zoom=1 offset=(0,0)", run.Output);
-            Assert.Equal("Fireball###0###Enemy team", (string)Saved(run, "7121.ability")["fields2"][1]);
+            Assert.DoesNotContain("editor board: zoom=1 ", run.Output);
+            JObject saved = Saved(run, "7121.ability");
+            Assert.Equal(1f, (float)saved["zoom"]);
+            Assert.Equal("Fireball###0###Enemy team", (string)saved["fields2"][1]);
         }
 
         [Fact]

@@ -105,7 +105,7 @@ namespace AlroTec.Tests.Flow
         }
 
         [Fact]
-        public void J90_Units_in_range_finds_units_in_each_shape()
+        public void J90_Units_in_range_finds_units_in_each_shape_and_hands_each_on()
         {
             // From the caster at (-2.5, 1, -5), facing +z, enemies at z = 5 and x = -2.5, 0, 2.5
             HostRun run = Battle("9001", 8, verbose: true);
@@ -113,6 +113,10 @@ namespace AlroTec.Tests.Flow
             Assert.True(run.Has("范围=1m 形状=[Forward capsule] 条件=[Enemies (other team)] 找到 1 个兵种。"));
             Assert.True(run.Has("范围=6m 形状=[Forward cylinder] 条件=[Enemies (other team)] 找到 3 个兵种。"));
             Assert.True(run.Has("范围=3m 形状=[Forward box] 条件=[Enemies (other team)] 找到 2 个兵种。"));
+            // Set unit health 7 after the sphere search reads each unit it hands on.
+            Assert.Contains("health=7.0/100.0", Unit(run, "Peasant", "Blue"));
+            Assert.Contains("health=7.0/160.0", Unit(run, "Squire", "Blue"));
+            Assert.Contains("health=80.0/80.0", Unit(run, "Archer", "Blue"));
         }
 
         [Fact]
