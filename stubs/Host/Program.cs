@@ -25,6 +25,7 @@ namespace Host
         public readonly List<KeyValuePair<int, string>> Presses = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Clicks = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Types = new List<KeyValuePair<int, string>>();
+        public readonly List<KeyValuePair<int, string>> Slides = new List<KeyValuePair<int, string>>();
         public readonly List<KeyValuePair<int, string>> Scenes = new List<KeyValuePair<int, string>>();
         /// <summary>Mouse: "mouse:TARGET" and "wheel:N" at a frame; "--drag" values as given.</summary>
         public readonly List<KeyValuePair<int, string>> Mouse = new List<KeyValuePair<int, string>>();
@@ -48,6 +49,7 @@ namespace Host
                     case "--press": o.Presses.Add(AtFrames(Next())); break;
                     case "--click": o.Clicks.Add(AtFrame(Next())); break;
                     case "--type": o.Types.Add(AtFrame(Next())); break;
+                    case "--slide": o.Slides.Add(AtFrame(Next())); break;
                     case "--scene": o.Scenes.Add(AtFrame(Next())); break;
                     case "--mouse": o.Mouse.Add(AtFrame("mouse:" + Next())); break;
                     case "--wheel": o.Mouse.Add(AtFrame("wheel:" + Next())); break;
@@ -91,7 +93,7 @@ namespace Host
             catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--mouse PATH|X,Y@FRAME] [--wheel N@FRAME] [--drag [Middle:]PATH@FRAME[-TO]:DX,DY|PATH] [--type LABEL|PATH=TEXT@FRAME] [--missing-script NAME] [--screen] [--units]");
+                Console.Error.WriteLine("usage: Host [--root DIR] [--frames N] [--ability FILE] [--editor FILE] [--scene NAME@FRAME] [--press KEYS@FRAME] [--click TEXT@FRAME] [--mouse PATH|X,Y@FRAME] [--wheel N@FRAME] [--drag [Middle:]PATH@FRAME[-TO]:DX,DY|PATH] [--type LABEL|PATH=TEXT@FRAME] [--slide LABEL=VALUE@FRAME] [--missing-script NAME] [--screen] [--units]");
                 return 2;
             }
             Run(o);
@@ -140,7 +142,8 @@ namespace Host
                 pointer.Update(frame);
                 foreach (var c in o.Clicks.Where(c => c.Key == frame))
                     if (!c.Value.Contains('/') || !Pointer.Click(c.Value)) ScreenText.QueueClick(c.Value);
-                foreach (var t in o.Types.Where(t => t.Key == frame)) { int eq = t.Value.IndexOf('='); if (!Pointer.Type(t.Value.Substring(0, eq), t.Value.Substring(eq + 1))) ScreenText.QueueType(t.Value.Substring(0, eq), t.Value.Substring(eq + 1)); }
+                foreach (var t in o.Types.Where(t => t.Key == frame)) { int eq = t.Value.LastIndexOf('='); if (!Pointer.Type(t.Value.Substring(0, eq), t.Value.Substring(eq + 1))) ScreenText.QueueType(t.Value.Substring(0, eq), t.Value.Substring(eq + 1)); }
+                foreach (var t in o.Slides.Where(t => t.Key == frame)) { int eq = t.Value.LastIndexOf('='); ScreenText.QueueSlide(t.Value.Substring(0, eq), float.Parse(t.Value.Substring(eq + 1), CultureInfo.InvariantCulture)); }
                 Engine.Frame();
             }
             if (o.Units) foreach (string line in DescribeUnits()) Console.WriteLine(line);

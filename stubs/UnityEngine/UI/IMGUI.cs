@@ -1,5 +1,5 @@
 // Stand-in of the engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, Event). Nothing is drawn:
-// each call records its text with ScreenText.Record, and buttons/toggles report a click the host queued.
+// each call records its text with ScreenText.Record; buttons/toggles report a click and sliders a value the host queued.
 using System;
 
 namespace UnityEngine
@@ -141,6 +141,7 @@ namespace UnityEngine
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) { return Field(text); }
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
+            value = ScreenText.TakeSlide(value, leftValue, rightValue);
             ScreenText.Record("slider", value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
             return value;
         }

@@ -39,6 +39,30 @@ namespace UnityEngine
             return text;
         }
 
+        private static readonly List<KeyValuePair<string, float>> s_PendingSlides = new List<KeyValuePair<string, float>>();
+
+        /// <summary>Host: move the IMGUI slider of the row labelled <paramref name="label"/> to <paramref name="value"/>.</summary>
+        public static void QueueSlide(string label, float value) { s_PendingSlides.Add(new KeyValuePair<string, float>(label, value)); }
+
+        /// <summary>
+        /// IMGUI: the queued value, clamped to the slider's range, when one is queued for the label drawn
+        /// just before this slider or, as the last frame showed, just after it; else <paramref name="value"/>.
+        /// </summary>
+        internal static float TakeSlide(float value, float left, float right)
+        {
+            int at = s_Current.Count;
+            string after = at + 1 < s_LastFrame.Count && s_LastFrame[at].StartsWith("[slider] ", StringComparison.Ordinal) ? s_LastFrame[at + 1] : null;
+            for (int i = 0; i < s_PendingSlides.Count; i++)
+            {
+                string wanted = s_PendingSlides[i].Key;
+                if ((s_LastLabel == null || !Matches(s_LastLabel, wanted)) && (after == null || !Matches(after, wanted))) continue;
+                value = Mathf.Clamp(s_PendingSlides[i].Value, Mathf.Min(left, right), Mathf.Max(left, right));
+                s_PendingSlides.RemoveAt(i);
+                break;
+            }
+            return value;
+        }
+
         /// <summary>Host: queue a click on the control whose caption is <paramref name="caption"/>.</summary>
         public static void QueueClick(string caption) { s_PendingClicks.Add(caption); }
 
@@ -62,9 +86,11 @@ namespace UnityEngine
             if (text == null) return "";
             var sb = new StringBuilder();
             bool tag = false;
-            foreach (char ch in text)
+            for (int i = 0; i < text.Length; i++)
             {
-                if (ch == '<') { tag = true; continue; }
+                char ch = text[i];
+                // A '<' opens a tag only when a letter or '/' follows and a '>' closes it.
+                if (!tag && ch == '<' && i + 1 < text.Length && (char.IsLetter(text[i + 1]) || text[i + 1] == '/') && text.IndexOf('>', i + 1) > 0) { tag = true; continue; }
                 if (ch == '>' && tag) { tag = false; continue; }
                 if (!tag) sb.Append(ch);
             }

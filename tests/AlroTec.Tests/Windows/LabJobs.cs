@@ -66,7 +66,7 @@ namespace AlroTec.Tests.Windows
         public void J133_Beam_page_spawns_layers_edits_them_and_exports_a_BEAM_node()
         {
             HostRun run = HostRun.Start("--frames", "40", "--screen", "--editor", HostRun.Data("Extras/lift.ability"), "--press", "F9@7",
-                "--click", "Create 3-layer example@9", "--click", ">@11", "--click", "Show guides (green start, red end)@13",
+                "--click", "Create 3-layer example@9", "--click", "<@10", "--click", ">@11", "--click", ">@12", "--click", "Show guides (green start, red end)@13",
                 "--type", "Length=20@15", "--click", "Set@16", "--click", "Export new BEAM node@18");
             Assert.Contains("1/3  Core", run.Output);
             Assert.Contains("Vertices 1091", run.Output);
@@ -174,11 +174,12 @@ namespace AlroTec.Tests.Windows
         [Fact]
         public void J135_Live_pulse_and_scroll_sliders_show_the_running_nodes()
         {
-            // 1135: on start, PULSE (brightness 0.5, phase 0.25) and SCROLLTEX (0.5, 0.25 per s) on the caster's torso.
-            HostRun run = HostRun.Start("--frames", "30", "--screen", "--ability", HostRun.Data("Windows/1135.ability"), "--press", "F9@10", "--click", "Inspect@12");
+            // 1135: on start, PULSE (brightness 0.5, phase 0.25) and SCROLLTEX (0.5, 0.25 per s) on the caster's torso; the Amount slider then moves to 1.5.
+            HostRun run = HostRun.Start("--frames", "30", "--screen", "--ability", HostRun.Data("Windows/1135.ability"), "--press", "F9@10", "--click", "Inspect@12", "--slide", "Amount=1.5@20");
             Assert.True(run.Has("(Pulse) Torso ← Brightness only，幅度 50%"));
             Assert.True(run.Has("(ScrollTex) 已绑定 1 个 Renderer，速度 (0.5, 0.25)，永久。"));
-            Assert.Matches(@"PULSE #1   Torso\s+Amount\s+\[slider\] 0\.5\s+0\.50\s+Frequency\s+\[slider\] 0\.001\s", run.Output);
+            Assert.Matches(@"PULSE #1   Torso\s+Amount\s+\[slider\] 1\.5\s+1\.50\s+Frequency\s+\[slider\] 0\.001\s", run.Output);
+            Assert.Matches(@"renderer Peasant/Torso [^\n]*\(Instance\) shader=Standard _Color=\(2\.5,2\.5,2\.5,1\)", run.Output);
             Assert.Matches(@"Phase\s+\[slider\] 0\.25\s", run.Output);
             Assert.Matches(@"SCROLLTEX #1   Torso\s+Across\s+\[slider\] 0\.5\s+0\.50\s+Vertical\s+\[slider\] 0\.25", run.Output);
             Assert.DoesNotContain("No BEAM / PULSE / SCROLLTEX components yet.", run.Output);
@@ -188,8 +189,9 @@ namespace AlroTec.Tests.Windows
         public void J136_Post_FX_page_toggles_bloom_and_effects_and_closing_restores_them()
         {
             HostRun run = HostRun.Start("--frames", "40", "--screen", "--scene", "Battle@3", "--press", "Ctrl+Shift+B@4", "--press", "F9@6",
-                "--click", "Screen@8", "--click", "Vignette@10", "--click", "Darken preview (keep effects bright)@12");
+                "--click", "Screen@8", "--click", "Vignette@10", "--click", "Darken preview (keep effects bright)@12", "--slide", "Bloom intensity=3@14");
             Assert.True(run.Has("(Bloom) Enable intensity=1.2 threshold=0.9"));
+            Assert.Contains("volume AlroTec_BloomControl weight=1 priority=10000 Bloom(intensity=3 ", run.Output);
             Assert.True(run.Has("(Lab) 找到后处理 profile：Bloom=True Vignette=True"));
             Assert.Contains("[button] Bloom: on", run.Output);
             Assert.Contains("[button] Vignette ✓", run.Output);
@@ -232,13 +234,13 @@ namespace AlroTec.Tests.Windows
         {
             HostRun run = HostRun.Start("--frames", "40", "--screen", "--editor", HostRun.Data("Extras/lift.ability"), "--press", "F9@8",
                 "--click", "Audio@10", "--click", "# Custom&ST_呼啸掠过@12", "--click", "Sound editing@16", "--type", "Volume / Gain=1.6@18",
-                "--click", "Create Play sound node@20");
+                "--type", "Pitch (0 = 1)=1.5@18", "--click", "Create Play sound node@20");
             Assert.Contains("Source duration: 0.1 s", run.Output);
             Assert.Contains("ST_呼啸掠过  ·  22050 Hz  ·  1 ch", run.Output);
             Assert.Contains("Play sound node created.", run.Output);
             string node = run.Output.Substring(run.Output.IndexOf("Play sound\n", System.StringComparison.Ordinal));
             Assert.Contains("[button] # Custom&ST_呼啸掠过", node);
-            Assert.Contains("[field] InputField = 1.6", node);
+            Assert.Contains("[field] InputField = 1.6\n                [field] InputField = 1.5\n", node.Replace("\r", ""));
         }
 
         [Fact]
