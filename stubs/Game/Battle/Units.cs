@@ -161,7 +161,8 @@ namespace Landfall.TABS
                 if (distance > 0.01f) transform.rotation = Quaternion.LookRotation(to);
                 if (distance > unit.m_PreferedDistance) wanted = to / distance * speed * multiplier;
             }
-            data.Drive(wanted, 20f * Time.fixedDeltaTime);
+            // Ground friction holds the walk below the wanted speed; a stronger push lets the top speed scale with the multiplier.
+            data.Drive(wanted, 20f * Mathf.Max(0f, multiplier) * Time.fixedDeltaTime);
         }
     }
 

@@ -65,8 +65,9 @@ namespace UnityEngine
     {
         private float m_SpatialBlend;
         private bool m_Playing;
-        private float m_StartedAt, m_TimeAtStart;
-        public float volume { get; set; } = 1f;
+        private float m_StartedAt, m_TimeAtStart, m_Volume = 1f;
+        /// <summary>Clamped to 0..1, as the engine does.</summary>
+        public float volume { get { return m_Volume; } set { m_Volume = Mathf.Clamp01(value); } }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }

@@ -79,12 +79,7 @@ namespace AlroTec.Tests.Editor
         [Fact]
         public void J118_Node_hider_removes_the_four_weapon_nodes_of_another_plugin()
         {
-            HostRun run = HostRun.Prepare();
-            string bin = Path.GetDirectoryName(HostRun.HostDll);
-            string dll = Path.Combine(bin, "..", "..", "..", "..", "tests", "NodePack", "bin", Path.GetFileName(bin), "WeaponNodePack.dll");
-            Directory.CreateDirectory(Path.Combine(run.Root, "BepInEx", "plugins"));
-            File.Copy(dll, Path.Combine(run.Root, "BepInEx", "plugins", "WeaponNodePack.dll"));
-            run.Run("--frames", "40", "--editor", Data("7130"), "--click", "Weapons@30", "--screen");
+            HostRun run = HostRun.Start("--frames", "40", "--editor", Data("7130"), "--click", "Weapons@30", "--screen");
             Assert.True(run.Has("Weapon node pack: added 5 nodes"));
             foreach (string key in new[] { "WEAPONMOTION", "FACEUNIT", "WEAPONSPIN", "WEAPONAIM" }) Assert.True(run.Has("(NodeHider) 已隐藏节点: " + key));
             Assert.True(run.Has("(NodeHider) 全部 4 个节点已从列表移除。"));

@@ -191,23 +191,13 @@ namespace AlroTec.Tests.GameFixes
         public void J24_Grab_throw_slam_damage_is_capped()
         {
             // Another plugin's grab-throw skill slams its target for half the two units' max health (100 + 100).
-            HostRun run = WithTestPlugins();
+            HostRun run = HostRun.Prepare();
+            run.WriteConfig("test.grabthrow", "[Battle]\nFirstRedUnitLearns = true\n");
             run.WriteConfig(Extras, "[ModCompat]\nThrowDamageCap = 50\n");
             run.Run("--frames", "40", "--scene", "Battle@3", "--units");
             Assert.True(run.Has("AlroTec integrated force nodes: capped grab-throw slam damage to 50 in WeaponNodePack.GrabThrow::Slam."));
             Assert.True(run.Has("Grab throw: Peasant slams Peasant (Blue) for 50"));
             Assert.Equal(50f, Health(run, "Peasant", "Blue"));
-        }
-
-        /// <summary>A game folder whose plugins hold the tests' third-party plugins (tests/NodePack: a grab-throw skill, HiddenUnits' hammer).</summary>
-        private static HostRun WithTestPlugins()
-        {
-            HostRun run = HostRun.Prepare();
-            string bin = System.IO.Path.GetDirectoryName(HostRun.HostDll);
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(run.Root, "BepInEx", "plugins"));
-            System.IO.File.Copy(System.IO.Path.Combine(bin, "..", "..", "..", "..", "tests", "NodePack", "bin", System.IO.Path.GetFileName(bin), "WeaponNodePack.dll"),
-                System.IO.Path.Combine(run.Root, "BepInEx", "plugins", "WeaponNodePack.dll"));
-            return run;
         }
 
         // ---------------- J25 optional damage gear ----------------
@@ -226,7 +216,9 @@ namespace AlroTec.Tests.GameFixes
         {
             // The first Red unit carries HiddenUnits' hammer rig (damage 40, cooldown 2, impact 500) and wears the gear
             // scaled 1.5 x 1 x 2, 3 forward: damage x 1.5, cooldown x 2, impact + 3.
-            HostRun run = WithTestPlugins().Run("--frames", "80", "--scene", "Battle@3");
+            HostRun run = HostRun.Prepare();
+            run.WriteConfig("test.hiddenunits", "[Battle]\nFirstRedUnitWearsHammer = true\n");
+            run.Run("--frames", "80", "--scene", "Battle@3");
             Assert.True(run.Has("Thor hammer: damage=60 cooldown=4 impactForce=503"), run.Log);
         }
 

@@ -173,11 +173,14 @@ namespace AlroTec.Tests.UnitNodes
         }
 
         [Fact]
-        public void J47_TimedUnitBuff_heals_by_a_percent_of_max_health()
+        public void J47_TimedUnitBuff_heals_by_a_percent_of_max_health_and_speeds_up_walking()
         {
-            // 6117: START -> SETHEALTH 40 SELF; START -> AACEXTRA_TIMEDUNITBUFF (0.5 s, 25 %, All) on SELF.
+            // 6117: START -> SETHEALTH 40 SELF; START -> AACEXTRA_TIMEDUNITBUFF (2 s, 25 %, All) on SELF.
             HostRun run = Battle(50, 6117);
-            Assert.Equal(65f, UnitState.Of(run, "Peasant", "Red").Health);
+            UnitState me = UnitState.Of(run, "Peasant", "Red");
+            Assert.Equal(65f, me.Health);
+            // Walking tops out near 2.9 m/s unbuffed (the Blue Peasant); 25 % faster here.
+            Assert.InRange(me.VZ / -UnitState.Of(run, "Peasant", "Blue").VZ, 1.2f, 1.3f);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
-// Test input for J24: another plugin's grab-throw skill. Its slam damage grows with both units' max
-// health; the extras' throw-damage clamp caps those reads.
+// Stand-in of another plugin's grab-throw skill (J24). Its slam damage grows with both units' max
+// health; the extras' throw-damage clamp caps those reads. The host's armies have no unit of that
+// plugin, so the first Red unit learns the skill when [Battle] FirstRedUnitLearns is on.
 using BepInEx;
 using Landfall.TABS;
 using UnityEngine;
@@ -10,11 +11,14 @@ namespace WeaponNodePack
     public class GrabThrowPlugin : BaseUnityPlugin
     {
         private bool m_Given;
+        private BepInEx.Configuration.ConfigEntry<bool> m_FirstRed;
+
+        private void Awake() { m_FirstRed = Config.Bind("Battle", "FirstRedUnitLearns", false, "The first Red unit of a battle learns the grab-throw skill."); }
 
         /// <summary>The first Red unit of a battle learns the skill.</summary>
         private void Update()
         {
-            if (m_Given) return;
+            if (m_Given || !m_FirstRed.Value) return;
             foreach (Unit unit in FindObjectsOfType<Unit>())
                 if (unit.Team == Team.Red && unit.data != null) { unit.gameObject.AddComponent<GrabThrow>(); m_Given = true; return; }
         }

@@ -1,5 +1,6 @@
-// Test input for J25: another plugin's weapon part (HiddenUnits' Thor hammer rig) and a unit that wears
-// the extras' Thor Axe damage gear from the optional item pool next to it, scaled as a player would.
+// Stand-in of another plugin's weapon part (HiddenUnits' Thor hammer rig, J25). The host's armies have
+// no unit of that plugin, so with [Battle] FirstRedUnitWearsHammer on the first Red unit carries the rig
+// and wears the extras' Thor Axe damage gear from the optional item pool next to it, scaled as a player would.
 using BepInEx;
 using Landfall.TABS;
 using UnityEngine;
@@ -10,12 +11,15 @@ namespace HiddenUnits
     public class HiddenUnitsPlugin : BaseUnityPlugin
     {
         private bool m_Given;
+        private BepInEx.Configuration.ConfigEntry<bool> m_FirstRed;
+
+        private void Awake() { m_FirstRed = Config.Bind("Battle", "FirstRedUnitWearsHammer", false, "The first Red unit of a battle carries the hammer rig and wears the Thor Axe gear."); }
 
         /// <summary>The first Red unit of a battle carries the hammer rig and wears the gear (scale 1.5 x 1 x 2, 3 forward).</summary>
         private void Update()
         {
             GameObject gear;
-            if (m_Given || !SLMA.UPool.MyPool.Objects.TryGetValue("GearThorAxeDamage", out gear)) return;
+            if (m_Given || !m_FirstRed.Value || !SLMA.UPool.MyPool.Objects.TryGetValue("GearThorAxeDamage", out gear)) return;
             foreach (Unit unit in FindObjectsOfType<Unit>())
             {
                 if (unit.Team != Team.Red) continue;
