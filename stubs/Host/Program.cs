@@ -86,6 +86,13 @@ namespace Host
         /// <summary>The game's data folder, where the node editor keeps its abilities.</summary>
         public const string DataFolder = "TotallyAccurateBattleSimulator_Data";
 
+        /// <summary>"LABEL=VALUE" → (LABEL, VALUE), split at the last '=' so a label may hold one.</summary>
+        private static KeyValuePair<string, string> Labelled(string value)
+        {
+            int eq = value.LastIndexOf('=');
+            return new KeyValuePair<string, string>(value.Substring(0, eq), value.Substring(eq + 1));
+        }
+
         public static int Main(string[] args)
         {
             Options o;
@@ -142,8 +149,8 @@ namespace Host
                 pointer.Update(frame);
                 foreach (var c in o.Clicks.Where(c => c.Key == frame))
                     if (!c.Value.Contains('/') || !Pointer.Click(c.Value)) ScreenText.QueueClick(c.Value);
-                foreach (var t in o.Types.Where(t => t.Key == frame)) { int eq = t.Value.LastIndexOf('='); if (!Pointer.Type(t.Value.Substring(0, eq), t.Value.Substring(eq + 1))) ScreenText.QueueType(t.Value.Substring(0, eq), t.Value.Substring(eq + 1)); }
-                foreach (var t in o.Slides.Where(t => t.Key == frame)) { int eq = t.Value.LastIndexOf('='); ScreenText.QueueSlide(t.Value.Substring(0, eq), float.Parse(t.Value.Substring(eq + 1), CultureInfo.InvariantCulture)); }
+                foreach (var t in o.Types.Where(t => t.Key == frame)) { var typed = Labelled(t.Value); if (!Pointer.Type(typed.Key, typed.Value)) ScreenText.QueueType(typed.Key, typed.Value); }
+                foreach (var t in o.Slides.Where(t => t.Key == frame)) { var slide = Labelled(t.Value); ScreenText.QueueSlide(slide.Key, float.Parse(slide.Value, CultureInfo.InvariantCulture)); }
                 Engine.Frame();
             }
             if (o.Units) foreach (string line in DescribeUnits()) Console.WriteLine(line);

@@ -34,9 +34,22 @@ namespace UnityEngine
         /// <summary>IMGUI: the typed text when one is queued for the field after the last label, else <paramref name="text"/>.</summary>
         internal static string TakeTyped(string text)
         {
-            for (int i = 0; i < s_PendingTypes.Count; i++)
-                if (s_LastLabel != null && Matches(s_LastLabel, s_PendingTypes[i].Key)) { text = s_PendingTypes[i].Value; s_PendingTypes.RemoveAt(i); break; }
-            return text;
+            string typed;
+            return Take(s_PendingTypes, s_LastLabel, null, out typed) ? typed : text;
+        }
+
+        /// <summary>Removes and gives the first queued value whose label matches <paramref name="label"/> or <paramref name="other"/> (either may be null).</summary>
+        private static bool Take<T>(List<KeyValuePair<string, T>> pending, string label, string other, out T value)
+        {
+            for (int i = 0; i < pending.Count; i++)
+                if ((label != null && Matches(label, pending[i].Key)) || (other != null && Matches(other, pending[i].Key)))
+                {
+                    value = pending[i].Value;
+                    pending.RemoveAt(i);
+                    return true;
+                }
+            value = default(T);
+            return false;
         }
 
         private static readonly List<KeyValuePair<string, float>> s_PendingSlides = new List<KeyValuePair<string, float>>();
@@ -52,15 +65,8 @@ namespace UnityEngine
         {
             int at = s_Current.Count;
             string after = at + 1 < s_LastFrame.Count && s_LastFrame[at].StartsWith("[slider] ", StringComparison.Ordinal) ? s_LastFrame[at + 1] : null;
-            for (int i = 0; i < s_PendingSlides.Count; i++)
-            {
-                string wanted = s_PendingSlides[i].Key;
-                if ((s_LastLabel == null || !Matches(s_LastLabel, wanted)) && (after == null || !Matches(after, wanted))) continue;
-                value = Mathf.Clamp(s_PendingSlides[i].Value, Mathf.Min(left, right), Mathf.Max(left, right));
-                s_PendingSlides.RemoveAt(i);
-                break;
-            }
-            return value;
+            float wanted;
+            return Take(s_PendingSlides, s_LastLabel, after, out wanted) ? Mathf.Clamp(wanted, Mathf.Min(left, right), Mathf.Max(left, right)) : value;
         }
 
         /// <summary>Host: queue a click on the control whose caption is <paramref name="caption"/>.</summary>
