@@ -103,6 +103,7 @@ public class GetDamageNode : ITriggerNode
     {
         DamageBus.Entry entry = Ensure(unit, fields);
         if (entry == null) yield break;
+        entry.coroutineActive = true;
         try
         {
             while (unit != null && unit.data != null && savedNode != null && nodeRunner != null)
@@ -150,9 +151,9 @@ public class GetDamageValueNode : IValueNode
         DamageBus.Entry e;
         if (unit != null && DamageBus.gdEntries.TryGetValue(unit, out e))
         {
-            // An expired window is reset on read, so this returns 0 instead of the stale total.
-            if (DamageBus.WindowExpired(e)) DamageBus.ResetWindow(e);
-            sum = e.accumulated;
+            // An expired window reads as 0 instead of the stale total; the record node resets it.
+            if (DamageBus.WindowExpired(e)) sum = 0f;
+            else sum = e.accumulated;
         }
         pool.AddValue(new Variable { value = sum });
         return pool;
@@ -296,7 +297,7 @@ public static class DamageLimitPatch
             // Total damage
             if (DamageBus.gdEntries.TryGetValue(hitUnit, out e))
             {
-                if (DamageBus.WindowExpired(e)) DamageBus.ResetWindow(e);
+                if (DamageBus.WindowExpired(e) && !e.coroutineActive) DamageBus.ResetWindow(e);
                 e.accumulated += damage; e.hitCount += 1;
             }
         }

@@ -90,6 +90,9 @@ namespace AlroTec.Tests.Combat
         {
             HostRun run = Battle(7006, 250);
             Assert.True(run.Has("If 70 > 0: True"), run.Log);
+            // 7042: a Get damage value read every frame, ahead of the record node's check, leaves the 1 s window's close to the record node.
+            HostRun read = Battle(7042, 250);
+            Assert.Matches(@"If [1-9]\d* > 0: True", read.Log);
         }
 
         [Fact]
