@@ -84,6 +84,8 @@ public abstract class OptionalWeightGear : MonoBehaviour
         // this frame.
         if (root != lastRoot)
         {
+            foreach (Binding b in bindings)
+                if (b.Target != null) for (int i = 0; i < b.Fields.Length; i++) Set(b, i, b.Values[i]);
             bindings.Clear();
             lastRoot = root;
             nextScan = 0f;
