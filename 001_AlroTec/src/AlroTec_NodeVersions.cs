@@ -367,7 +367,7 @@ namespace AlroTec
         private static Transform FindDeep(Transform t, string name, int depth)
         {
             // Depth 0 is the root, so names more than 24 levels below it are never found.
-            if (t == null || depth > 24) { return null; }
+            if (t == null || depth > 24 || !t.gameObject.activeSelf) { return null; }
             if (t.name == name) { return t; }
             for (int i = t.childCount, h = 0; h < i; h++)
             {
