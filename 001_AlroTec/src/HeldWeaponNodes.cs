@@ -28,8 +28,8 @@ namespace AlroTec
         private static readonly FieldInfo Changed = AccessTools.Field(typeof(WeaponHandler), "ChangeWeapons");
         private static readonly MethodInfo AddWeapon = AccessTools.Method(typeof(WeaponHandler), "AddWeapon", new Type[] { typeof(Weapon) });
         /// <summary>
-        /// Snapshot of both hands, both weapon slots, the fist reference and the unit's attack
-        /// time, taken before preparation. The blueprint's SetWeapon is given the live unit and
+        /// Snapshot of both hands, both hand joints, both weapon slots, the fist reference and the
+        /// unit's attack time, taken before preparation. The blueprint's SetWeapon is given the live unit and
         /// leaves the new weapon attached to its holding handler, and Restore puts the old state
         /// back so the old items can still be released normally.
         /// </summary>
@@ -38,6 +38,7 @@ namespace AlroTec
             internal readonly HoldingHandler Holding; internal readonly WeaponHandler Handler;
             internal readonly Holdable RightObject, LeftObject; internal readonly Weapon RightWeapon, LeftWeapon;
             internal readonly HoldingHandler.HandActivity RightActivity, LeftActivity; private readonly GameObject fist; private readonly float lowest; private readonly Unit unit;
+            private readonly object rightJoint, leftJoint;
             internal Slots(Unit target, WeaponHandler handler)
             {
                 unit = target; Holding = target.holdingHandler; Handler = handler;
@@ -45,6 +46,7 @@ namespace AlroTec
                 RightWeapon = handler.rightWeapon; LeftWeapon = handler.leftWeapon;
                 RightActivity = Holding.rightHandActivity; LeftActivity = Holding.leftHandActivity;
                 fist = handler.fistRefernce; lowest = target.lowestAttackTimeOfWeapons;
+                rightJoint = RightJoint.GetValue(Holding); leftJoint = LeftJoint.GetValue(Holding);
             }
 
             internal void Restore()
@@ -53,6 +55,7 @@ namespace AlroTec
                 {
                     Holding.rightObject = RightObject; Holding.leftObject = LeftObject;
                     Holding.rightHandActivity = RightActivity; Holding.leftHandActivity = LeftActivity;
+                    RightJoint.SetValue(Holding, rightJoint); LeftJoint.SetValue(Holding, leftJoint);
                 }
                 if (Handler != null) { Handler.rightWeapon = RightWeapon; Handler.leftWeapon = LeftWeapon; Handler.fistRefernce = fist; }
                 if (unit != null) unit.lowestAttackTimeOfWeapons = lowest;
@@ -181,6 +184,7 @@ namespace AlroTec
                 foreach (Holdable item in old) if (!CanDrop(item, unit)) return;
                 Slots original = new Slots(unit, handler);
                 Weapon preparedRight = null, preparedLeft = null;
+                object preparedRightJoint = null, preparedLeftJoint = null;
                 // Work on a copy of the unit's blueprint so the unit's own blueprint fields are
                 // never modified; the copy is destroyed in the finally below.
                 UnitBlueprint clone = UnityEngine.Object.Instantiate(unit.unitBlueprint);
@@ -194,7 +198,9 @@ namespace AlroTec
                     clone.LeftWeapon = grip == Dual ? prefab : (grip == Right && original.LeftObject != null ? original.LeftObject.gameObject : null);
                     WeaponItem item = prefab.GetComponent<WeaponItem>();
                     if (right) preparedRight = clone.SetWeapon(unit, unit.Team, prefab, item.PropData, HoldingHandler.HandType.righthand, unit.transform.rotation, preparedObjects, false);
+                    if (right) preparedRightJoint = RightJoint.GetValue(unit.holdingHandler);
                     if (grip == Left || grip == Dual) preparedLeft = clone.SetWeapon(unit, unit.Team, prefab, item.PropData, HoldingHandler.HandType.lefthand, unit.transform.rotation, preparedObjects, false);
+                    if (grip == Left || grip == Dual) preparedLeftJoint = LeftJoint.GetValue(unit.holdingHandler);
                     if (right && !ValidPrepared(preparedRight, unit) || (grip == Left || grip == Dual) && !ValidPrepared(preparedLeft, unit)) throw new InvalidOperationException("Native weapon initialization did not complete.");
                     if (preparedRight != null) ApplyBlueprintStats(preparedRight, unit);
                     if (preparedLeft != null) ApplyBlueprintStats(preparedLeft, unit);
@@ -208,8 +214,8 @@ namespace AlroTec
                 foreach (Holdable item in old) { Release(unit, handler, item, null); changed = true; }
                 if (right) RemoveFist(original.RightWeapon, unit.data.rightHand);
                 if (left) RemoveFist(original.LeftWeapon, unit.data.leftHand);
-                if (right) Attach(unit, handler, preparedRight, HoldingHandler.HandType.righthand);
-                if (grip == Left || grip == Dual) Attach(unit, handler, preparedLeft, HoldingHandler.HandType.lefthand);
+                if (right) { Attach(unit, handler, preparedRight, HoldingHandler.HandType.righthand); RightJoint.SetValue(unit.holdingHandler, preparedRightJoint); }
+                if (grip == Left || grip == Dual) { Attach(unit, handler, preparedLeft, HoldingHandler.HandType.lefthand); LeftJoint.SetValue(unit.holdingHandler, preparedLeftJoint); }
                 changed = true;
                 // In the TwoHands grip the left hand grips the right object and holds nothing of
                 // its own.
