@@ -275,7 +275,7 @@ namespace AlroTec
             if (rules != null && !rules.Allows(validContext && context.Success && context.Perfect)) { ParryX.Warn("Deflect blocked by the projectile's parry rule."); return false; }
             long eventId = validContext ? context.Id : 0L;
             if (!CanReflect(settings.Limit, eventId)) { ParryX.Warn("Deflect reached the reflection limit."); return false; }
-            var incoming = validContext ? context.Incoming : ParryProjectileSnapshot.Capture(gameObject);
+            var incoming = validContext ? context.Incoming : Held && _heldMotion != null ? _heldMotion : ParryProjectileSnapshot.Capture(gameObject);
             float speed = incoming.Velocity.magnitude;
             if (speed < .0001f || float.IsNaN(speed) || float.IsInfinity(speed)) { ParryX.Warn("Deflect requires a finite incoming velocity."); return false; }
             Vector3 direction = -incoming.Velocity;
