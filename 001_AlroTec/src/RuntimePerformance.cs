@@ -382,6 +382,10 @@ public static class ExplosionPerformancePatch
                         OwnerField.SetValue(damagePart, owner);
                     }
                 }
+                else
+                {
+                    ObjectConstruction.SetActive(explosion, true);
+                }
                 pool.AddValue(explosion);
                 if (RuntimePerf.Profiling)
                 {
