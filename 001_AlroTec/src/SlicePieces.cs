@@ -237,6 +237,7 @@ namespace AlroTec
                 mesh.RecalculateBounds();
                 return;
             }
+            _complete=false;
             _vertices.Clear();_texture.Clear();_triangles.Clear();_vertexPieces.Clear();
             int pieces=_shape.Style==2?_shape.Fragments:1;
             for(int piece=0;piece<pieces;piece++)
