@@ -787,7 +787,7 @@ namespace AlroTec
             // Only give velocities back once time is actually running
             // again.
             if (TimeGlobal.IsStopped) return;
-            if (!TimeGlobal.IsExempt(_unit)) return;
+            if (!TimeGlobal.IsExempt(_unit)) { _wasStopped = false; return; }
             if (!_wasStopped) return;
 
             _wasStopped = false;
