@@ -62,13 +62,13 @@ namespace AlroTec
             }
 
             List<Rigidbody> bodies = X.CollectBodies(target, part);
-            if (bodies.Count == 0) return;
+            if (bodies.Count == 0) { if (released) ScheduleRecovery(target, fallTime, released); return; }
 
             float totalMass = 0f;
             for (int i = 0; i < bodies.Count; i++) if (bodies[i] != null) totalMass += bodies[i].mass;
             // Zero total mass returns here, which keeps the per-body split below from dividing by
             // an empty sum.
-            if (totalMass <= 0f) return;
+            if (totalMass <= 0f) { if (released) ScheduleRecovery(target, fallTime, released); return; }
 
             Vector3 dir = ResolveDirection(target, self, dirName, aimMode, aimOffset, connections);
 
@@ -96,6 +96,11 @@ namespace AlroTec
                 }
             }
 
+            ScheduleRecovery(target, fallTime, released);
+        }
+
+        private static void ScheduleRecovery(Unit target, float fallTime, bool released)
+        {
             TripRecovery rec = target.gameObject.GetComponent<TripRecovery>();
             // An existing recovery is reused, so repeated trips restart one timer instead of
             // stacking components.
