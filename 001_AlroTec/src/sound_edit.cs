@@ -210,6 +210,15 @@ namespace AlroTec
                 hit.LastUse = ++_clock;
                 return hit;
             }
+            if (hit != null)
+            {
+                Cache.Remove(key); _bytes -= hit.Bytes;
+                if (hit.Users == 0 && hit.Clip != null)
+                {
+                    SoundVolumeFixPatch.ForgetClonesFor(hit.Clip);
+                    UnityEngine.Object.Destroy(hit.Clip);
+                }
+            }
             if (original.loadState != AudioDataLoadState.Loaded && !original.LoadAudioData())
                 throw new InvalidOperationException("Audio data is not loaded.");
             AudioClip clip = null;
