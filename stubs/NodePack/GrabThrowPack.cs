@@ -1,4 +1,4 @@
-// Stand-in of another plugin's grab-throw skill (J24). Its slam damage grows with both units' max
+// Stand-in of another plugin's grab-throw skill. Its slam damage grows with both units' max
 // health; the extras' throw-damage clamp caps those reads. The host's armies have no unit of that
 // plugin, so the first Red unit learns the skill when [Battle] FirstRedUnitLearns is on.
 using BepInEx;

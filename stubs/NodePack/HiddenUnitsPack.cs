@@ -1,4 +1,4 @@
-// Stand-in of another plugin's weapon part (HiddenUnits' Thor hammer rig, J25). The host's armies have
+// Stand-in of another plugin's weapon part (HiddenUnits' Thor hammer rig). The host's armies have
 // no unit of that plugin, so with [Battle] FirstRedUnitWearsHammer on the first Red unit carries the rig
 // and wears the extras' Thor Axe damage gear from the optional item pool next to it, scaled as a player would.
 using BepInEx;

@@ -1,5 +1,5 @@
 // Stand-in of another plugin that adds weapon nodes to the node editor's database once it is filled
-// (J118: the extras' node hider removes four of them; "Weapon trail" stays).
+// (the extras' node hider removes four of them; "Weapon trail" stays).
 using BepInEx;
 using IDK;
 using UnityEngine;
