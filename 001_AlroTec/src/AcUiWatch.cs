@@ -22,7 +22,7 @@ namespace AlroTec
         /// </summary>
         public static void Ensure()
         {
-            if ((UnityEngine.Object)_instance != (UnityEngine.Object)null)
+            if (_instance != null)
                 return;
             try
             {

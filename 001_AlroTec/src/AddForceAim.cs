@@ -106,7 +106,7 @@ namespace AlroTec
                 for (int i = 0; i < bodies.Length; i++)
                 {
                     Rigidbody obj = bodies[i];
-                    if (obj == (UnityEngine.Object)null) continue;
+                    if (obj == null) continue;
                     Vector3 f, r, u;
                     BuildFrame(obj, aim, out f, out u, out r);
                     obj.AddForce(f * fwd);
@@ -129,7 +129,7 @@ namespace AlroTec
             try
             {
                 SavedNode bodyNode = Utility.GetNode(connections, NodeBlueprint.ConnectionType.FIELD_BODY);
-                if (bodyNode == (UnityEngine.Object)null) return new Rigidbody[0];
+                if (bodyNode == null) return new Rigidbody[0];
                 IDK.NodeScripts.ValuePool pool = Utility.GetValuePoolSmart(bodyNode, unit);
                 if (pool == null) return new Rigidbody[0];
                 return pool.GetValues<Rigidbody>() ?? new Rigidbody[0];
@@ -143,7 +143,7 @@ namespace AlroTec
         /// </summary>
         internal static Vector3 ResolveAim(string mode, float offset, Unit unit, List<Node.Connection> connections)
         {
-            Vector3 origin = (UnityEngine.Object)unit != (UnityEngine.Object)null ? unit.transform.position : Vector3.zero;
+            Vector3 origin = unit != null ? unit.transform.position : Vector3.zero;
             Vector3 d;
             if (!AimX.TryAim(mode, unit, connections, origin, out d)) return Vector3.zero;   // ← 零向量 = 用原帧
             if (d.sqrMagnitude < 1e-6f) return Vector3.zero;
@@ -229,7 +229,7 @@ namespace AlroTec
                 for (int i = 0; i < bodies.Length; i++)
                 {
                     Rigidbody obj = bodies[i];
-                    if (obj == (UnityEngine.Object)null) continue;
+                    if (obj == null) continue;
                     obj.AddForce(gFwd * fwd);
                     obj.AddForce(gUp * right);
                     obj.AddForce(gRt * up);

@@ -43,7 +43,7 @@ namespace AlroTec
         {
             dir = Vector3.zero;
             if (IsManual(mode)) return false;                 // 原作者的输入，不碰
-            if ((UnityEngine.Object)self == (UnityEngine.Object)null) return false;
+            if (self == null) return false;
             try
             {
                 Vector3 p;
@@ -68,9 +68,9 @@ namespace AlroTec
                     case Myself:
                     {
                         // 自己身体角色的正面。
-                        Transform t = (UnityEngine.Object)self.data != (UnityEngine.Object)null
-                                    ? self.data.characterForwardObject : (Transform)null;
-                        if ((UnityEngine.Object)t == (UnityEngine.Object)null) t = self.transform;
+                        Transform t = self.data != null
+                                    ? self.data.characterForwardObject : null;
+                        if (t == null) t = self.transform;
                         // Myself, AwayFromMe and CameraDir return early and skip the shared
                         // target-point checks below.
                         dir = t.forward;                      // ← 长度为 1，沿用，不再检查 sqrMagnitude
@@ -82,7 +82,7 @@ namespace AlroTec
                     {
                         Unit tu = MainTargetUnit(self);
                         // Falls back to the first linked unit when there is no main target.
-                        if ((UnityEngine.Object)tu == (UnityEngine.Object)null) tu = LinkedUnit(connections, self);
+                        if (tu == null) tu = LinkedUnit(connections, self);
                         if (!TryPoint(tu, out p)) return false;
                         dir = p - origin;
                         // A target closer than 0.001 units to origin gives no usable heading.
@@ -95,7 +95,7 @@ namespace AlroTec
                         // Camera.main is null when no camera is tagged MainCamera, and then the
                         // mode yields no direction.
                         Camera cam = Camera.main;
-                        if ((UnityEngine.Object)cam == (UnityEngine.Object)null) return false;
+                        if (cam == null) return false;
                         dir = cam.transform.forward;
                         return true;
                     }
@@ -124,11 +124,11 @@ namespace AlroTec
             try
             {
                 // Axis priority: torso up, then the unit's transform up, then world up.
-                if ((UnityEngine.Object)self != (UnityEngine.Object)null
-                    && (UnityEngine.Object)self.data != (UnityEngine.Object)null
-                    && (UnityEngine.Object)self.data.torso != (UnityEngine.Object)null)
+                if (self != null
+                    && self.data != null
+                    && self.data.torso != null)
                     axis = self.data.torso.up;
-                else if ((UnityEngine.Object)self != (UnityEngine.Object)null)
+                else if (self != null)
                     axis = self.transform.up;
             }
             catch { }
@@ -158,9 +158,9 @@ namespace AlroTec
             try
             {
                 // Null unit, data or targetData all give null, never an exception.
-                if ((UnityEngine.Object)self == (UnityEngine.Object)null || (UnityEngine.Object)self.data == (UnityEngine.Object)null) return null;
+                if (self == null || self.data == null) return null;
                 DataHandler th = self.data.targetData;
-                if ((UnityEngine.Object)th == (UnityEngine.Object)null) return null;
+                if (th == null) return null;
                 return th.unit;
             }
             catch { return null; }
@@ -174,7 +174,7 @@ namespace AlroTec
                 Unit[] us = X.TargetUnits(connections, self);
                 if (us != null)
                     for (int i = 0; i < us.Length; i++)
-                        if ((UnityEngine.Object)us[i] != (UnityEngine.Object)null) return us[i];
+                        if (us[i] != null) return us[i];
             }
             catch { }
             return null;
@@ -185,12 +185,12 @@ namespace AlroTec
         {
             // p stays zero whenever this returns false.
             p = Vector3.zero;
-            if ((UnityEngine.Object)u == (UnityEngine.Object)null || (UnityEngine.Object)u.data == (UnityEngine.Object)null) return false;
+            if (u == null || u.data == null) return false;
             try
             {
                 // Priority: torso position, then main rigidbody, then transform position.
-                if ((UnityEngine.Object)u.data.torso != (UnityEngine.Object)null) { p = u.data.torso.position; return true; }
-                if ((UnityEngine.Object)u.data.mainRig != (UnityEngine.Object)null) { p = u.data.mainRig.position; return true; }
+                if (u.data.torso != null) { p = u.data.torso.position; return true; }
+                if (u.data.mainRig != null) { p = u.data.mainRig.position; return true; }
                 p = u.transform.position;
                 return true;
             }
@@ -209,10 +209,10 @@ namespace AlroTec
                 for (int i = 0; i < all.Length; i++)
                 {
                     Unit u = all[i];
-                    if ((UnityEngine.Object)u == (UnityEngine.Object)null || (UnityEngine.Object)u.data == (UnityEngine.Object)null) continue;
-                    if ((UnityEngine.Object)self != (UnityEngine.Object)null && (UnityEngine.Object)u == (UnityEngine.Object)self) continue;   // 自己不算
+                    if (u == null || u.data == null) continue;
+                    if (self != null && u == self) continue;   // 自己不算
                     // With a null self, no team filter is applied and every unit is a candidate.
-                    if (!anyTeam && (UnityEngine.Object)self != (UnityEngine.Object)null)
+                    if (!anyTeam && self != null)
                     {
                         bool sameTeam = u.Team == self.Team;
                         if (sameTeam != allyOfSelf) continue;
