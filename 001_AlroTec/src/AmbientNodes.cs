@@ -26,7 +26,7 @@ namespace AlroTec
             var pool = savedNode.GetValuePool(unit); pool.ClearValues(); int count=0;
             // Count includes every non-null input, even when no trail is created. Only trails that
             // were created go into the pool.
-            foreach(GameObject obj in NodeToolX.Objects(connections,unit)){ if((UnityEngine.Object)obj==null) continue; count++; GameObject created=SpaceWarpDriver.StartTrail(obj.transform,s); if((UnityEngine.Object)created!=null) pool.AddValue(created); }
+            foreach(GameObject obj in NodeToolX.Objects(connections,unit)){ if(obj==null) continue; count++; GameObject created=SpaceWarpDriver.StartTrail(obj.transform,s); if(created!=null) pool.AddValue(created); }
             if(count==0) AmbientX.Warn("Space distortion trail needs an actual projectile GameObject input.");
             // The output fires straight away and does not wait for the trail.
             yield return Utility.TriggerConnection(savedNode,nodeRunner,0);
@@ -43,7 +43,7 @@ namespace AlroTec
     public class SpaceWarpStopNode : IBehaviorNode
     {
         public override IEnumerator RunNode(SavedNode savedNode, Unit unit, List<Node.Connection> connections, string[] fields, NodeRunner nodeRunner)
-        { foreach(GameObject obj in NodeToolX.Objects(connections,unit)) if((UnityEngine.Object)obj!=null) SpaceWarpDriver.StopFor(obj.transform); yield return Utility.TriggerConnection(savedNode,nodeRunner,0); }
+        { foreach(GameObject obj in NodeToolX.Objects(connections,unit)) if(obj!=null) SpaceWarpDriver.StopFor(obj.transform); yield return Utility.TriggerConnection(savedNode,nodeRunner,0); }
     }
 
     public static class AmbientReg

@@ -26,11 +26,11 @@ namespace AlroTec
         }
         internal static void Warn(string value)
         {
-            if ((object)AlroTecPlugin.Log != null) AlroTecPlugin.Log.LogWarning("(Ambient) " + value);
+            if (AlroTecPlugin.Log != null) AlroTecPlugin.Log.LogWarning("(Ambient) " + value);
         }
         internal static void Info(string value)
         {
-            if ((object)AlroTecPlugin.Log != null) AlroTecPlugin.Log.LogInfo("(Ambient) " + value);
+            if (AlroTecPlugin.Log != null) AlroTecPlugin.Log.LogInfo("(Ambient) " + value);
         }
         /// <summary>
         /// Attack, hold, release and gap are kept within 0–30. Count is rounded and kept within
@@ -88,11 +88,11 @@ namespace AlroTec
             Transform target = null;
             // Uses the first non-null connected object.
             if (source == "Connected object")
-                foreach (GameObject value in NodeToolX.Objects(connections, unit)) if ((UnityEngine.Object)value != null) { target = value.transform; break; }
+                foreach (GameObject value in NodeToolX.Objects(connections, unit)) if (value != null) { target = value.transform; break; }
             // Any source except "Manual distance" falls back to the unit: its torso if present,
             // else its transform. "Manual distance", or a missing unit, leaves target null.
-            if ((UnityEngine.Object)target == null && source != "Manual distance" && !((UnityEngine.Object)unit == null))
-                target = (UnityEngine.Object)unit.data != null && (UnityEngine.Object)unit.data.torso != null ? unit.data.torso : unit.transform;
+            if (target == null && source != "Manual distance" && unit != null)
+                target = unit.data != null && unit.data.torso != null ? unit.data.torso : unit.transform;
             // Unknown size text maps to Medium.
             string size = X.Get(fields,5,"Medium");
             AmbientRuntime.Ensure().Defocus(target, AmbientX.Clamp(X.Num(fields,1,10),10,.1f,10000), AmbientX.Clamp(X.Num(fields,2,1),1,0,1), AmbientX.Clamp(X.Num(fields,3,1.2f),1.2f,.05f,32),

@@ -82,7 +82,7 @@ namespace AlroTec
                 else if (action == "Restart lifetime") b.RestartLifetime(value);
                 else b.Tune(parameter, value, fade, smooth);
                 // Beams that stopped during this action are left out of the output.
-                if (b.Alive) pool.AddValue<GameObject>(((Component)b).gameObject);
+                if (b.Alive) pool.AddValue<GameObject>(b.gameObject);
             }
             yield return Utility.TriggerConnection(savedNode, nodeRunner, 0);
         }
@@ -108,7 +108,7 @@ namespace AlroTec
         {
             ValuePool pool = new ValuePool();
             foreach (BeamDriver b in BeamControlX.Pick(BeamControlX.Mine, X.Get(fields, 0, ""), connections, unit))
-                pool.AddValue<GameObject>(((Component)b).gameObject);
+                pool.AddValue<GameObject>(b.gameObject);
             return pool;
         }
     }

@@ -51,7 +51,7 @@ namespace AlroTec
         {
             if (node == null) return "null";
             string name = node.blueprint == null ? "Unknown" : node.blueprint.Name;
-            return name + "#" + ((UnityEngine.Object)node).GetInstanceID().ToString();
+            return name + "#" + node.GetInstanceID().ToString();
         }
 
         private static void Log(string prefix, string line)

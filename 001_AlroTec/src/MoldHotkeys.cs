@@ -41,7 +41,7 @@ namespace AlroTec
                 if (Time.unscaledTime - _lastClear < 0.4f) return;
                 _lastClear = Time.unscaledTime;
                 int n = MoldVault.Clear();
-                AlroTecPlugin.Log.LogInfo((object)("(Mold) 模具库已清空，销毁了 " + n.ToString() + " 个隐藏副本。"));
+                AlroTecPlugin.Log.LogInfo("(Mold) 模具库已清空，销毁了 " + n.ToString() + " 个隐藏副本。");
                 return;
             }
             if (ctrl && Input.GetKeyDown(KeyCode.M))
@@ -51,8 +51,8 @@ namespace AlroTec
                 string[] names = MoldVault.Names();
                 // The cap shown is the literal 48, not a value read from MoldVault.
                 AlroTecPlugin.Log.LogInfo((object)("(Mold) 模具库里有 " + names.Length.ToString() + " 个（上限 " + 48.ToString() + "）："));
-                if (names.Length == 0) AlroTecPlugin.Log.LogInfo((object)"(Mold)    （空）");
-                else for (int i = 0; i < names.Length; i++) AlroTecPlugin.Log.LogInfo((object)("(Mold)    " + (i + 1).ToString() + ". " + names[i]));
+                if (names.Length == 0) AlroTecPlugin.Log.LogInfo("(Mold)    （空）");
+                else for (int i = 0; i < names.Length; i++) AlroTecPlugin.Log.LogInfo("(Mold)    " + (i + 1).ToString() + ". " + names[i]);
             }
         }
     }

@@ -73,7 +73,7 @@ namespace AlroTec
                 // A missing canvas or a scale factor that is not positive falls back to 1.
                 float scale = canvas != null && canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
 
-                Vector2 origin = (Vector2)cam.WorldToScreenPoint(_nodeLayer.position);
+                Vector2 origin = cam.WorldToScreenPoint(_nodeLayer.position);
                 // Skips drawing when the projection gives NaN or a point far off screen.
                 if (float.IsNaN(origin.x) || Mathf.Abs(origin.x) > 100000f) return;
 

@@ -74,7 +74,7 @@ namespace AlroTec
                 if (c == component) break;
                 // Destroyed components compare equal to null through Unity's operator and are
                 // skipped, as ResolveComponent also skips them.
-                if ((UnityEngine.Object)c != null && c.GetType() == component.GetType()) index++;
+                if (c != null && c.GetType() == component.GetType()) index++;
             }
             return Of(root, component.transform) + "::" + component.GetType().FullName +
                 "@" + index.ToString(CultureInfo.InvariantCulture);

@@ -326,7 +326,7 @@ namespace AlroTec
                 }
                 foreach (var team in teams)
                 {
-                    team.team = defender.Team; team.spawner = defender.gameObject; team.spawnerWeapon = null; team.target = target != null && target.data != null ? (Rigidbody)target.data.mainRig : null; team.getRootTeamOnAwake = false;
+                    team.team = defender.Team; team.spawner = defender.gameObject; team.spawnerWeapon = null; team.target = target != null && target.data != null ? target.data.mainRig : null; team.getRootTeamOnAwake = false;
                 }
                 foreach (var suppression in GetComponentsInChildren<global::IDK.IgnoreProjectileForTeam>(true)) suppression.team = defender.Team;
             }
@@ -352,7 +352,7 @@ namespace AlroTec
                 if (state.Missile != null) state.Missile.enabled = settings.Homing != "Disable homing" && state.Enabled;
             if (settings.Homing == "Retarget to reflected target")
             {
-                Rigidbody rig = ParryX.Alive(target) && target.data != null ? (Rigidbody)target.data.mainRig : null;
+                Rigidbody rig = ParryX.Alive(target) && target.data != null ? target.data.mainRig : null;
                 foreach (var state in incoming.Targets) if (state.Target != null) { state.Target.rig = rig; state.Target.setTargetOnStart = false; }
                 // With no living target to home on, homing is turned off rather than left aiming
                 // at nothing.

@@ -475,7 +475,7 @@ namespace AlroTec
             if (__result == null || __instance.key != "AACEX_PLAYSOUND_V2" || __instance.fields.Count != 9) return;
             for (int i=0;i<SoundEditX.Defaults.Length;i++)
                 NodeFieldDefaults.Set(__result, i+3, SoundEditX.Defaults[i]);
-            ((Component)__result).gameObject.AddComponent<SoundEditNodeUI>().Bind(__result);
+            __result.gameObject.AddComponent<SoundEditNodeUI>().Bind(__result);
         }
     }
 

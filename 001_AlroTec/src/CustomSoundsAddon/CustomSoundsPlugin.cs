@@ -266,7 +266,7 @@ namespace CustomSoundsAddon
                 for (int i = 0; i < sampleCount; i++)
                 {
                     // Dividing by 32768 maps -32768..32767 to -1..about 0.99997.
-                    float v = BitConverter.ToInt16(data, dataStart + i * 2) / (float)32768.0f;
+                    float v = BitConverter.ToInt16(data, dataStart + i * 2) / 32768f;
                     samples[i] = v;
                     float abs = v < 0 ? -v : v;
                     if (abs > peak) peak = abs;
