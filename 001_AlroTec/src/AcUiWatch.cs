@@ -43,7 +43,6 @@ namespace AlroTec
 
             try
             {
-                GameObject ga = GameObject.Find("Ability");
                 // 技能菜单已打开的信号 = “New Ability” 或 “Abilities” 存在。
                 bool inAb = GameObject.Find("New Ability") != null || GameObject.Find("Abilities") != null;
 

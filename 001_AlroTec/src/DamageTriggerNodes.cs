@@ -382,17 +382,16 @@ namespace AlroTec {
             // The victim's relays see the hit as incoming and the attacker's see it as outgoing,
             // both stamped with the same time. Without an attacker, only incoming triggers see it.
             if (victim == null) { return; }
-            MarkFlowContext cause = launchedFrom;
             List<DamageTriggerRelay> relays;
             float now = Time.time;
             if (Active.TryGetValue(victim.GetInstanceID(), out relays)) {
                 foreach (var relay in relays) {
-                    if (relay != null) { relay.Observe(true, attacker, origin, amount, now, cause); }
+                    if (relay != null) { relay.Observe(true, attacker, origin, amount, now, launchedFrom); }
                 }
             }
             if (attacker != null && Active.TryGetValue(attacker.GetInstanceID(), out relays)) {
                 foreach (var relay in relays) {
-                    if (relay != null) { relay.Observe(false, victim, origin, amount, now, cause); }
+                    if (relay != null) { relay.Observe(false, victim, origin, amount, now, launchedFrom); }
                 }
             }
         }

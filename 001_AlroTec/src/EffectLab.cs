@@ -1676,8 +1676,7 @@ namespace AlroTec
             // and 32 sides with caps gives 33 × 33 + 2 = 1091.
             LabText.Gui.Label(new Rect(x, y, w, 18f), LabText.T("物件 ") + beam.gameObject.name + LabText.T(" · 顶点 ") + ((beam.Rings + 1) * (beam.Sides + 1) + (beam.EndCaps ? 2 : 0)), LabStyle.Small);
             y += 19f;
-            bool showGuides = LabText.Gui.Toggle(new Rect(x, y, w * 0.6f, 20f), beam.ShowGuides, LabText.T("显示轴线和截面（绿起点、红终点）"));
-            beam.ShowGuides = showGuides;
+            beam.ShowGuides = LabText.Gui.Toggle(new Rect(x, y, w * 0.6f, 20f), beam.ShowGuides, LabText.T("显示轴线和截面（绿起点、红终点）"));
             if (LabText.Gui.Button(new Rect(x + w * 0.6f, y, w * 0.4f, 20f), LabText.T("淡出并停止"), LabStyle.Btn))
             {
                 beam.FadeAndStop(0.3f);

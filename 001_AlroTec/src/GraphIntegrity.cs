@@ -203,11 +203,7 @@ namespace AlroTec
         {
             foreach (var b in _missing)
             {
-                if (b != null)
-                {
-                    var blueprint = b;
-                    if (--blueprint.References == 0) Destroy(b);
-                }
+                if (b != null && --b.References == 0) Destroy(b);
             }
             _missing.Clear();
             Original = null;
@@ -222,11 +218,7 @@ namespace AlroTec
         internal MissingNodeBlueprint Blueprint;
         private void OnDestroy()
         {
-            if (Blueprint != null)
-            {
-                var blueprint = Blueprint;
-                if (--blueprint.References == 0) Destroy(Blueprint);
-            }
+            if (Blueprint != null && --Blueprint.References == 0) Destroy(Blueprint);
         }
     }
 

@@ -594,11 +594,10 @@ namespace AlroTec
                 var cJewel = new Color(0.35f, 0.85f, 0.9f);
                 if (!db.ContainsKey("MOLDCAST"))
                 {
-                    var mcf = new List<NodeBlueprint.Field>();
-                    mcf.Add(AlroTecPlugin.Text("Mold name 模具名（随便起一个）"));
-                    mcf.Add(AlroTecPlugin.Drop("If the name is taken 名字重复时", MoldVault.TakenModes));
-                    mcf.Add(AlroTecPlugin.Drop("Also hide the original 要不要把原物体藏起来", X.Bool2("hide the original too 藏起来", "keep it visible 保持可见")));
-                    var mcFields = mcf;
+                    var castFields = new List<NodeBlueprint.Field>();
+                    castFields.Add(AlroTecPlugin.Text("Mold name 模具名（随便起一个）"));
+                    castFields.Add(AlroTecPlugin.Drop("If the name is taken 名字重复时", MoldVault.TakenModes));
+                    castFields.Add(AlroTecPlugin.Drop("Also hide the original 要不要把原物体藏起来", X.Bool2("hide the original too 藏起来", "keep it visible 保持可见")));
                     {
                         AlroTecPlugin.Add(
                             db,
@@ -607,7 +606,7 @@ namespace AlroTec
                             cat,
                             cJewel,
                             new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.Event, NodeBlueprint.ConnectionType.Trigger, NodeBlueprint.ConnectionType.Object, NodeBlueprint.ConnectionType.Input, NodeBlueprint.ConnectionType.NextNode },
-                            mcFields,
+                            castFields,
                             typeof(MoldCastNode));
                     }
                 }
@@ -616,16 +615,15 @@ namespace AlroTec
                 // Reordering breaks both.
                 if (!db.ContainsKey("MOLDPOUR"))
                 {
-                    var mpf = new List<NodeBlueprint.Field>();
-                    mpf.Add(AlroTecPlugin.Text("Mold name 要取出哪个模具"));
-                    mpf.Add(AlroTecPlugin.Drop("Where 放在哪里", MoldVault.WhereModes));
-                    mpf.Add(AlroTecPlugin.Num("Forward offset 前后偏移", 0));
-                    mpf.Add(AlroTecPlugin.Num("Up offset 上下偏移",     0));
-                    mpf.Add(AlroTecPlugin.Num("Side offset 左右偏移",      0));
-                    mpf.Add(AlroTecPlugin.Num("Extra spin (deg) 额外旋转", 0));
-                    mpf.Add(AlroTecPlugin.Num("Scale 缩放",       1));
-                    mpf.Add(AlroTecPlugin.Drop("If the mold is missing 模具不存在时", MoldVault.MissingModes));
-                    var mpFields = mpf;
+                    var pourFields = new List<NodeBlueprint.Field>();
+                    pourFields.Add(AlroTecPlugin.Text("Mold name 要取出哪个模具"));
+                    pourFields.Add(AlroTecPlugin.Drop("Where 放在哪里", MoldVault.WhereModes));
+                    pourFields.Add(AlroTecPlugin.Num("Forward offset 前后偏移", 0));
+                    pourFields.Add(AlroTecPlugin.Num("Up offset 上下偏移",     0));
+                    pourFields.Add(AlroTecPlugin.Num("Side offset 左右偏移",      0));
+                    pourFields.Add(AlroTecPlugin.Num("Extra spin (deg) 额外旋转", 0));
+                    pourFields.Add(AlroTecPlugin.Num("Scale 缩放",       1));
+                    pourFields.Add(AlroTecPlugin.Drop("If the mold is missing 模具不存在时", MoldVault.MissingModes));
                     {
                         AlroTecPlugin.Add(
                             db,
@@ -634,7 +632,7 @@ namespace AlroTec
                             cat,
                             cJewel,
                             new List<NodeBlueprint.ConnectionType> { NodeBlueprint.ConnectionType.Event, NodeBlueprint.ConnectionType.Trigger, NodeBlueprint.ConnectionType.Object, NodeBlueprint.ConnectionType.ObjectOutput },
-                            mpFields,
+                            pourFields,
                             typeof(MoldPourNode));
                     }
                 }
