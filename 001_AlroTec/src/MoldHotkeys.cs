@@ -49,8 +49,7 @@ namespace AlroTec
                 if (Time.unscaledTime - _lastList < 0.4f) return;
                 _lastList = Time.unscaledTime;
                 string[] names = MoldVault.Names();
-                // The cap shown is the literal 48, not a value read from MoldVault.
-                AlroTecPlugin.Log.LogInfo((object)("(Mold) 模具库里有 " + names.Length.ToString() + " 个（上限 " + 48.ToString() + "）："));
+                AlroTecPlugin.Log.LogInfo("(Mold) 模具库里有 " + names.Length.ToString() + " 个（上限 " + MoldVault.MaxMolds.ToString() + "）：");
                 if (names.Length == 0) AlroTecPlugin.Log.LogInfo("(Mold)    （空）");
                 else for (int i = 0; i < names.Length; i++) AlroTecPlugin.Log.LogInfo("(Mold)    " + (i + 1).ToString() + ". " + names[i]);
             }

@@ -117,7 +117,7 @@ namespace AlroTec
             // Queue 2999 puts the curtain ahead of Unity's transparent range (3000+), so every
             // transparent effect draws on top of it. 4999 puts it after them, and only exempt
             // copies come later.
-            _material.renderQueue = _mode == "All transparent effects (legacy)" ? 2999 : 4999;
+            _material.renderQueue = _mode == "All transparent effects (legacy)" ? DimX.LegacyQueue : DimX.DimQueue;
             var go = new GameObject("TORLELINDimCurtain");
             _quad = go.transform; _quad.SetParent(transform, false);
             _mesh = new Mesh { name = "TORLELINDimCurtain", hideFlags = HideFlags.HideAndDontSave };
@@ -169,7 +169,7 @@ namespace AlroTec
             _lastLoggedRenderers = -1;
             RefreshSelection();
             if (_material != null)
-                _material.renderQueue = mode == "All transparent effects (legacy)" ? 2999 : 4999;
+                _material.renderQueue = mode == "All transparent effects (legacy)" ? DimX.LegacyQueue : DimX.DimQueue;
             if (warnEmpty && mode != "All transparent effects (legacy)" && _selected.Count == 0)
                 DimX.Warn("No exempt renderers yet. Connect a generated effect GameObject, or match Mark key + scope. Background and unselected effects will dim.");
         }
@@ -407,7 +407,7 @@ namespace AlroTec
                 else copy.CopyPropertiesFromMaterial(original);
                 // Queue 5000 draws exempt copies after the curtain at 4999, so they are painted
                 // over the dimmed frame and stay at full brightness.
-                copy.renderQueue = 5000;
+                copy.renderQueue = DimX.ExemptQueue;
             }
             state.Applied = true;
             state.Renderer.sharedMaterials = state.Copies;

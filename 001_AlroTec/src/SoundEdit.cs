@@ -96,7 +96,7 @@ namespace AlroTec
                 SavedNode objects=!global&&connections!=null?Utility.GetNode(connections,NodeBlueprint.ConnectionType.Unit):null;
                 var pool=objects!=null?Utility.GetValuePoolSmart(objects,unit):null;
                 var units=pool!=null?pool.GetValues<GameObject>():null;
-                float volume=Mathf.Clamp(SoundEditX.Number(fields,1,1),0,3), pitch=SoundEditX.Pitch(SoundEditX.Number(fields,2,1));
+                float volume=Mathf.Clamp(SoundEditX.Number(fields,1,1),0,SoundVolumeFixPatch.MaxVolume), pitch=SoundEditX.Pitch(SoundEditX.Number(fields,2,1));
                 // One null entry makes the loop run exactly once with no object position.
                 if(global)units=new GameObject[1];
                 if(player!=null&&units!=null) foreach(var o in units)

@@ -320,8 +320,8 @@ namespace AlroTec
             runtime = Ensure(unit);
             runtime.Expire();
             // Every mode except HoldFreeze is timed.
-            runtime._blocks[0] = NewBlock(mode != UnitControlX.HoldFreeze, seconds, unscaled);
-            if (!runtime._blocks[0].On)
+            runtime._blocks[(int)UnitControlChannel.Freeze] = NewBlock(mode != UnitControlX.HoldFreeze, seconds, unscaled);
+            if (!runtime._blocks[(int)UnitControlChannel.Freeze].On)
             {
                 runtime.ReleaseFreeze();
                 return;
@@ -370,7 +370,7 @@ namespace AlroTec
             }
             // The freeze in slot 0 also blocks walking and weapons, but not abilities.
             return runtime._blocks[(int)channel].On
-                || channel != UnitControlChannel.Abilities && runtime._blocks[0].On;
+                || channel != UnitControlChannel.Abilities && runtime._blocks[(int)UnitControlChannel.Freeze].On;
         }
 
         private void AcquireBodies(bool rotation)
@@ -417,7 +417,7 @@ namespace AlroTec
 
         private void ReleaseFreeze()
         {
-            _blocks[0] = default(Block);
+            _blocks[(int)UnitControlChannel.Freeze] = default(Block);
             foreach (var entry in _bodies)
             {
                 // Preserve constraints Unity or another addon changed while the node held the unit.

@@ -30,7 +30,7 @@ namespace AlroTec
             // These field indexes follow the field order in UnitsInRangeReg; reordering either
             // side shifts every setting.
             string who         = X.Get(fields, 0, "Self");
-            float range        = X.Num(fields, 1, 5f);
+            float range        = X.Num(fields, 1, RangeX.DefaultRange);
             string which       = X.Get(fields, 2, "Enemies (other team)");
             bool includeSelf   = X.Get(fields, 3, "No") == "Yes";
             string order       = X.Get(fields, 4, "Nearest first");
@@ -38,8 +38,8 @@ namespace AlroTec
             // gives 3, and -4 gives 0, which means no cap.
             int maximum        = Mathf.RoundToInt(Mathf.Clamp(NodeToolX.Finite(X.Num(fields, 5, 0f), 0f), 0f, 1000000f));
             string shape       = X.Get(fields, 6, "Sphere");
-            float forward      = X.Num(fields, 7, 12f);
-            float height       = X.Num(fields, 8, 10f);
+            float forward      = X.Num(fields, 7, RangeX.DefaultLength);
+            float height       = X.Num(fields, 8, RangeX.DefaultBoxHeight);
 
             // Design-time clear: the saved node can still carry the previous
             // preview pool even when the runner exits before producing units.

@@ -31,7 +31,7 @@ namespace AlroTec
                     // One range control. It is the sphere's RADIUS, and the
                     // capsule's / cylinder's / box's half-width — except a
                     // box's forward length, which has its own field below.
-                    AlroTecPlugin.Num("Range / radius / box half-width (m)", 5f),
+                    AlroTecPlugin.Num("Range / radius / box half-width (m)", RangeX.DefaultRange),
                     AlroTecPlugin.Drop("Which units",                   RangeX.WhichUnits),
                     AlroTecPlugin.Drop("Include self",                  RangeX.YesNo),
                     AlroTecPlugin.Drop("Order",                         RangeX.Orders),
@@ -39,8 +39,8 @@ namespace AlroTec
                     // sorted — see UnitsInRangeNode.Find.
                     AlroTecPlugin.Num("Max units (0 = all)",            0f),
                     AlroTecPlugin.Drop("Shape",                         RangeX.Shapes),
-                    AlroTecPlugin.Num("Forward length (m)",             12f),
-                    AlroTecPlugin.Num("Box height (m)",                 10f),
+                    AlroTecPlugin.Num("Forward length (m)",             RangeX.DefaultLength),
+                    AlroTecPlugin.Num("Box height (m)",                 RangeX.DefaultBoxHeight),
                 };
 
                 // fromUnit and fromGameobject are the two inputs used to pick the centre.
