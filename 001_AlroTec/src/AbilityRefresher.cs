@@ -7,11 +7,11 @@ using UnityEngine;
 
 namespace AlroTec
 {
-    // Re-reads an ability's .enc from disk and swaps a freshly built NodeScene into the runner.
+    // Re-reads an ability's .ability file from disk and swaps a freshly built NodeScene into the runner.
     internal static class AbilityRefresher
     {
         private static Type _mainType;
-        // Main.GetPath(NodeScene) -> the saved .enc path.
+        // Main.GetPath(NodeScene) -> the saved .ability path.
         private static MethodInfo _getPathNodeScene;
         // Main.DeserializeAbility(string) -> SavedNodeScene.
         private static MethodInfo _deserialize;
@@ -24,7 +24,7 @@ namespace AlroTec
         /// </summary>
         private static readonly HashSet<int> Done = new HashSet<int>();
 
-        // Parsed graphs per .enc path, so each file is parsed once and reused. Key is the exact
+        // Parsed graphs per .ability path, so each file is parsed once and reused. Key is the exact
         // path the game requests. A timestamp and size check means a saved edit is read immediately.
         private static readonly Dictionary<string, ParsedAbility> Parsed = new Dictionary<string, ParsedAbility>(StringComparer.OrdinalIgnoreCase);
 

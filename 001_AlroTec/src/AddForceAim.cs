@@ -201,8 +201,8 @@ namespace AlroTec
             try
             {
                 float fwd = Utility.QuickParse(fields[0]) * 10f;
-                float right = Utility.QuickParse(fields[1]) * 10f;
-                float up = Utility.QuickParse(fields[2]) * 10f;
+                float up = Utility.QuickParse(fields[1]) * 10f;
+                float side = Utility.QuickParse(fields[2]) * 10f;
                 Rigidbody[] bodies = AddForceAimPatch.GetBodies(connections, unit);
                 Vector3 aim = AddForceAimPatch.ResolveAim(aimMode, aimOffset, unit, connections);
                 // The frame is built around world up, not body up, so the aim is flattened onto
@@ -231,8 +231,8 @@ namespace AlroTec
                     Rigidbody obj = bodies[i];
                     if (obj == null) continue;
                     obj.AddForce(gFwd * fwd);
-                    obj.AddForce(gUp * right);
-                    obj.AddForce(gRt * up);
+                    obj.AddForce(gUp * up);
+                    obj.AddForce(gRt * side);
                 }
             }
             catch { }

@@ -209,14 +209,14 @@ namespace AlroTec
 
         internal static void CorrectRegistration()
         {
-            NodeBlueprint cost;
+            NodeBlueprint cooldownBlueprint;
             if (AlroTecPlugin.PatchesEnabled && Targeting && Main.nodeDatabase != null &&
-                Main.nodeDatabase.TryGetValue("SETUNITCOOLDOWN", out cost) && cost != null &&
-                cost.nodeFunction == typeof(SetUnitDamage))
+                Main.nodeDatabase.TryGetValue("SETUNITCOOLDOWN", out cooldownBlueprint) && cooldownBlueprint != null &&
+                cooldownBlueprint.nodeFunction == typeof(SetUnitDamage))
             {
                 // Remaps only while the entry still points at SetUnitDamage, so repeated calls
                 // change nothing.
-                cost.nodeFunction = typeof(SetAttackSpeed);
+                cooldownBlueprint.nodeFunction = typeof(SetAttackSpeed);
                 if (AlroTecPlugin.Log != null)
                     AlroTecPlugin.Log.LogInfo("(AC node fixes) SETUNITCOOLDOWN now uses SetAttackSpeed, instead of SetUnitDamage.");
             }
@@ -531,10 +531,10 @@ namespace AlroTec
         private static IEnumerable<MethodBase> TargetMethods()
         {
             yield return Iterator(typeof(NodeRunner), "RunNode");
-            Type delayed = typeof(Main).Assembly.GetType("IDK.RunNodeNoDelay", false);
+            Type noDelay = typeof(Main).Assembly.GetType("IDK.RunNodeNoDelay", false);
             // RunNodeNoDelay is looked up by name without throwing, so its absence just leaves
             // that path unpatched.
-            if (delayed != null) yield return AccessTools.Method(delayed, "MoveNext");
+            if (noDelay != null) yield return AccessTools.Method(noDelay, "MoveNext");
             // AC's extracted logic can execute through its emitted event/repeat
             // iterators instead of the common NodeRunner.RunNode method.
             yield return Iterator(typeof(MarkEventFlow), "SerialNode");

@@ -145,10 +145,10 @@ namespace AlroTec
 			// database and the enhanced blueprint both exist.
 			if (Registered || Main.nodeDatabase == null)
 				return;
-			var prefix = NodeVersions.Enhanced("SPAWNPROJ");
-			if (prefix == null)
+			var blueprint = NodeVersions.Enhanced("SPAWNPROJ");
+			if (blueprint == null)
 				return;
-			prefix.fields = new System.Collections.Generic.List<NodeBlueprint.Field>
+			blueprint.fields = new System.Collections.Generic.List<NodeBlueprint.Field>
 			{
 				AlroTecPlugin.AbilityField("Object name", NodeBlueprint.Field.FieldType.Projectile),
 				AlroTecPlugin.Num("Spread", 0f),
@@ -166,8 +166,8 @@ namespace AlroTec
 				AlroTecPlugin.Drop("Execute collision effect", "Yes", "No")
 			};
 			// The Unit input is added only once, so a repeated registration cannot duplicate it.
-			if (!prefix.connections.Contains(NodeBlueprint.ConnectionType.Unit))
-				prefix.connections.Add(NodeBlueprint.ConnectionType.Unit);
+			if (!blueprint.connections.Contains(NodeBlueprint.ConnectionType.Unit))
+				blueprint.connections.Add(NodeBlueprint.ConnectionType.Unit);
 			Registered = true;
 		}
 	}

@@ -1334,13 +1334,13 @@ namespace AlroTec
             y += 22f;
             LabText.Gui.Label(new Rect(x, y, w, 16f), LabText.T("真 Unit（可被绿色 unit 节点选中）· 已定身：不走不打 · 建议 Peasant / Squire / Clubber"), LabStyle.Small);
             y += 18f;
-            float nd = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), _dummyScale, 0.5f, 4f);
+            float newDummyScale = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), _dummyScale, 0.5f, 4f);
             LabText.Gui.Label(new Rect(x, y, 66f, 18f), LabText.T("假人大小"), LabStyle.Label);
-            LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), nd.ToString("0.00"), LabStyle.Small);
+            LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), newDummyScale.ToString("0.00"), LabStyle.Small);
             // The scale is written only when the slider has moved.
-            if (Mathf.Abs(nd - _dummyScale) > 0.00001f)
+            if (Mathf.Abs(newDummyScale - _dummyScale) > 0.00001f)
             {
-                _dummyScale = nd;
+                _dummyScale = newDummyScale;
                 if (_dummy != null)
                 {
                     _dummy.transform.localScale = Vector3.one * _dummyScale;
@@ -1416,13 +1416,13 @@ namespace AlroTec
 
             // The slider reads the X scale and writes a uniform scale, so a non-uniform scale
             // becomes uniform on the first change.
-            float ts = t.transform.localScale.x;
-            float ns = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), ts, 0.05f, 8f);
+            float oldScale = t.transform.localScale.x;
+            float newScale = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), oldScale, 0.05f, 8f);
             LabText.Gui.Label(new Rect(x, y, 66f, 18f), LabText.T("缩放"), LabStyle.Label);
-            LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), ns.ToString("0.00"), LabStyle.Small);
-            if (Mathf.Abs(ns - ts) > 0.00001f)
+            LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), newScale.ToString("0.00"), LabStyle.Small);
+            if (Mathf.Abs(newScale - oldScale) > 0.00001f)
             {
-                t.transform.localScale = Vector3.one * ns;
+                t.transform.localScale = Vector3.one * newScale;
             }
             y += 20f;
 
@@ -1451,53 +1451,53 @@ namespace AlroTec
                 var main = ps.main;
                 var emission = ps.emission;
 
-                float os = main.simulationSpeed;
-                float vs = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), os, 0f, 4f);
+                float oldSpeed = main.simulationSpeed;
+                float newSpeed = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), oldSpeed, 0f, 4f);
                 LabText.Gui.Label(new Rect(x, y, 66f, 18f), LabText.T("模拟速度"), LabStyle.Label);
-                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), vs.ToString("0.00"), LabStyle.Small);
-                if (Mathf.Abs(vs - os) > 0.00001f)
+                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), newSpeed.ToString("0.00"), LabStyle.Small);
+                if (Mathf.Abs(newSpeed - oldSpeed) > 0.00001f)
                 {
-                    main.simulationSpeed = vs;
+                    main.simulationSpeed = newSpeed;
                 }
                 y += 20f;
 
-                float ol = main.startLifetimeMultiplier;
-                float vl = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), ol, 0.05f, 6f);
+                float oldLifetime = main.startLifetimeMultiplier;
+                float newLifetime = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), oldLifetime, 0.05f, 6f);
                 LabText.Gui.Label(new Rect(x, y, 66f, 18f), LabText.T("寿命"), LabStyle.Label);
-                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), vl.ToString("0.00"), LabStyle.Small);
-                if (Mathf.Abs(vl - ol) > 0.00001f)
+                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), newLifetime.ToString("0.00"), LabStyle.Small);
+                if (Mathf.Abs(newLifetime - oldLifetime) > 0.00001f)
                 {
-                    main.startLifetimeMultiplier = vl;
+                    main.startLifetimeMultiplier = newLifetime;
                 }
                 y += 20f;
 
-                float osp = main.startSpeedMultiplier;
-                float vsp = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), osp, 0f, 20f);
+                float oldStartSpeed = main.startSpeedMultiplier;
+                float newStartSpeed = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), oldStartSpeed, 0f, 20f);
                 LabText.Gui.Label(new Rect(x, y, 66f, 18f), LabText.T("速度"), LabStyle.Label);
-                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), vsp.ToString("0.00"), LabStyle.Small);
-                if (Mathf.Abs(vsp - osp) > 0.00001f)
+                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), newStartSpeed.ToString("0.00"), LabStyle.Small);
+                if (Mathf.Abs(newStartSpeed - oldStartSpeed) > 0.00001f)
                 {
-                    main.startSpeedMultiplier = vsp;
+                    main.startSpeedMultiplier = newStartSpeed;
                 }
                 y += 20f;
 
-                float os2 = main.startSizeMultiplier;
-                float vs2 = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), os2, 0f, 10f);
+                float oldSize = main.startSizeMultiplier;
+                float newSize = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), oldSize, 0f, 10f);
                 LabText.Gui.Label(new Rect(x, y, 66f, 18f), LabText.T("大小"), LabStyle.Label);
-                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), vs2.ToString("0.00"), LabStyle.Small);
-                if (Mathf.Abs(vs2 - os2) > 0.00001f)
+                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), newSize.ToString("0.00"), LabStyle.Small);
+                if (Mathf.Abs(newSize - oldSize) > 0.00001f)
                 {
-                    main.startSizeMultiplier = vs2;
+                    main.startSizeMultiplier = newSize;
                 }
                 y += 20f;
 
-                float oe = emission.rateOverTimeMultiplier;
-                float ve = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), oe, 0f, 200f);
+                float oldRate = emission.rateOverTimeMultiplier;
+                float newRate = GUI.HorizontalSlider(new Rect(x + 68f, y + 4f, w - 68f - 46f, 16f), oldRate, 0f, 200f);
                 LabText.Gui.Label(new Rect(x, y, 66f, 18f), LabText.T("发射率"), LabStyle.Label);
-                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), ve.ToString("0"), LabStyle.Small);
-                if (Mathf.Abs(ve - oe) > 0.001f)
+                LabText.Gui.Label(new Rect(x + w - 44f, y, 44f, 18f), newRate.ToString("0"), LabStyle.Small);
+                if (Mathf.Abs(newRate - oldRate) > 0.001f)
                 {
-                    emission.rateOverTimeMultiplier = ve;
+                    emission.rateOverTimeMultiplier = newRate;
                 }
                 y += 20f;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TMPro;
-using UUiText = AlroTec.UiText;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -15,7 +14,7 @@ namespace AlroTec
   {
     private static readonly EditorLanguagePreference Preference =
       new EditorLanguagePreference("EffectLab");
-    internal static readonly UiGUI Gui = new UiGUI(text => UUiText.Display(text, English));
+    internal static readonly UiGUI Gui = new UiGUI(text => UiText.Display(text, English));
     private static readonly string[] Categories =
       { "特效", "粒子", "投射物", "爆炸", "武器" };
     private static readonly Dictionary<string, string> Words =
@@ -198,7 +197,7 @@ namespace AlroTec
     }
 
     internal static string T(string text)
-    { string word; return English && text != null && !UUiText.ToEnglish.ContainsKey(text) && Words.TryGetValue(text, out word) ? word : UUiText.T(text, English); }
+    { string word; return English && text != null && !UiText.ToEnglish.ContainsKey(text) && Words.TryGetValue(text, out word) ? word : UiText.T(text, English); }
 
     /// <summary>
     /// Maps loading-stage names to Chinese labels. Unknown names, and all names in English mode,

@@ -206,7 +206,7 @@ namespace AlroTec
         {
             // The count includes entries whose object was already destroyed.
             int n = _molds.Count;
-            foreach (var kv in _molds.Values) if (kv != null) RuntimeObjectTemplate.DestroyOwned(kv);
+            foreach (var mold in _molds.Values) if (mold != null) RuntimeObjectTemplate.DestroyOwned(mold);
             _molds.Clear(); _order.Clear();
             return n;
         }

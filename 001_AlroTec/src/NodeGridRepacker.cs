@@ -141,7 +141,7 @@ namespace AlroTec
                     if (nodes[i] != null) { level[nodes[i].GetInstanceID()] = 0; q.Enqueue(nodes[i].GetInstanceID()); break; }
             // Caps layers at the node count, so a cycle that keeps raising levels stops after a
             // bounded number of passes.
-            int guard = nodes.Length;
+            int maxLayer = nodes.Length;
             while (q.Count > 0)
             {
                 if (Budget.Expired()) break;
@@ -153,7 +153,7 @@ namespace AlroTec
                 {
                     int t = outs[j];
                     int nl = lv + 1;
-                    if (nl > guard) continue;
+                    if (nl > maxLayer) continue;
                     // A node is queued again whenever a longer path reaches it. This gives
                     // longest-path layers.
                     if (!level.ContainsKey(t) || level[t] < nl) { level[t] = nl; q.Enqueue(t); }

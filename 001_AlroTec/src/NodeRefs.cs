@@ -128,16 +128,16 @@ namespace AlroTec
                 // 诊断：场景里有几个 Outline
                 if (AlroTecPlugin.Log != null)
                 {
-                    int swsOutlines = 0;
+                    int outlineCount = 0;
                     try
                     {
                         UnityEngine.UI.Outline[] ol = SafeSearch.FindObjectsOfType<UnityEngine.UI.Outline>();
-                        if (ol != null) swsOutlines = ol.Length;
+                        if (ol != null) outlineCount = ol.Length;
                     }
                     catch { }
                     AlroTecPlugin.Log.LogInfo(
-                        "(Refs) 选择查询：SelectedNodes = " + sel.Length + " 个，场景里 Outline 组件共 " + swsOutlines + " 个。" +
-                        (sel.Length == 0 && swsOutlines > 0 ? " （有 Outline 但父物体不是 Node —— 那些不是选中高亮）" : ""));
+                        "(Refs) 选择查询：SelectedNodes = " + sel.Length + " 个，场景里 Outline 组件共 " + outlineCount + " 个。" +
+                        (sel.Length == 0 && outlineCount > 0 ? " （有 Outline 但父物体不是 Node —— 那些不是选中高亮）" : ""));
                 }
                 return sel;
             }

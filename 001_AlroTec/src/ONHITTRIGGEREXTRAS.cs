@@ -207,11 +207,11 @@ namespace AlroTec
         {
             try
             {
-                HitTargetKind kind; bool ge, si;
-                if (!HitFilter.TryGet(__instance, out kind, out ge, out si)) return true;
+                HitTargetKind kind; bool ignoreGround, ignoreSelfTeam;
+                if (!HitFilter.TryGet(__instance, out kind, out ignoreGround, out ignoreSelfTeam)) return true;
                 if (hitObj == null && hitUnit == null) return true;
                 Unit owner = OwnerField != null ? OwnerField.GetValue(__instance) as Unit : null;
-                return HitFilter.ShouldCount(hitObj, hitUnit, owner, kind, ge, si);
+                return HitFilter.ShouldCount(hitObj, hitUnit, owner, kind, ignoreGround, ignoreSelfTeam);
             }
             catch { return true; }
         }

@@ -54,11 +54,11 @@ namespace AlroTec
                 if (Listeners.Count == 0 && (owner == null || owner.Caster == null)) return;
                 HitData hit = Hit.GetValue(projectile) as HitData;
                 if (hit == null) return;
-                Unit caster = hit.transform != null ? hit.transform.root.GetComponent<Unit>() : null;
+                Unit hitUnit = hit.transform != null ? hit.transform.root.GetComponent<Unit>() : null;
                 List<Unit> seen = UnitsHit.GetValue(projectile) as List<Unit>;
                 // A repeat hit on a unit already in unitsHit is not reported unless deltaTime is
                 // set.
-                if (caster != null && !projectile.deltaTime && seen != null && seen.Contains(caster)) return;
+                if (hitUnit != null && !projectile.deltaTime && seen != null && seen.Contains(hitUnit)) return;
                 Transform collider = hit.collider != null ? hit.collider.transform : hit.transform;
                 Unit target = collider != null ? collider.GetComponentInParent<Unit>() : null;
                 if (target == null && hit.rigidbody != null) target = hit.rigidbody.GetComponentInParent<Unit>();

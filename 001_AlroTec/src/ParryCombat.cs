@@ -72,11 +72,11 @@ namespace AlroTec
             if (state == null || !state.Ready) return true;
             var velocity = move != null ? move.velocity : state.GetComponent<Rigidbody>() != null ? state.GetComponent<Rigidbody>().velocity : Vector3.zero;
             ParryEvent evt;
-            bool report;
-            bool parried = guard.Try(owner, state.gameObject, state.FlightVersion, true, velocity, contact.collider.transform, contact.point, contact.normal, hit.blockPoweredNeeded, state.GetComponent<ParryAttackRules>(), out evt, out report);
+            bool repeated;
+            bool parried = guard.Try(owner, state.gameObject, state.FlightVersion, true, velocity, contact.collider.transform, contact.point, contact.normal, hit.blockPoweredNeeded, state.GetComponent<ParryAttackRules>(), out evt, out repeated);
             if (evt == null) return true;
             // Inverted because a true return here lets the native hit run.
-            if (report) return !parried;
+            if (repeated) return !parried;
             state.Snapshot(evt);
             if (!parried) { state.ObserveNativeHit(); ParryRuntime.Raise(evt); return true; }
             intercepted = true;
@@ -148,13 +148,13 @@ namespace AlroTec
             var point = collision.contactCount > 0 ? collision.GetContact(0).point : collision.collider.transform.position;
             var direction = collision.contactCount > 0 ? collision.GetContact(0).normal : -collision.relativeVelocity.normalized;
             ParryEvent evt;
-            bool report;
+            bool repeated;
             // A weapon without MeleeWeapon demands zero parry power.
-            bool parried = guard.Try(attacker, weapon.gameObject, swingState.Version(melee != null), false, collision.relativeVelocity, collision.collider.transform, point, direction, melee != null ? melee.requiredPowerToParry : 0f, weapon.GetComponent<ParryAttackRules>(), out evt, out report);
+            bool parried = guard.Try(attacker, weapon.gameObject, swingState.Version(melee != null), false, collision.relativeVelocity, collision.collider.transform, point, direction, melee != null ? melee.requiredPowerToParry : 0f, weapon.GetComponent<ParryAttackRules>(), out evt, out repeated);
             if (evt == null) return false;
-            // When Try sets report, its result alone decides the hit. No event is raised and no
+            // When Try sets repeated, its result alone decides the hit. No event is raised and no
             // protection is given.
-            if (report) return parried;
+            if (repeated) return parried;
             if (!parried) { ParryRuntime.Raise(evt); return false; }
             intercepted = true;
             swingState.Protect(defender, guard.Settings.Protection);
@@ -217,9 +217,9 @@ namespace AlroTec
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator)
         {
             var code = new List<CodeInstruction>(instructions);
-            FieldInfo damage = AccessTools.Field(typeof(CollisionWeapon), "sinceLastDamage");
+            FieldInfo sinceLastDamage = AccessTools.Field(typeof(CollisionWeapon), "sinceLastDamage");
             int site = -1, sites = 0;
-            for (int i = 0; i < code.Count; i++) if (code[i].opcode == OpCodes.Stfld && Equals(code[i].operand, damage)) { site = i + 1; sites++; }
+            for (int i = 0; i < code.Count; i++) if (code[i].opcode == OpCodes.Stfld && Equals(code[i].operand, sinceLastDamage)) { site = i + 1; sites++; }
             // Zero or several stores make the injection point ambiguous, so patching fails loudly
             // instead of gating the wrong branch.
             if (sites != 1 || site >= code.Count) throw new InvalidOperationException("Parry melee damage gate changed; expected exactly one sinceLastDamage store.");

@@ -124,10 +124,10 @@ namespace AlroTec
             _homing = X.Get(fields, 4, "Off") == "On";
             _origin = caster != null ? NodeToolX.Position(caster) : source.position;
             _direction = transform.forward;
-            string tool = X.Get(fields, 7, "Connected object");
-            if (tool == "Caster facing" && caster != null && caster.data != null && caster.data.characterForwardObject != null)
+            string directionMode = X.Get(fields, 7, "Connected object");
+            if (directionMode == "Caster facing" && caster != null && caster.data != null && caster.data.characterForwardObject != null)
                 _direction = caster.data.characterForwardObject.forward;
-            if (tool == "Caster to target" && target != null)
+            if (directionMode == "Caster to target" && target != null)
                 _direction = NodeToolX.Position(target) - source.position;
             // A forced hit needs a real ballistic aim. Using the spread cone as a
             // direction can deliberately graze the side of the target.

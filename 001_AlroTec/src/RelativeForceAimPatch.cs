@@ -37,7 +37,7 @@ namespace AlroTec
             try
             {
                 float amount = WorldForceAimPatch.Num(fields, 3, 2f);
-                float factor = WorldForceAimPatch.Num(fields, 4, 1f);
+                float duration = WorldForceAimPatch.Num(fields, 4, 1f);
                 string forceMode = WorldForceAimPatch.Get(fields, 5, "Impulse (x body weight)");
                 string partMode = WorldForceAimPatch.Get(fields, 6, "All (whole body)");
                 Unit[] targets = ForceCoreBridge.TargetUnits(connections, unit);
@@ -46,7 +46,7 @@ namespace AlroTec
                     Vector3 dir = WorldForceAimPatch.ResolveForTarget(aimMode, aimOffset, unit, targets[i], connections);
                     // Skip targets with no usable direction (length under 0.001).
                     if (dir.sqrMagnitude < 1e-06f) continue;
-                    ForceCoreBridge.Apply(targets[i], dir, partMode, amount, factor, forceMode);
+                    ForceCoreBridge.Apply(targets[i], dir, partMode, amount, duration, forceMode);
                 }
             }
             catch { }

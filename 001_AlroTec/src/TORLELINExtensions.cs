@@ -47,9 +47,9 @@ namespace AlroTec
 			if (manager == null) return;
 			try
 			{
-				UnitEditorQuickSave q = manager.GetComponent<UnitEditorQuickSave>();
-				if (q == null) q = manager.gameObject.AddComponent<UnitEditorQuickSave>();
-				q._manager = manager;
+				UnitEditorQuickSave quickSave = manager.GetComponent<UnitEditorQuickSave>();
+				if (quickSave == null) quickSave = manager.gameObject.AddComponent<UnitEditorQuickSave>();
+				quickSave._manager = manager;
 			}
 			catch (Exception e) { Warn("Cannot attach editor shortcut", e); }
 		}
@@ -287,9 +287,9 @@ namespace AlroTec
 			if (Time.unscaledTime >= _correctAt)
 			{
 				_correctAt = Time.unscaledTime + 10f;
-				Unit[] korrektur = SafeSearch.FindObjectsOfType<Unit>();
+				Unit[] sceneUnits = SafeSearch.FindObjectsOfType<Unit>();
 				int i;
-				for (i = 0; i < korrektur.Length; i++) Add(korrektur[i]);
+				for (i = 0; i < sceneUnits.Length; i++) Add(sceneUnits[i]);
 				// Unity's null check drops destroyed units that the OnDestroy hook did not remove.
 				if (Units.RemoveWhere((Unit unit) => unit == null) > 0) _dirty = true;
 			}

@@ -98,17 +98,17 @@ namespace AlroTec
         foreach (var p in patches.Transpilers) AddPlugin(p, assemblies, frequent);
         foreach (var p in patches.Finalizers) AddPlugin(p, assemblies, frequent);
       }
-      int assemblyPass = 0;
+      int newAssemblies = 0;
       foreach (Assembly assembly in assemblies) {
         // Add returns false for an assembly seen in an earlier pass.
         if (Reviewed.Add(assembly)) {
-          assemblyPass++;
+          newAssemblies++;
           // Discover adds to targets directly, so targets found before a failure are kept.
           try { Discover(assembly, targets); }
           catch (Exception ex) { if (CrashGuardPlugin.Log != null) CrashGuardPlugin.Log.LogError("(AllSearchFix) Cannot complete module inspection " + assembly.GetName().Name + "; other modules remain protected. " + ex); }
         }
       }
-      if (CrashGuardPlugin.Log != null) CrashGuardPlugin.Log.LogInfo("(AllSearchFix) " + (initial ? "Initial" : "Post-loader") + " discovery: newAssemblies=" + assemblyPass + " reviewedAssemblies=" + Reviewed.Count + " targets=" + targets.Count + "; each module reviewed once, no periodic rescan.");
+      if (CrashGuardPlugin.Log != null) CrashGuardPlugin.Log.LogInfo("(AllSearchFix) " + (initial ? "Initial" : "Post-loader") + " discovery: newAssemblies=" + newAssemblies + " reviewedAssemblies=" + Reviewed.Count + " targets=" + targets.Count + "; each module reviewed once, no periodic rescan.");
       return targets;
     }
     static bool IsFrequent(MethodBase method) {

@@ -46,17 +46,17 @@ namespace AlroTec
         {
             State state;
             if (States.TryGetValue(type, out state)) return state;
-            var component = type.GetGenericArguments()[0];
+            var componentType = type.GetGenericArguments()[0];
             var instance = type.GetField("instance", Declared);
             var hasInstance = type.GetField("hasInstance", Declared);
             var instanceId = type.GetField("instanceId", Declared);
             var sync = type.GetField("lockObject", Declared);
-            if (instance == null || instance.FieldType != component || hasInstance == null || hasInstance.FieldType != typeof(bool) ||
+            if (instance == null || instance.FieldType != componentType || hasInstance == null || hasInstance.FieldType != typeof(bool) ||
                 instanceId == null || instanceId.FieldType != typeof(int) || sync == null || sync.FieldType != typeof(object))
                 throw new InvalidOperationException("InControl singleton layout changed: " + type);
-            state = new State { ComponentType = component, Instance = instance, HasInstance = hasInstance, InstanceId = instanceId, Sync = sync.GetValue(null) };
-            // Binds Scan<T> to the component type, so later scans need no reflection.
-            state.Scan = (Func<MonoBehaviour[]>)Delegate.CreateDelegate(typeof(Func<MonoBehaviour[]>), typeof(InControlSearchRuntime).GetMethod("Scan", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(component));
+            state = new State { ComponentType = componentType, Instance = instance, HasInstance = hasInstance, InstanceId = instanceId, Sync = sync.GetValue(null) };
+            // Binds Scan<T> to the componentType type, so later scans need no reflection.
+            state.Scan = (Func<MonoBehaviour[]>)Delegate.CreateDelegate(typeof(Func<MonoBehaviour[]>), typeof(InControlSearchRuntime).GetMethod("Scan", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(componentType));
             // The shared lock object is read once here. A null value would make every lock in
             // Acquire throw.
             if (state.Sync == null) throw new InvalidOperationException("InControl singleton lock unavailable: " + type);

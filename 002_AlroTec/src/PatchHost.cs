@@ -140,8 +140,8 @@ namespace AlroTec
             // again in the same pass.
             for (int i = PendingItems.Count - 1; i >= 0; i--)
             {
-                PendingPatch v = PendingItems[i]; if (Time.unscaledTime < v.Next) continue;
-                PendingItems.RemoveAt(i); TryApply(v);
+                PendingPatch pending = PendingItems[i]; if (Time.unscaledTime < pending.Next) continue;
+                PendingItems.RemoveAt(i); TryApply(pending);
             }
             // The summary is logged once the queue drains.
             if (PendingItems.Count == 0) Summary();

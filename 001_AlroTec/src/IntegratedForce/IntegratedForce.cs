@@ -163,11 +163,11 @@ namespace AlroTec.IntegratedForce
             Rigidbody targetRig = null;
             // With a live target, the swing aims at its torso, or at its root transform if there
             // is no torso.
-            DataHandler obb = u.data.targetData;
+            DataHandler targetData = u.data.targetData;
             Vector3 pos;
-            if (obb != null && obb.unit != null)
+            if (targetData != null && targetData.unit != null)
             {
-                Transform target = obb.torso ? obb.torso : obb.unit.transform;
+                Transform target = targetData.torso ? targetData.torso : targetData.unit.transform;
                 pos = target.position;
                 targetRig = u.data.targetMainRig;
             }
