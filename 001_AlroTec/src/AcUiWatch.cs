@@ -44,11 +44,11 @@ namespace AlroTec
             try
             {
                 // 技能菜单已打开的信号 = “New Ability” 或 “Abilities” 存在。
-                bool inAb = GameObject.Find("New Ability") != null || GameObject.Find("Abilities") != null;
+                bool inAbilityMenu = GameObject.Find("New Ability") != null || GameObject.Find("Abilities") != null;
 
                 // Fires once per menu visit. Both report flags are reset here, so each visit logs
                 // EditMenu and DeleteMenu at most once.
-                if (inAb && !_wasInAbilityMenu)
+                if (inAbilityMenu && !_wasInAbilityMenu)
                 {
                     _wasInAbilityMenu = true;
                     _reportedEditMenu = false;
@@ -67,11 +67,11 @@ namespace AlroTec
                     Dump("Back", "Back");
                     Dump("Guides", "Guides");
                 }
-                else if (!inAb)
+                else if (!inAbilityMenu)
                     _wasInAbilityMenu = false;
 
                 // Everything below runs only while the ability menu is open.
-                if (!inAb) return;
+                if (!inAbilityMenu) return;
 
                 GameObject edit = GameObject.Find("EditMenu");
                 if (edit != null && edit.activeInHierarchy && !_reportedEditMenu)

@@ -311,7 +311,7 @@ namespace AlroTec
                 // Scene handles already searched, so the persistent scene is skipped if it is also
                 // a loaded scene.
                 var scenes = new HashSet<int>();
-                for (int i = SceneManager.sceneCount, scene = 0; scene < i; scene++)
+                for (int sceneCount = SceneManager.sceneCount, scene = 0; scene < sceneCount; scene++)
                 {
                     var found = FindInScene(
                         SceneManager.GetSceneAt(scene), name, scenes);
@@ -369,9 +369,9 @@ namespace AlroTec
             // Depth 0 is the root, so names more than 24 levels below it are never found.
             if (t == null || depth > 24 || !t.gameObject.activeSelf) { return null; }
             if (t.name == name) { return t; }
-            for (int i = t.childCount, h = 0; h < i; h++)
+            for (int childCount = t.childCount, child = 0; child < childCount; child++)
             {
-                var f = FindDeep(t.GetChild(h), name, depth + 1);
+                var f = FindDeep(t.GetChild(child), name, depth + 1);
                 if (f != null) { return f; }
             }
             return null;

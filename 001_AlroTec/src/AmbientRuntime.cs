@@ -312,7 +312,7 @@ if(scratch!=null)RenderTexture.ReleaseTemporary(scratch);}}
 internal void DrawFlash(RenderTexture source,RenderTexture destination,Color color){
 if(color.a<=0){Graphics.Blit(source,destination);return;}
 // In linear space the colour is converted, but alpha stays as composited.
-Color shader=QualitySettings.activeColorSpace==ColorSpace.Linear?color.linear:color;shader.a=color.a;
+Color flashColor=QualitySettings.activeColorSpace==ColorSpace.Linear?color.linear:color;flashColor.a=color.a;
 // The frame is copied first, so destination is complete even if the flash shader is missing.
 Graphics.Blit(source,destination);
 if(!ColorMaterial()){WarnOnce("Required flash shader unavailable.");return;}
@@ -325,7 +325,7 @@ try{
 GL.LoadOrtho();
 if(!_color.SetPass(0))return;
 GL.Begin(GL.QUADS);
-GL.Color(shader);
+GL.Color(flashColor);
 GL.Vertex3(0,0,.1f);GL.Vertex3(1,0,.1f);GL.Vertex3(1,1,.1f);GL.Vertex3(0,1,.1f);
 GL.End();}
 finally{GL.PopMatrix();}}

@@ -113,9 +113,9 @@ namespace AlroTec
         /// </summary>
         internal static Vector3 ResolveAim(string mode, float offset, Unit unit, List<Node.Connection> connections)
         {
-            Vector3 fb = unit != null ? unit.transform.position : Vector3.zero;
+            Vector3 origin = unit != null ? unit.transform.position : Vector3.zero;
             Vector3 aim;
-            if (!AimX.TryAim(mode, unit, connections, fb, out aim)) return Vector3.zero;
+            if (!AimX.TryAim(mode, unit, connections, origin, out aim)) return Vector3.zero;
             if (aim.sqrMagnitude < 1e-6f) return Vector3.zero;
             aim = AimX.Rotate(aim, unit, offset);
             return aim.normalized;

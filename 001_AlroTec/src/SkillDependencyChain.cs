@@ -173,13 +173,13 @@ namespace AlroTec
             if (manifest == null) return;
             // The text is written to a uniquely named temp file first, so a failed write never
             // leaves a half-written list. File.Replace keeps the old list as ".bak".
-            string text = abilityPath + ".dependencies.txt";
-            string temp = text + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string textPath = abilityPath + ".dependencies.txt";
+            string temp = textPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 File.WriteAllText(temp, Text(manifest), new UTF8Encoding(false));
-                if (File.Exists(text)) File.Replace(temp, text, text + ".bak");
-                else File.Move(temp, text);
+                if (File.Exists(textPath)) File.Replace(temp, textPath, textPath + ".bak");
+                else File.Move(temp, textPath);
             }
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }

@@ -94,7 +94,7 @@ namespace AlroTec
             SavedNode targetInput = null;
             SavedNode listInput = null;
             try {
-                bool state = X.Bool(fields, 0, true);
+                bool includeWeapons = X.Bool(fields, 0, true);
                 string mode = CollisionX.NormalizeMode(X.Get(fields, 1, CollisionX.Pass));
                 targetInput = connections == null ? null : Utility.GetNode(connections, NodeBlueprint.ConnectionType.Target);
                 listInput = connections == null ? null : Utility.GetNode(connections, NodeBlueprint.ConnectionType.InputList);
@@ -114,7 +114,7 @@ namespace AlroTec
                     if (target == null) continue;
                     // Restore ignores the Yes/No state field.
                     if (mode == CollisionX.Restore) UnitCollisionRuntime.Restore(target);
-                    else UnitCollisionRuntime.Enable(target, state, mode);
+                    else UnitCollisionRuntime.Enable(target, includeWeapons, mode);
                 }
             } catch (Exception error) {
                 if (AlroTecPlugin.Log != null) AlroTecPlugin.Log.LogWarning("(Collision) Target input skipped: " + error.Message);

@@ -47,11 +47,11 @@ namespace AlroTec
 
             try
             {
-                Type h = typeof(global::DataHandler);
-                _fallTimeField  = h.GetField("fallTime",           BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                _ragdollField   = h.GetField("ragdollControl",     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                _muscleField    = h.GetField("muscleControl",      BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                _cantFallField  = h.GetField("cantFallForSeconds", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                Type dataHandlerType = typeof(global::DataHandler);
+                _fallTimeField  = dataHandlerType.GetField("fallTime",           BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                _ragdollField   = dataHandlerType.GetField("ragdollControl",     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                _muscleField    = dataHandlerType.GetField("muscleControl",      BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                _cantFallField  = dataHandlerType.GetField("cantFallForSeconds", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             }
             catch (Exception e)
             {

@@ -17,7 +17,7 @@ namespace AlroTec
             List<Node.Connection> connections, string[] fields,
             NodeRunner nodeRunner)
         {
-            string units = ActionX.Get(fields, 0, "Self (the unit with this ability)");
+            string targetMode = ActionX.Get(fields, 0, "Self (the unit with this ability)");
             float minimumAir = ActionX.Num(fields, 1, 0.05f);
             float minimum = ActionX.Num(fields, 2, 0f);
             float maximum = ActionX.Num(fields, 3, 0f);
@@ -28,7 +28,7 @@ namespace AlroTec
             string speedType = ActionX.Get(fields, 8, ActionX.SpeedTotal);
 
             // The self option is recognised by exact string match against the default text.
-            foreach (Unit target in units == "Self (the unit with this ability)" ?
+            foreach (Unit target in targetMode == "Self (the unit with this ability)" ?
                 X.Self(unit) : X.TargetUnits(connections, unit))
             {
                 if (target == null) continue;
