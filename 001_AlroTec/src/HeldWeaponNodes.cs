@@ -197,10 +197,8 @@ namespace AlroTec
                     // prefab for Dual, the kept left item for Right, otherwise nothing.
                     clone.LeftWeapon = grip == Dual ? prefab : (grip == Right && original.LeftObject != null ? original.LeftObject.gameObject : null);
                     WeaponItem item = prefab.GetComponent<WeaponItem>();
-                    if (right) preparedRight = clone.SetWeapon(unit, unit.Team, prefab, item.PropData, HoldingHandler.HandType.righthand, unit.transform.rotation, preparedObjects, false);
-                    if (right) preparedRightJoint = RightJoint.GetValue(unit.holdingHandler);
-                    if (grip == Left || grip == Dual) preparedLeft = clone.SetWeapon(unit, unit.Team, prefab, item.PropData, HoldingHandler.HandType.lefthand, unit.transform.rotation, preparedObjects, false);
-                    if (grip == Left || grip == Dual) preparedLeftJoint = LeftJoint.GetValue(unit.holdingHandler);
+                    if (right) { preparedRight = clone.SetWeapon(unit, unit.Team, prefab, item.PropData, HoldingHandler.HandType.righthand, unit.transform.rotation, preparedObjects, false); preparedRightJoint = RightJoint.GetValue(unit.holdingHandler); }
+                    if (grip == Left || grip == Dual) { preparedLeft = clone.SetWeapon(unit, unit.Team, prefab, item.PropData, HoldingHandler.HandType.lefthand, unit.transform.rotation, preparedObjects, false); preparedLeftJoint = LeftJoint.GetValue(unit.holdingHandler); }
                     if (right && !ValidPrepared(preparedRight, unit) || (grip == Left || grip == Dual) && !ValidPrepared(preparedLeft, unit)) throw new InvalidOperationException("Native weapon initialization did not complete.");
                     if (preparedRight != null) ApplyBlueprintStats(preparedRight, unit);
                     if (preparedLeft != null) ApplyBlueprintStats(preparedLeft, unit);

@@ -210,15 +210,7 @@ namespace AlroTec
                 hit.LastUse = ++_clock;
                 return hit;
             }
-            if (hit != null)
-            {
-                Cache.Remove(key); _bytes -= hit.Bytes;
-                if (hit.Users == 0 && hit.Clip != null)
-                {
-                    SoundVolumeFixPatch.ForgetClonesFor(hit.Clip);
-                    UnityEngine.Object.Destroy(hit.Clip);
-                }
-            }
+            if (hit != null) Evict(hit);
             if (original.loadState != AudioDataLoadState.Loaded && !original.LoadAudioData())
                 throw new InvalidOperationException("Audio data is not loaded.");
             AudioClip clip = null;
@@ -276,13 +268,22 @@ namespace AlroTec
                 foreach (var item in Cache.Values)
                     if (item.Users == 0 && (victim == null || item.LastUse < victim.LastUse)) victim = item;
                 if (victim == null) break;
-                Cache.Remove(victim.Key); _bytes -= victim.Bytes;
-                if (victim.Clip != null)
-                {
-                    // Clones made from this clip are forgotten before it is destroyed.
-                    SoundVolumeFixPatch.ForgetClonesFor(victim.Clip);
-                    UnityEngine.Object.Destroy(victim.Clip);
-                }
+                Evict(victim);
+            }
+        }
+
+        /// <summary>
+        /// Drops the entry from the cache. Its clip is destroyed only when nobody plays it; a clip
+        /// still in use is left to its users.
+        /// </summary>
+        static void Evict(Entry entry)
+        {
+            Cache.Remove(entry.Key); _bytes -= entry.Bytes;
+            if (entry.Users == 0 && entry.Clip != null)
+            {
+                // Clones made from this clip are forgotten before it is destroyed.
+                SoundVolumeFixPatch.ForgetClonesFor(entry.Clip);
+                UnityEngine.Object.Destroy(entry.Clip);
             }
         }
     }
