@@ -52,10 +52,10 @@ namespace AlroTec
         {
             if (hitUnit != null)
             {
-                // Unit hits ignore ignoreGround. ignoreSelfTeam drops only a hit on the owner unit
-                // itself.
+                // Unit hits ignore ignoreGround. ignoreSelfTeam drops a hit on the owner unit and
+                // on its team mates.
                 if (kind == HitTargetKind.ObjectsOnly) return false;
-                if (ignoreSelfTeam && owner != null && hitUnit == owner) return false;
+                if (ignoreSelfTeam && owner != null && hitUnit.Team == owner.Team) return false;
                 return true;
             }
             // With neither object nor unit, only UnitsOnly rejects the hit.

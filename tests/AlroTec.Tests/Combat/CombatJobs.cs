@@ -149,6 +149,10 @@ namespace AlroTec.Tests.Combat
             HostRun run = Battle(7011, 250);
             Assert.True(run.Count("If 0 > -1: True") >= 3, run.Log);
             Assert.Equal(0, run.Count("If 0 > -2"));
+            // 7043: "Enemies only" on the Blue Squire's hip, struck by the caster's Red team mates, never fires.
+            HostRun allies = Battle(7043, 250);
+            Assert.True(Unit(allies, "Squire", "Blue").Health < 160f, allies.Output);
+            Assert.Equal(0, allies.Count("If 0 > -1"));
         }
 
         [Fact]
